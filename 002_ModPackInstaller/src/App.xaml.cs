@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModPackInstaller
+{
+    public partial class App : Application
+    {
+    }
+}

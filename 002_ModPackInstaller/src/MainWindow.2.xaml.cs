@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using ModPackInstaller.Helpers;
+using ModPackInstaller.Pages;
+using ModPackInstaller.Services;
+
+namespace ModPackInstaller
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            NALSm5 = new();
+            k7JFzv = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromMilliseconds(UpdateStatusClearDelayMs)
+            };
+
+            woERpiOzy = new List<ModItem>();
+            ebILytH = new List<ModItem>();
+            GwYQFd7WSZ = true;
+            rGAtLBU = "";
+            lhIx41xD6tg = "";
+            Yj3P85Ec = "";
+            rTs4qw1CHNJ = "";
+            PSHsNe_y = "";
+            GpWCgCy6 = "";
+            HJT0uJwZ = new PackageMetadata();
+            bSD2Sh = new SocialConfig();
+
+            // Wizard Navigation Tracking
+            EO1djYrpM7f = new Stack<Page>();
+            Ayx8S5j = 1;
+
+            // Brushes for UI state
+            KfpY5dZIYK = new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
+            RlvHXw_4l0K = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
+            ixEr8vJd9 = new SolidColorBrush(Color.FromRgb(0x00, 0x66, 0xCC));
+            ZeK2iw = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
+            Vw31EiCHw = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x3F));
+            Nc8hMNU9ZZ = new SolidColorBrush(Color.FromRgb(0x00, 0x7A, 0xCC));
+            cwXfh5MLM = new SolidColorBrush(Color.FromRgb(0xFF, 0x53, 0x33));
+            zOSJXB = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88));
+
+            // Every field is assigned before InitializeComponent, so handlers raised while the
+            // XAML loads never see them unassigned.
+            InitializeComponent();
+
+            WindowWorkArea.Attach(this);
+            // Frame, BtnNext and the other named elements exist only after InitializeComponent, so
+            // the handlers are attached here and not earlier.
+            Frame.Navigated += MainFrame_Navigated;
+            KeyDown += MainWindow_KeyDown;
+            Loaded += MainWindow_Loaded;
+            Closed += MainWindow_Closed;
+        }
+
+        private void BtnGlobalMinimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+        /// <summary>
+        /// Toggles between maximized and normal; a minimized window becomes maximized.
+        /// </summary>
+        private void BtnGlobalMaximize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+        private void BtnGlobalClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        private void MainWindow_KeyDown(object sender, KeyEventArgs e)
+        {
+            // While the update dialog is shown, only Escape is consumed here; other keys fall
+            // through to the shortcuts below.
+            if (UpdateModalOverlay.Visibility == Visibility.Visible)
+            {
+                if (e.Key == Key.Escape)
+                {
+                    CloseUpdateInspectorModal();
+                    e.Handled = true;
+                    return;
+                }
+            }
+
+            if (e.Key == Key.F && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                if (Frame.Content is ModSelectPage modPage)
+                {
+                    modPage.FocusSearchBox();
+                    e.Handled = true;
+                    return;
+                }
+
+                // Pages other than the mod list get Ctrl+F only if they hold a TextBox named
+                // "TxtLog"; its whole text is selected.
+                if (Frame.Content is Page page && page.FindName("TxtLog") is TextBox logBox)
+                {
+                    logBox.Focus();
+                    logBox.SelectAll();
+                    e.Handled = true;
+                    return;
+                }
+            }
+
+            if (e.Key == Key.Enter)
+            {
+                // Enter is ignored while a TextBox has focus or the update dialog is open, so
+                // typing or confirming in them never advances the wizard.
+                if (BtnNext.IsEnabled && BtnNext.Visibility == Visibility.Visible
+                    && UpdateModalOverlay.Visibility != Visibility.Visible
+                    && !(Keyboard.FocusedElement is TextBox))
+                {
+                    if (Frame.Content is IWizardPage wizardPage)
+                        wizardPage.OnNext(this);
+                    e.Handled = true;
+                }
+                // Enter always returns here, handled or not, so it never reaches the Back check
+                // below.
+                return;
+            }
+
+            if (e.Key == Key.Back)
+            {
+                // An empty navigation stack means there is no earlier page to return to, so
+                // Backspace does nothing.
+                if (EO1djYrpM7f.Count > 0 && BtnBack.IsEnabled && BtnBack.Visibility == Visibility.Visible)
+                {
+                    GoBack();
+                    e.Handled = true;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,133 @@
+using ModPackInstaller.Services;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace ModPackInstaller;
+
+public partial class MainWindow : Window
+{
+    #region Обновления: Модальное окно
+
+    /// <summary>
+    /// Fills every field of the update dialog from a check result; each field gets a fallback when
+    /// the manifest or a value is missing.
+    /// </summary>
+    private void MapUpdateModalData(Services.UpdateCheckResult result)
+    {
+        Services.UpdateManifest? manifest = result.Manifest;
+
+        // Расшифровка статуса
+        TbModalChannelState.Text = result.State switch
+        {
+            Services.UpdateCheckState.UpdateAvailable => string.Intern("Доступно масштабное обновление"),
+            Services.UpdateCheckState.UpToDate => string.Intern("Установлена последняя версия"),
+            Services.UpdateCheckState.Checking => string.Intern("Синхронизация с серверами"),
+            _ => string.Intern("Соединение разорвано")
+        };
+
+        TbModalChannelState.Foreground = result.State switch
+        {
+            Services.UpdateCheckState.UpdateAvailable => gp94O0Xw,
+            Services.UpdateCheckState.UpToDate => BigGhJ,
+            Services.UpdateCheckState.Checking => bBV27ve7O8,
+            _ => new SolidColorBrush(Color.FromRgb(255, 77, 77))
+        };
+
+        // Версии и сборки
+        TbModalLocalVersion.Text = string.Intern("GTA V Enhanced 1.0.3788.22 b") + Package.GameVersion + string.Intern("b") + Services.UpdateCheckService.ExtractShortBuildToken(Package.BuildId);
+
+        if (manifest != null)
+        {
+            TbModalRemoteVersion.Text = string.Intern("Сборка GTA V Enhanced 1.0.3788.22 b~a~") + manifest.LatestGameVersion + string.Intern("b") + Services.UpdateCheckService.ExtractShortBuildToken(manifest.LatestBuildId);
+            
+            TbModalSha256.Text = string.IsNullOrWhiteSpace(manifest.Sha256) ? "-" : manifest.Sha256;
+            // Size is shown in mebibytes with one decimal, e.g. 5242880 bytes gives "5.0 МБ"; zero
+            // or negative shows a placeholder.
+            string size = manifest.SizeBytes > 0 ? $"{manifest.SizeBytes / (1024.0 * 1024.0):F1} МБ" : string.Intern("(не указан)");
+            string date = string.IsNullOrWhiteSpace(manifest.PublishedAtUtc) ? "-" : manifest.PublishedAtUtc;
+            TbModalSizeAndDate.Text = size + string.Intern(" • Выпуск: ") + date;
+
+            if (manifest.Changelog.Count > 0)
+            {
+                TbModalChangelog.Text = string.Join("\n", manifest.Changelog.Select(line => "❖ " + line));
+            }
+            else
+            {
+                // With an empty changelog the status detail text fills the area, so it is never
+                // left blank.
+                TbModalChangelog.Text = result.StatusDetailText;
+            }
+        }
+        else
+        {
+            TbModalRemoteVersion.Text = string.Intern("Неизвестно");
+            TbModalSha256.Text = "-";
+            TbModalSizeAndDate.Text = string.Intern("Недоступно");
+            TbModalChangelog.Text = string.Intern("История изменений отсутствует");
+        }
+
+        TbModalEndpoint.Text = !string.IsNullOrWhiteSpace(result.EndpointUrl) ? result.EndpointUrl : string.Intern("api.updates-server.example");
+
+        // The button stays disabled while ITvsQ7PsB is set, and a manifest without both a download
+        // link and a checksum never enables it.
+        bool canUpgrade = !ITvsQ7PsB &&
+                          manifest != null &&
+                          !string.IsNullOrWhiteSpace(manifest.DownloadUrl) &&
+                          !string.IsNullOrWhiteSpace(manifest.Sha256);
+        BtnDownloadAndRunUpdate.IsEnabled = canUpgrade;
+
+        BtnDownloadAndRunUpdate.Content = result.State switch
+        {
+            Services.UpdateCheckState.UpdateAvailable => string.Intern("СКАЧАТЬ И ЗАПУСТИТЬ ОБНОВЛЕНИЕ"),
+            _ => string.Intern("НАЧАТЬ ОБНОВЛЕНИЕ")
+        };
+    }
+
+    public void OpenUpdateInspectorModal()
+    {
+        // Without a check result the dialog opens showing whatever it held before.
+        if (LatestUpdateResult != null)
+        {
+            MapUpdateModalData(LatestUpdateResult);
+        }
+
+        UpdateModalOverlay.Visibility = Visibility.Visible;
+    }
+
+    public void CloseUpdateInspectorModal()
+    {
+        // Closing the dialog while ITvsQ7PsB is set cancels juT1Lte78v and clears the flag, so
+        // reopening can enable the button again.
+        if (ITvsQ7PsB)
+        {
+            juT1Lte78v?.Cancel();
+            ITvsQ7PsB = false;
+        }
+
+        UpdateModalOverlay.Visibility = Visibility.Hidden;
+    }
+
+    private void BtnDetailsUpdateModal_Click(object sender, RoutedEventArgs e)
+    {
+        OpenUpdateInspectorModal();
+    }
+
+    private void BtnCloseUpdateModal_Click(object sender, RoutedEventArgs e)
+    {
+        CloseUpdateInspectorModal();
+    }
+
+    private async void BtnDownloadAndRunUpdate_Click(object sender, RoutedEventArgs e)
+    {
+        // ITvsQ7PsB is set before awaiting so a repeated click or a refresh of the dialog during
+        // the download keeps the button disabled.
+        ITvsQ7PsB = true;
+        BtnDownloadAndRunUpdate.IsEnabled = false;
+        await BeginLauncherStagePassthroughAsync();
+    }
+    #endregion
+}

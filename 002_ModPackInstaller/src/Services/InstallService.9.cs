@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace ModPackInstaller.Services
+{
+    public partial class InstallService
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ApplyZoneOverrides(string gameDirectory, IEnumerable<PackEntry> entries, ICollection<string> warnings, string logPath, InstallTransaction transaction)
+        {
+            // Materialised once because the sequence is walked twice: by Any and by the loop.
+            var list = entries as IList<PackEntry> ?? entries.ToList();
+            // True when any entry lies in, or is, one of the four menu data roots, with or without
+            // a leading "mods/"; matching ignores case.
+            var hasMenuData = list.Any(static entry => {
+                var path = entry.RelativePath;
+                return path.StartsWith(string.Intern("mods/fancymenu_liquid_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("mods/fancymenu_liquid_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("mods/fancymenu_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("mods/fancymenu_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("fancymenu_liquid_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("fancymenu_liquid_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("fancymenu_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("fancymenu_data"), StringComparison.OrdinalIgnoreCase);
+            });
+
+            var root = gameDirectory;
+            var dataDirectory = CombineWithinRoot(root, Path.Combine(string.Intern("mods"), string.Intern("config"), string.Intern("logs")), string.Intern("config"));
+            var logsMarker = Path.Combine(dataDirectory, string.Intern("logs"));
+            var modsMarker = Path.Combine(dataDirectory, string.Intern("mods"));
+            var configMarker = Path.Combine(dataDirectory, string.Intern("config"));
+            // Sampled before the marker loop below creates the file, so it reflects the directory
+            // as it was before this install ran; reading it later would always see the marker.
+            var modsMarkerWasMissing = !File.Exists(modsMarker);
+            var protectedPrefix = Path.GetFullPath(Path.Combine(dataDirectory, string.Intern("fancymenu_liquid_data"))) + Path.DirectorySeparatorChar;
+
+            if (hasMenuData)
+            {
+                transaction.EnsureDirectory(dataDirectory);
+                string[] markers = { configMarker, logsMarker, modsMarker };
+                foreach (var marker in markers)
+                {
+                    if (!File.Exists(marker))
+                    {
+                        // Captured first so a rollback can remove a marker this run created;
+                        // existing markers are never rewritten.
+                        transaction.CaptureFile(marker);
+                        File.WriteAllText(marker, "1\n");
+                    }
+                }
+            }
+
+            foreach (var entry in list)
+            {
+                if (TryParseZonePath(entry.RelativePath, out var zoneGroup, out var zoneKind, out var zoneName))
+                {
+                    var target = FindZoneTarget(gameDirectory, zoneGroup, zoneKind, zoneName);
+                    // Zones with no matching target in the game directory are skipped without a
+                    // log line or warning.
+                    if (target != null)
+                    {
+                        // A failure on one zone is recorded as a warning and the loop continues
+                        // with the remaining entries.
+                        try
+                        {
+                            var parts = new[] { string.Intern("mods"), string.Intern("fancymenu_liquid_data"), string.Intern("config"), string.Intern("default"), zoneName };
+                            var relativePath = Path.Combine(parts);
+                            // Keeps the destination under the game directory even though zoneName
+                            // comes from the pack.
+                            var destination = CombineWithinRoot(gameDirectory, relativePath, string.Intern("mods"));
+                            var destinationDirectory = Path.GetDirectoryName(destination);
+                            if (!string.IsNullOrWhiteSpace(destinationDirectory))
+                            {
+                                transaction.EnsureDirectory(destinationDirectory);
+                            }
+
+                            // Captured before the write so the transaction can restore or remove
+                            // the destination if the install is rolled back.
+                            transaction.CaptureFile(destination);
+
+                            bool replaceContent;
+                            if (string.Equals(zoneName, string.Intern("config"), StringComparison.Ordinal))
+                            {
+                                if (!modsMarkerWasMissing)
+                                {
+                                    // Only when the marker already existed: a target resolved
+                                    // inside the data folder's fancymenu_liquid_data tree is
+                                    // merged instead of replaced. The trailing separator keeps a
+                                    // sibling such as "fancymenu_liquid_data2" from matching.
+                                    replaceContent = !Path.GetFullPath(target.Path).StartsWith(protectedPrefix, StringComparison.OrdinalIgnoreCase);
+                                }
+                                else
+                                {
+                                    replaceContent = true;
+                                }
+                            }
+                            else
+                            {
+                                // Every zone other than "config" is merged into the existing
+                                // target content rather than replacing it.
+                                replaceContent = false;
+                            }
+
+                            var content = MergeZoneFile(entry.SourcePath, target.Path, out var conflict, replaceContent);
+                            File.WriteAllBytes(destination, content);
+                            AppendLog(logPath, string.Intern("fancymenu_liquid_data-patch-") + relativePath + string.Intern(": ") + target.Description);
+
+                            if (conflict)
+                            {
+                                var warning = string.Intern("fancymenu_liquid_data-") + zoneName + string.Intern(": default");
+                                warnings.Add(warning);
+                                AppendLog(logPath, string.Intern("mods/fancymenu_liquid_data/") + warning);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            var error = string.Intern("mods/fancymenu_liquid_data/") + zoneName + ": " + ex.Message;
+                            warnings.Add(error);
+                            AppendLog(logPath, string.Intern("fancymenu_liquid_data/") + error);
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

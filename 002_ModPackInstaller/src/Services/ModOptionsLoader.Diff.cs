@@ -1,0 +1,81 @@
+using ModPackInstaller.Models;
+using ModPackInstaller.Packaging;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ModPackInstaller.Services;
+
+public static partial class ModOptionsLoader
+{
+    /// <summary>
+    /// Returns the actions worth showing in the diff, never an empty list unless the input was
+    /// empty.
+    /// </summary>
+    private static List<ModOptionActionItem> GetManifestualActions(List<ModOptionActionItem> actions)
+    {
+        // With zero or one action there is nothing to filter, so the same list instance is
+        // returned unchanged.
+        if (actions.Count <= 1) return actions;
+        // EnsureJsonKeyPresent actions are dropped from the diff when other actions exist; if
+        // every action is of that type, the full list is kept so the option still yields entries.
+        var nuanced = actions.Where(a => a.Type != ModOptionActionType.EnsureJsonKeyPresent).ToList();
+        return nuanced.Count > 0 ? nuanced : actions;
+    }
+
+    /// <summary>
+    /// Appends one diff entry per shown action of a toggle or choice option, or a single fallback
+    /// entry on the primary file and key when the option has no actions.
+    /// </summary>
+    private static void ForwardSingleToggleDiff(ModOptionItem option, List<ModOptionDiffEntry> entries)
+    {
+        if (option.Type == ModOptionType.Toggle)
+        {
+            var manifestualActions = GetManifestualActions(option.Actions);
+            if (manifestualActions.Count == 0)
+            {
+                entries.Add(new ModOptionDiffEntry(option.Id, option.Title, option.PrimaryTargetFile, ResolveFileFormat(option.PrimaryTargetFile), option.PrimaryJsonKey, option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryField59 : LabelsHostService.BannerHostService, option.ToggleValue ? LabelsHostService.ModOptionsHistoryField59 : LabelsHostService.BannerHostService, option.RiskLevel));
+                return;
+            }
+            foreach (var action in manifestualActions)
+            {
+                // Backslashes become forward slashes so targets read alike whatever separator the
+                // manifest used.
+                var file = !string.IsNullOrWhiteSpace(action.Target) ? action.Target.Replace('\\', '/') : option.PrimaryTargetFile;
+                // Path falls back to a prefixed MatchLine, then to the option id, so every entry
+                // has a path.
+                var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.ModOptionsTypeLoader14 + action.MatchLine;
+                // Comment-line toggles carry no value, so the on/off label is shown instead.
+                var before = action.Type != ModOptionActionType.ToggleCommentLine
+                    ? DescribeDiffValue(action.ResolveBaselineValue(option), option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath)
+                    : option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath;
+                var after = action.Type != ModOptionActionType.ToggleCommentLine
+                    ? DescribeDiffValue(action.ResolveValue(option), option.ToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath)
+                    : option.ToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath;
+                entries.Add(new ModOptionDiffEntry(option.Id, option.Title, file, ResolveFileFormat(file), path, before, after, option.RiskLevel));
+            }
+            return;
+        }
+        var selectedChoice = option.SelectedChoice;
+        // Choice ids compare case-insensitively; an unknown initial id leaves no baseline actions.
+        var initialChoice = option.Choices.FirstOrDefault(c => string.Equals(c.Id, option.InitialSelectedChoiceId, StringComparison.OrdinalIgnoreCase));
+        var selectedActions = selectedChoice?.Actions ?? [];
+        var manifestualActions = GetManifestualActions(selectedActions);
+        if (manifestualActions.Count == 0)
+        {
+            entries.Add(new ModOptionDiffEntry(option.Id, option.Title, option.PrimaryTargetFile, ResolveFileFormat(option.PrimaryTargetFile), option.PrimaryJsonKey, option.InitialSelectedChoiceId, option.SelectedChoiceId, option.RiskLevel));
+            return;
+        }
+        var initialActions = initialChoice?.Actions ?? [];
+        foreach (var action in manifestualActions)
+        {
+            var file = !string.IsNullOrWhiteSpace(action.Target) ? action.Target.Replace('\\', '/') : option.PrimaryTargetFile;
+            var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.ModOptionsTypeLoader14 + action.MatchLine;
+            var baselineAction = initialActions.FirstOrDefault(a => MatchesAction(a, action));
+            // Without a matching baseline action, the initial choice id stands in as the old
+            // value.
+            var before = baselineAction != null ? DescribeDiffValue(baselineAction.Value, option.InitialSelectedChoiceId) : option.InitialSelectedChoiceId;
+            var after = DescribeDiffValue(action.Value, option.SelectedChoiceId);
+            entries.Add(new ModOptionDiffEntry(option.Id, option.Title, file, ResolveFileFormat(file), path, before, after, option.RiskLevel));
+        }
+    }
+}
