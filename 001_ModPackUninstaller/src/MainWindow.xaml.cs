@@ -213,6 +213,8 @@ public partial class MainWindow : Window
         try
         {
             var service = new ModUninstallService(gamePath, AppContext.BaseDirectory);
+            // Loading records the list's source, so Uninstall rewrites the record the mods came from.
+            service.LoadInstalledMods();
             // Uninstall runs off the UI thread; the mod models are copied into a list first so the
             // worker never reads the observable collection.
             var result = await System.Threading.Tasks.Task.Run(() =>

@@ -133,6 +133,7 @@ public static class Program
                 foreach (var error in result.Errors)
                     AppendLog($" - {error}");
             }
+            SaveLog();
 
             Console.WriteLine("=== ModPack Uninstaller CLI ===");
             Console.WriteLine($"게임 경로: {gamePath}");

@@ -13,10 +13,18 @@ public class ModUninstallService
     private readonly string _gameDir;
     private readonly string _uninstallerDir;
     private string _installedModsSource = "";
+
+    /// <summary>
+    /// The command line's own log, in the protected log folder beside the uninstall logs.
+    /// </summary>
+    public string LogPath { get; }
+
     public ModUninstallService(string gamePath, string uninstallerDir)
     {
         _gameDir         = Path.GetFullPath(gamePath);
         _uninstallerDir  = Path.GetFullPath(uninstallerDir);
+        LogPath = Path.Combine(_gameDir, "ModUninstaller", "ModUninstaller_Backups",
+            "Cli_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N") + ".log");
     }
 
     /// <summary>

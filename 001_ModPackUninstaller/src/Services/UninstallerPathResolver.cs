@@ -31,4 +31,11 @@ public static partial class UninstallerPathResolver
             return string.Empty;
         }
     }
+
+    // The uninstaller is deployed to <game>\<UninstallerRootFolderName>\<UninstallerFolderName>\.
+    private static bool IsUninstallerDirectory(DirectoryInfo directory)
+    {
+        return string.Equals(directory.Name, InstallerPaths.UninstallerFolderName, StringComparison.OrdinalIgnoreCase) &&
+               string.Equals(directory.Parent?.Name, InstallerPaths.UninstallerRootFolderName, StringComparison.OrdinalIgnoreCase);
+    }
 }
