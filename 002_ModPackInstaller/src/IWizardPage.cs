@@ -11,3 +11,11 @@ namespace ModPackInstaller
         void OnNext(MainWindow w);
     }
 }
+
+namespace ModPackInstaller.Models
+{
+}
+
+namespace ModPackInstaller.ViewModels
+{
+}

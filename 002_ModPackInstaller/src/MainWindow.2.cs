@@ -71,5 +71,10 @@ namespace ModPackInstaller
             UpdateBottomBarVisibility(result);
             WFPGvELo?.Invoke(result);
         }
+
+        private void UpdateBottomBarVisibility(UpdateCheckResult result)
+        {
+            BtnUpdateStatus.Visibility = result == null ? Visibility.Collapsed : Visibility.Visible;
+        }
     }
 }

@@ -60,8 +60,8 @@ namespace ModPackInstaller
             // the handlers are attached here and not earlier.
             Frame.Navigated += MainFrame_Navigated;
             KeyDown += MainWindow_KeyDown;
-            Loaded += MainWindow_Loaded;
-            Closed += MainWindow_Closed;
+            Loaded += Window_Loaded;
+            Closed += OnWindowClosed;
         }
 
         private void BtnGlobalMinimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         {
             Package = File.Exists(PackageMetadataPath)
                 ? PackageMetadata.Load(PackageMetadataPath)
-                : PackageMetadata.Load(PackageMetadataPath);
+                : new PackageMetadata();
         }
         catch (Exception ex)
         {
@@ -83,11 +83,11 @@ public partial class MainWindow : Window
         }
 
         var packageInstallerRoot = Path.GetDirectoryName(PackageMetadataPath) ?? baseDir;
-        var packageExecutablePath = Path.Combine(packageInstallerRoot, "ModPackInstaller.exe");
+        var integrityManifestPath = Path.Combine(packageInstallerRoot, IntegrityManifestFileName);
 
         // Any failure closes the window, and only the first three failures are shown to keep the
         // message box short.
-        var integrityFailures = PackageIntegrityVerifier.Validate(packageInstallerRoot, packageExecutablePath);
+        var integrityFailures = PackageIntegrityVerifier.Validate(packageInstallerRoot, integrityManifestPath);
         if (integrityFailures.Count > 0)
         {
             MessageBox.Show(
@@ -117,6 +117,7 @@ public partial class MainWindow : Window
         try
         {
             VerifyInstallerFiles(packageInstallerRoot);
+            RegisterClientPackage(packageInstallerRoot);
         }
         catch (Exception ex)
         {
@@ -157,7 +158,7 @@ public partial class MainWindow : Window
         }
 
         Social = SocialConfigLoader.LoadFromIni(ModsIniPath);
-        UpdateSocialLinksMenu();
+        UpdateSocialButtonsVisibility();
 
         Mods = ModConfigLoader.LoadFromIni(ModsIniPath);
         // Version placeholders are resolved against PayloadRoot before options are attached, so it
@@ -201,5 +202,32 @@ public partial class MainWindow : Window
         // This runs last and is not awaited, so Window_Loaded returns without waiting for the
         // update check.
         RunUpdateCheckAsync();
+    }
+
+    private const string ModsIniFileName = "mods.ini";
+    private const string InstallerSettingsFileName = "installer-settings.json";
+    private const string IntegrityManifestFileName = "integrity.json";
+    private const string MpiUpdaterExePrefix = "ModPackInstallerUpdate";
+
+    private static List<string> NormalizeRoots(string[] roots) => roots
+        .Where(root => !string.IsNullOrWhiteSpace(root))
+        .Select(root => Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)))
+        .Distinct(StringComparer.OrdinalIgnoreCase)
+        .ToList();
+
+    private static bool IsPayloadRoot(string path) => Directory.Exists(path);
+
+    private static bool IsToolsRoot(string path) => Directory.Exists(path);
+
+    /// <summary>
+    /// Throws when the installer folder or its executable is missing.
+    /// </summary>
+    private static void VerifyInstallerFiles(string directory)
+    {
+        if (!Directory.Exists(directory))
+            throw new DirectoryNotFoundException(directory);
+        var executable = Path.Combine(directory, "ModPackInstaller.exe");
+        if (!File.Exists(executable))
+            throw new FileNotFoundException("ModPackInstaller.exe not found.", executable);
     }
 }

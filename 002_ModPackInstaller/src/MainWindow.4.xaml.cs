@@ -120,14 +120,5 @@ public partial class MainWindow : Window
     {
         CloseUpdateInspectorModal();
     }
-
-    private async void BtnDownloadAndRunUpdate_Click(object sender, RoutedEventArgs e)
-    {
-        // ITvsQ7PsB is set before awaiting so a repeated click or a refresh of the dialog during
-        // the download keeps the button disabled.
-        ITvsQ7PsB = true;
-        BtnDownloadAndRunUpdate.IsEnabled = false;
-        await BeginLauncherStagePassthroughAsync();
-    }
     #endregion
 }

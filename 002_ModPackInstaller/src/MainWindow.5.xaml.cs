@@ -33,16 +33,6 @@ namespace ModPackInstaller
             SafeUrl.Open(url);
         }
 
-        /// <summary>
-        /// Social config is awaited first so the name and icon are applied after it has loaded.
-        /// </summary>
-        private async void Page1_Loaded(object sender, RoutedEventArgs e)
-        {
-            await LoadSocialConfigAsync();
-            ApplyModPackName();
-            ApplyAppIcon();
-        }
-
         /// <summary>Разрешена ли установка под данную платформу (Steam / Epic / GOG / Standalone).</summary>
         public bool IsGameVendorAllowed(GameDetectionService.GameVendor vendor) => Package.IsCompatibleWith(vendor);
 

@@ -56,6 +56,14 @@ namespace ModPackInstaller
             BtnNext.Content = nextText;
         }
 
+        private void MainFrame_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // The window keeps its own history (NavigateTo / GoBack), so the frame's journal is
+            // emptied and the frame's own Back gesture finds nothing to return to.
+            while (Frame.CanGoBack) Frame.RemoveBackEntry();
+            AttachPageLogic();
+        }
+
         private void AttachPageLogic()
         {
             if (Frame.Content is IWizardPage p) p.OnAttached(this);
@@ -66,20 +74,6 @@ namespace ModPackInstaller
         private void BtnNext_Click(object sender, RoutedEventArgs e)
         {
             if (Frame.Content is IWizardPage p) p.OnNext(this);
-        }
-
-        private static bool IsSteamGameFolder(string path)
-        {
-            if (!Directory.Exists(path)) return false;
-            // A Steam library folder holds the game under steamapps\common, while an Epic folder
-            // holds it directly.
-            return Directory.Exists(System.IO.Path.Combine(path, "steamapps", "common", Constants.InjectedFolder));
-        }
-
-        private static bool IsEpicGameFolder(string path)
-        {
-            if (!Directory.Exists(path)) return false;
-            return Directory.Exists(System.IO.Path.Combine(path, Constants.InjectedFolder));
         }
 
         private static List<string> BuildCandidateRoots(params string[] roots)

@@ -10,8 +10,6 @@ namespace ModPackInstaller
     {
         private bool IsSelected(ModItem m) => FgPkrWppa.Draft.SelectedModuleIds.Contains(m.Id, StringComparer.OrdinalIgnoreCase);
 
-        private void MainWindow_Closed(object? sender, EventArgs e) => FlushSelectionMemory();
-        private void _NavigationService_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e) => MainWindow_SizeChanged();
         private void OnWindowClosed(object? sender, EventArgs e)
         {
             FlushSelectionMemory();

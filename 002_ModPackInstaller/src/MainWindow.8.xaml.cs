@@ -6,6 +6,6 @@ namespace ModPackInstaller
     public partial class MainWindow : Window
     {
         // DTO for joined metadata + root path
-        private sealed record ModMetadataWithRoot(PackageMetadata Metadata, string Root);
+        private sealed record ClientPackageState(PackageMetadata Metadata, string Root);
     }
 }

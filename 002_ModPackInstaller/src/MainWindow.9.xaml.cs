@@ -67,11 +67,19 @@ public partial class MainWindow : Window
                 });
             });
 
-            var resultPath = await UpdateCheckService.DownloadAndVerifyUpdateAsync(
+            var resultPath = await UpdateCheckService.DownloadUpdatePackage(
                 manifest,
                 outputPath,
                 progress,
                 _cts.Token);
+
+            // The verified package is a .zip: it is unpacked beside itself and the installer in it
+            // is started.
+            var extractDir = Path.Combine(Path.GetDirectoryName(resultPath)!, Path.GetFileNameWithoutExtension(resultPath));
+            await Task.Run(() => System.IO.Compression.ZipFile.ExtractToDirectory(resultPath, extractDir, true));
+            resultPath = Directory.EnumerateFiles(extractDir, "ModPackInstaller.exe", SearchOption.AllDirectories).FirstOrDefault()
+                ?? Directory.EnumerateFiles(extractDir, "*.exe").FirstOrDefault()
+                ?? throw new FileNotFoundException("The update package holds no installer executable.", resultPath);
 
             // If the window started closing during the await, its controls are no longer updated.
             if (_isClosing)
@@ -121,6 +129,15 @@ public partial class MainWindow : Window
                     ApplyUpdateCheckResultUi(LatestUpdateResult);
             }
         }
+    }
+
+    private void SetLatestUpdateResult(UpdateCheckResult result) => ApplyUpdateCheckResultUi(result);
+
+    private void ApplyUpdateCheckResultUi(UpdateCheckResult result)
+    {
+        ApplyStatus(result);
+        if (UpdateModalOverlay.Visibility == Visibility.Visible)
+            MapUpdateModalData(result);
     }
 
     private async void BtnRetryUpdateCheck_Click(object sender, RoutedEventArgs e)

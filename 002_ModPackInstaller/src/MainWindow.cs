@@ -71,6 +71,18 @@ namespace ModPackInstaller {
       }
     }
 
+    private void MarkSelectionDirty() {
+      if (this.Fcn4qBWbO)
+        return;
+      this.FKhZDYPK = true;
+      this.k7JFzv.Stop();
+      this.k7JFzv.Start();
+    }
+
+    private static bool IsOptionTiedToMissingFile(string optionId) {
+      return string.Equals(optionId, "UNREADABLE_OPTION_ID", StringComparison.OrdinalIgnoreCase);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsRememberedModuleSelected(string id) {
       if (this.cBsTLBd8) {

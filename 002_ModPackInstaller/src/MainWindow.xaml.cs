@@ -21,10 +21,10 @@ namespace ModPackInstaller
 {
     public partial class MainWindow : Window
     {
-        private readonly Dictionary<GameDetectionService.GameVendor, ClientPackageState> availablePackages = new();
+        private Dictionary<GameDetectionService.GameVendor, ClientPackageState> availablePackages = new();
         private InstallerSelectionStore? selectionMemoryStore;
         private InstallerSelectionMemory? selectionMemory;
-        private readonly DispatcherTimer selectionPersistTimer;
+        private DispatcherTimer selectionPersistTimer;
         private bool suppressSelectionPersistence;
         private bool selectionMemoryNeedsSave;
         private bool selectionMemoryNoticeShown;
@@ -53,21 +53,21 @@ namespace ModPackInstaller
         private SocialConfig social = new();
         private UpdateCheckResult? latestUpdateResult;
         private Action<UpdateCheckResult>? pendingFinishStepHandler;
-        private readonly Stack<Page> navigationStack = new();
+        private Stack<Page> navigationStack = new();
         private int currentStepIndex;
         private CancellationTokenSource? pageTransitionCancellation;
         private CancellationTokenSource? updateCheckCancellation;
         private bool isNavigatingFrame;
         private bool isWindowClosing;
 
-        private readonly SolidColorBrush accentBrush;
-        private readonly SolidColorBrush accentDarkBrush;
-        private readonly SolidColorBrush accentLightBrush;
-        private readonly SolidColorBrush accentGlowBrush;
-        private readonly SolidColorBrush accentPanelBrush;
-        private readonly SolidColorBrush textSecondaryBrush;
-        private readonly SolidColorBrush textMutedBrush;
-        private readonly SolidColorBrush successBrush;
+        private SolidColorBrush accentBrush;
+        private SolidColorBrush accentDarkBrush;
+        private SolidColorBrush accentLightBrush;
+        private SolidColorBrush accentGlowBrush;
+        private SolidColorBrush accentPanelBrush;
+        private SolidColorBrush textSecondaryBrush;
+        private SolidColorBrush textMutedBrush;
+        private SolidColorBrush successBrush;
         private static readonly SolidColorBrush DangerBrush = CreateBrush(0xFF, 0x52, 0x52);
         private static readonly SolidColorBrush WarningBrush = CreateBrush(0xF0, 0xA8, 0x55);
         private static readonly SolidColorBrush TextPrimaryBrush = CreateBrush(0xE6, 0xE6, 0xE6);
@@ -78,16 +78,64 @@ namespace ModPackInstaller
         private Pages.SelectPathPage selectPathPage = null!;
         private Pages.ModSelectPage modSelectPage = null!;
 
-        public string? GamePath { get; set; }
-        public List<ModItem>? Mods { get; set; }
-        public List<ModItem>? SelectedMods { get; set; }
-        public bool QuickInstallRecommended { get; set; }
-        public string? PayloadRoot { get; set; }
-        public string? ModsIniPath { get; set; }
-        public string? ModOptionsPath { get; set; }
-        public string? PackageMetadataPath { get; set; }
-        public InstallFlowState InstallationState { get; set; } = InstallFlowState.NotStarted;
-        public SocialConfig? Social { get; set; }
+        private const int UpdateStatusClearDelayMs = 1500;
+        private string? UyzMES;
+        private List<ModItem> woERpiOzy;
+        private List<ModItem> ebILytH;
+        private bool pKsdCy2, GwYQFd7WSZ, ZrBOJIi, NO1FUtxoqv, ceX3b9bjl, EYmnKUZ1, AcR4G2a1;
+        private string rGAtLBU, lhIx41xD6tg, Yj3P85Ec, rTs4qw1CHNJ, PSHsNe_y, GpWCgCy6;
+        private Action<UpdateCheckResult>? WFPGvELo;
+        private CancellationTokenSource? _cts;
+        private PackageMetadata HJT0uJwZ { get => package!; set => package = value; }
+        private InstallFlowState LUAeRU1mD { get => installationState; set => installationState = value; }
+        private SocialConfig bSD2Sh { get => social; set => social = value; }
+        private UpdateCheckResult? mJoxJOjF { get => latestUpdateResult; set => latestUpdateResult = value; }
+        private InstallerSelectionStore? fkEm7x => selectionMemoryStore;
+        private InstallerSelectionMemory? FgPkrWppa { get => selectionMemory; set => selectionMemory = value; }
+        private DispatcherTimer k7JFzv { get => selectionPersistTimer; set => selectionPersistTimer = value; }
+        private bool Fcn4qBWbO { get => suppressSelectionPersistence; set => suppressSelectionPersistence = value; }
+        private bool FKhZDYPK { get => selectionMemoryNeedsSave; set => selectionMemoryNeedsSave = value; }
+        private bool cBsTLBd8 { get => selectionMemoryNoticeShown; set => selectionMemoryNoticeShown = value; }
+        private string? P94i4PDTY { get => lastRestoredSignature; set => lastRestoredSignature = value; }
+        private Dictionary<GameDetectionService.GameVendor, ClientPackageState> NALSm5 { get => availablePackages; set => availablePackages = value; }
+        private Stack<Page> EO1djYrpM7f { get => navigationStack; set => navigationStack = value; }
+        private int Ayx8S5j { get => currentStepIndex; set => currentStepIndex = value; }
+        private SolidColorBrush KfpY5dZIYK { get => accentBrush; set => accentBrush = value; }
+        private SolidColorBrush RlvHXw_4l0K { get => accentDarkBrush; set => accentDarkBrush = value; }
+        private SolidColorBrush ixEr8vJd9 { get => accentLightBrush; set => accentLightBrush = value; }
+        private SolidColorBrush ZeK2iw { get => accentGlowBrush; set => accentGlowBrush = value; }
+        private SolidColorBrush Vw31EiCHw { get => accentPanelBrush; set => accentPanelBrush = value; }
+        private SolidColorBrush Nc8hMNU9ZZ { get => textSecondaryBrush; set => textSecondaryBrush = value; }
+        private SolidColorBrush cwXfh5MLM { get => textMutedBrush; set => textMutedBrush = value; }
+        private SolidColorBrush zOSJXB { get => successBrush; set => successBrush = value; }
+        private readonly Brush bBV27ve7O8 = CreateBrush(0x88, 0x88, 0x88);
+        private readonly Brush BigGhJ = CreateBrush(0x22, 0xC5, 0x5E);
+        private readonly Brush gp94O0Xw = CreateBrush(0xF5, 0x9E, 0x0B);
+        private bool ITvsQ7PsB { get => isUpdateDownloadInProgress; set => isUpdateDownloadInProgress = value; }
+        private bool _isInstalling { get => isUpdateDownloadInProgress; set => isUpdateDownloadInProgress = value; }
+        private CancellationTokenSource? juT1Lte78v => _cts;
+        private CancellationTokenSource? z2H5spZC5eD => updateCheckCancellation;
+        private CancellationTokenSource? _updateCheckCts { get => updateCheckCancellation; set => updateCheckCancellation = value; }
+        private bool Eb1fVD1X { get => isWindowClosing; set => isWindowClosing = value; }
+        private bool _isClosing => isWindowClosing;
+        private Pages.WelcomePage? eMpZ8YU87C { get => welcomePage; set => welcomePage = value!; }
+        private EulaPage? pzXPxtXhtD { get => eulaPage; set => eulaPage = value!; }
+        private Pages.SelectPathPage? tCRzK3ci9 { get => selectPathPage; set => selectPathPage = value!; }
+        private Pages.ModSelectPage? kFgzM74T { get => modSelectPage; set => modSelectPage = value!; }
+
+        private static SolidColorBrush CreateBrush(byte r, byte g, byte b)
+        {
+            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+            brush.Freeze();
+            return brush;
+        }
+
+        private void ApplyBrand() => UpdateSocialButtonsVisibility();
+
+        private void OnOptionPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => OnModPropertyChanged(sender!, e);
+
+        private void SelectionPersistTimerOnTick(object? sender, EventArgs e) => FlushSelectionMemory();
+
         public bool HasMultipleClientPackages
         {
             get
@@ -327,7 +375,7 @@ namespace ModPackInstaller
 
             selectionMemoryDirectory = directory;
             selectionMemoryStore = new InstallerSelectionStore(
-                Package.Client,
+                Package.ExpectedVendor == GameDetectionService.GameVendor.Lesta ? "LCU" : Package.Client,
                 directory);
 
             selectionMemory = selectionMemoryStore.Load(out string? message);
@@ -342,7 +390,7 @@ namespace ModPackInstaller
                 // Script ids match case-insensitively. A remembered id with no mod in the current
                 // list is dropped silently, and a mod not remembered starts unselected.
                 SelectedMods = Mods!
-                    .Where(mod => selectionMemory.RequiredScriptIds.Contains(mod.ScriptId, StringComparer.OrdinalIgnoreCase))
+                    .Where(IsSelected)
                     .ToList();
             }
 

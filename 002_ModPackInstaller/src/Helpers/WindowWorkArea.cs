@@ -11,6 +11,9 @@ namespace ModPackInstaller.Helpers
         [DllImport("user32.dll", EntryPoint = "GetMonitorInfo")]
         private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
 
+        [DllImport("user32.dll")]
+        private static extern IntPtr MonitorFromWindow(IntPtr hwnd, int flags);
+
         internal static void Attach(Window window)
         {
             window.SourceInitialized += (_, _) =>

@@ -10,6 +10,7 @@ public class CategoryViewModel
     /// </summary>
     private string _name = "";
     public string Name { get => _name; set => _name = value; }
+    public string Title => Name;
     public int Count { get; set; }
 
     /// <summary>

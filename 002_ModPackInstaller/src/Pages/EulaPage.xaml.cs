@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using ModPackInstaller.Helpers;
 
 namespace ModPackInstaller.Pages {
@@ -57,8 +58,8 @@ namespace ModPackInstaller.Pages {
             if (sender is not Button b || b.Tag is not string tag) return;
             _filter = tag;
             // Sync the visible highlight states on the three toggle buttons.
-            if (TryFindResource("MBtn") is Style armStyle &&
-                TryFindResource("MBtnArmed") is Style activeStyle) {
+            if (TryFindResource("MBtnArmed") is Style armStyle &&
+                TryFindResource("MBtn") is Style activeStyle) {
                 BtnFilterAll.Style     = tag == "all"      ? armStyle : activeStyle;
                 BtnFilterOffer.Style   = tag == "offer"    ? armStyle : activeStyle;
                 BtnFilterFairPlay.Style = tag == "fairplay" ? armStyle : activeStyle;
@@ -79,20 +80,20 @@ namespace ModPackInstaller.Pages {
             if (key == _lastRenderKey && LicenseRtb.Document != null) return;
             _lastRenderKey = key;
 
-            // Split only at the FIRST paragraph boundary: one filter keeps
-            // the intro paragraph, the other keeps everything after it.
+            // Split at the FIRST paragraph boundary: "all" keeps the whole text, the other
+            // filters keep the intro paragraph plus the later paragraphs that start with their
+            // marker.
             string filteredDoc = _docRaw;
             // The text is only split when a blank line exists past index 0. With no boundary, or
             // one at the very start, the whole text is kept.
             int headEnd = _docRaw.IndexOf("\n\n", StringComparison.Ordinal);
             if (headEnd > 0) {
                 var head = _docRaw.Substring(0, headEnd).TrimEnd();
-                if (string.Equals(_filter, "all", StringComparison.OrdinalIgnoreCase)) {
-                    filteredDoc = head; // keep intro paragraph only
-                } else {
+                if (!string.Equals(_filter, "all", StringComparison.OrdinalIgnoreCase)) {
                     var want = (_filter == "offer" ? "OFFER: " : "FAIRPLAY: ");
-                    if (string.Equals(_filter, want, StringComparison.OrdinalIgnoreCase))
-                        filteredDoc = _docRaw.Substring(headEnd).TrimStart();
+                    filteredDoc = head + "\n\n" + string.Join("\n\n", _docRaw.Substring(headEnd)
+                        .Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
+                        .Where(p => p.TrimStart().StartsWith(want, StringComparison.OrdinalIgnoreCase)));
                 }
             }
 
@@ -130,7 +131,7 @@ namespace ModPackInstaller.Pages {
             if (!File.Exists(docPath)) {
                 _docRaw = S.t("eula_load_fail");
             } else {
-                _docRaw = File.ReadAllText(docPath);
+                _docRaw = File.ReadAllText(docPath).Replace("\r\n", "\n");
             }
             RerenderDoc();
         }
@@ -138,5 +139,31 @@ namespace ModPackInstaller.Pages {
         private static readonly Regex UrlRegex = new Regex(
             @"<a?(?:https?|mailto):[^\s<>]{1,400}>?",
             RegexOptions.Compiled);
+
+        // "# " lines become bold headings; links matched by UrlRegex become Hyperlinks that open
+        // through SafeUrl (no NavigateUri, so the hosting frame never navigates away).
+        private static FlowDocument BuildDocument(string text) {
+            var doc = new FlowDocument();
+            foreach (var raw in text.Split('\n')) {
+                var line = raw.TrimEnd('\r');
+                var para = new Paragraph { Margin = new Thickness(0, 0, 0, 4) };
+                if (line.StartsWith("# ", StringComparison.Ordinal)) {
+                    para.Inlines.Add(new Bold(new Run(line.Substring(2))) { FontSize = 16 });
+                } else {
+                    int pos = 0;
+                    foreach (Match m in UrlRegex.Matches(line)) {
+                        if (m.Index > pos) para.Inlines.Add(new Run(line.Substring(pos, m.Index - pos)));
+                        var url = m.Value.Trim('<', '>').TrimStart('a');
+                        var link = new Hyperlink(new Run(url)) { ToolTip = url };
+                        link.Click += (_, _) => SafeUrl.Open(url);
+                        para.Inlines.Add(link);
+                        pos = m.Index + m.Length;
+                    }
+                    if (pos < line.Length) para.Inlines.Add(new Run(line.Substring(pos)));
+                }
+                doc.Blocks.Add(para);
+            }
+            return doc;
+        }
     }
 }

@@ -19,11 +19,11 @@ namespace ModPackInstaller.Pages
         public void OnAttached(MainWindow w)
         {
             _window = w;
-            w.SetStep(2);
+            w.SetStep(5);
             if (!InstallFlowPolicy.CanShowSuccess(w.InstallationState))
             {
                 w.SetHeader("ERROR", ShellLocalization.T("text.b9081c2ec9ab"));
-                w.SetFooterButtons(false, "");
+                w.SetFooterButtons(false, "Закрыть");
                 w.SetFooterText("");
                 SuccessIcon.Visibility = Visibility.Collapsed;
                 FinishTitle.Text = ShellLocalization.T("text.9519a4c0db6a");
@@ -34,7 +34,7 @@ namespace ModPackInstaller.Pages
             }
 
             w.SetHeader("FINISH", ShellLocalization.T("text.0fbaf3742e70"));
-            w.SetFooterButtons(false, "");
+            w.SetFooterButtons(false, "Закрыть");
             w.SetFooterText("");
 
             var heroPath = ThemeArtwork.FindPreferredHero(w.AssetsRoot, "page-finish-success");

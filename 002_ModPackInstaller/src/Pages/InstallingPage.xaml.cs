@@ -29,9 +29,9 @@ namespace ModPackInstaller.Pages
         public void OnAttached(MainWindow w)
         {
             this.w = w;
-            w.SetStep("ЭТАП 4 — Установка");
+            w.SetStep(4);
             w.SetHeader(VersionInfo.Codename, "Идёт установка...");
-            w.SetFooterButtons(showCancel: false, nextText: "Далее →");
+            w.SetFooterButtons(backVisible: false, nextText: "Далее →");
             // Next stays disabled until ApplyInstallState runs on one of the exit paths.
             w.BtnNext.IsEnabled = false;
             w.InstallationState = InstallFlowState.NotStarted;
@@ -85,7 +85,7 @@ namespace ModPackInstaller.Pages
         private static void ApplyInstallState(MainWindow w, InstallFlowState state)
         {
             w.InstallationState = state;
-            w.SetFooterButtons(showCancel: false, nextText: InstallFlowPolicy.CanShowSuccess(state) ? "Далее →" : "Закрыть");
+            w.SetFooterButtons(backVisible: false, nextText: InstallFlowPolicy.CanShowSuccess(state) ? "Далее →" : "Закрыть");
             w.BtnNext.IsEnabled = true;
         }
 

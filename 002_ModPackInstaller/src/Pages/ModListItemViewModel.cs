@@ -43,6 +43,13 @@ public class ModListItemViewModel : System.ComponentModel.INotifyPropertyChanged
     }
 
     public bool HasCategory => !string.IsNullOrWhiteSpace(_mod.Category);
+    public bool IsActive => IsSelected;
+    public string CategoryTitle => _mod.Category;
+
+    /// <summary>
+    /// Nothing sets it yet, so no mod counts as a system-group mod.
+    /// </summary>
+    public ModCategory? CategoryGroupKind { get; set; }
 
     public ModListItemViewModel(ModPackInstaller.Services.ModItem mod)
     {
@@ -56,4 +63,9 @@ public class ModListItemViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
     }
+}
+
+public enum ModCategory
+{
+    SystemGroup
 }

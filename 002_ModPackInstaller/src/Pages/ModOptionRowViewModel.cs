@@ -122,7 +122,7 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
 
     public bool IsToggle => Option.Type == ModOptionType.Toggle;
 
-    public bool IsSelect => Option.Type == ModOptionType.SelectSingle;
+    public bool IsSelect => Option.Type == ModOptionType.Select;
 
     public bool HasBadge => Option.HasBadge;
 
@@ -165,9 +165,9 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
     {
         get
         {
-            if (Option.RiskLevel == ModRiskLevel.Low)
+            if (Option.RiskLevel == ModRiskLevel.Safe)
                 return "安";
-            if (Option.RiskLevel == ModRiskLevel.Moderate)
+            if (Option.RiskLevel == ModRiskLevel.Caution)
                 return "留";
             return "危";
         }
@@ -185,30 +185,30 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
     public string RowTooltip => $"{(Option.HasBadge ? $"{Option.Title}  [{Option.Badge}]" : Option.Title)}\n{(string.IsNullOrWhiteSpace(Option.Description) ? "这个选项的说明还没有补充。" : Option.Description)}{Environment.NewLine}{Option.RiskBadgeText}";
 
     public Brush RiskStripeBrush =>
-        Option.RiskLevel == ModRiskLevel.Low
+        Option.RiskLevel == ModRiskLevel.Safe
             ? SafeRiskStripeBrush
-            : Option.RiskLevel == ModRiskLevel.Moderate
+            : Option.RiskLevel == ModRiskLevel.Caution
                 ? CautionRiskStripeBrush
                 : DangerRiskStripeBrush;
 
     public Brush RiskBackground =>
-        Option.RiskLevel == ModRiskLevel.Low
+        Option.RiskLevel == ModRiskLevel.Safe
             ? SafeRiskBackground
-            : Option.RiskLevel == ModRiskLevel.Moderate
+            : Option.RiskLevel == ModRiskLevel.Caution
                 ? CautionRiskBackground
                 : DangerRiskBackground;
 
     public Brush RiskBorderBrush =>
-        Option.RiskLevel == ModRiskLevel.Low
+        Option.RiskLevel == ModRiskLevel.Safe
             ? SafeRiskBorderBrush
-            : Option.RiskLevel == ModRiskLevel.Moderate
+            : Option.RiskLevel == ModRiskLevel.Caution
                 ? CautionRiskBorderBrush
                 : DangerRiskBorderBrush;
 
     public Brush RiskForeground =>
-        Option.RiskLevel == ModRiskLevel.Low
+        Option.RiskLevel == ModRiskLevel.Safe
             ? SafeRiskForegroundBrush
-            : Option.RiskLevel == ModRiskLevel.Moderate
+            : Option.RiskLevel == ModRiskLevel.Caution
                 ? CautionRiskForegroundBrush
                 : DangerRiskForegroundBrush;
 

@@ -60,13 +60,13 @@ public partial class ModSelectPage : Page, IWizardPage
     private static void ApplySelectOptionState(IDictionary<string, ModOptionItem> byId, string id, bool selected)
     {
         // Unknown ids and options of another type are skipped silently.
-        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Select) return;
+        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Toggle) return;
         opt.ToggleValue = selected;
     }
 
     private static void ApplyChoiceOptionState(IDictionary<string, ModOptionItem> byId, string id, string choiceId)
     {
-        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Choice) return;
+        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Select) return;
         var choice = opt.Choices.FirstOrDefault(c => c.Id == choiceId);
         // An unknown choice id leaves the current selection unchanged.
         if (choice == null) return;

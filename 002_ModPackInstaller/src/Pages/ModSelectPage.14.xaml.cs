@@ -32,7 +32,7 @@ namespace ModPackInstaller.Pages
                 // The cache key joins the game path with the ordered item IDs, so a different
                 // path, selection or order forces a fresh validation. An empty path never reaches
                 // here.
-                string sizeKey = tc7cdXDIge.GamePath + "|" + string.Join(";", selectedMods.Select(m => m.ItemId));
+                string sizeKey = tc7cdXDIge.GamePath + "|" + string.Join(";", selectedMods.Select(m => m.Id));
                 // ValidateInstallPlan is only called when the key changes; otherwise the cached
                 // ZVDqnjQqTt7 is shown again, so repeated refreshes stay cheap.
                 if (!string.Equals(zFsxOV4Pqg, sizeKey, StringComparison.Ordinal))

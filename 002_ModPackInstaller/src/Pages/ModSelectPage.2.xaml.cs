@@ -32,17 +32,13 @@ namespace ModPackInstaller.Pages {
                 // The "all" entry has a null filter value, which matches every item; it must stay
                 // first because index 0 is selected below.
                 bCk75yoNyE.Add(new CategoryViewModel { Name = "Все", Count = currentPackage.Options.Count, FilterValue = null, IsOptionCategory = true });
-                bCk75yoNyE.Add(new CategoryViewModel { Name = "Имеется", Count = currentPackage.Options.Count(o => o.Status == "installed"), FilterValue = "installed", IsOptionCategory = true });
-                bCk75yoNyE.Add(new CategoryViewModel { Name = "Обновится", Count = currentPackage.Options.Count(o => o.Status == "update"), FilterValue = "update", IsOptionCategory = true });
-                bCk75yoNyE.Add(new CategoryViewModel { Name = "Отсутствует", Count = currentPackage.Options.Count(o => o.Status == "missing"), FilterValue = "missing", IsOptionCategory = true });
-                // Option groups follow the status entries in the order parents first appear,
-                // unsorted, and may repeat a status name as a group name.
-                foreach (var g in currentPackage.Options.GroupBy(o => o.ParentTitle).ToList())
+                // Option categories follow the "all" entry in the order they first appear, unsorted.
+                foreach (var g in currentPackage.Options.GroupBy(o => o.Category).ToList())
                     bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = g.Key, IsOptionCategory = true });
             } else {
                 // Mod categories are sorted by name; the "all" count covers every list item,
                 // ticked or not.
-                var groups = tb_Qs7Ljj7h.GroupBy(m => m.Mod.EffectiveCategory).OrderBy(g => g.Key).ToList();
+                var groups = tb_Qs7Ljj7h.GroupBy(m => m.Mod.Category).OrderBy(g => g.Key).ToList();
                 bCk75yoNyE.Add(new CategoryViewModel { Name = "Все", Count = tb_Qs7Ljj7h.Count, FilterValue = null, IsOptionCategory = false });
                 foreach (var g in groups)
                     bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = g.Key, IsOptionCategory = false });
@@ -104,6 +100,7 @@ namespace ModPackInstaller.Pages {
                 return;
             }
             BbNbbj = item.Mod;
+            q3cRx9IZK = item;
             TbModTitle.Text = item.Mod.Title;
             TbModCategory.Text = string.IsNullOrWhiteSpace(item.Mod.Category) ? "" : item.Mod.Category;
             TbDescription.Text = item.Mod.Description ?? "";

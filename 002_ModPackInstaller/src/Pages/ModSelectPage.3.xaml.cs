@@ -25,7 +25,6 @@ namespace ModPackInstaller.Pages
     {
         private void ListMods_PreviewMouseLeftButtonDown(object sender, MouseEventArgs e)
         {
-            if (ListMods.SelectedItem is ModListItemViewModel vmOnSelected) return;
             var pos = e.GetPosition(ListMods);
             var v = this.ListMods.InputHitTest(pos) as DependencyObject;
             while (v != null)
@@ -54,7 +53,7 @@ namespace ModPackInstaller.Pages
             if (string.Equals(condition, "Caution可用", StringComparison.OrdinalIgnoreCase))
                 return option.RiskLevel == ModRiskLevel.Caution;
             if (string.Equals(condition, "Danger可用", StringComparison.OrdinalIgnoreCase))
-                return option.RiskLevel == ModRiskLevel.Danger;
+                return option.RiskLevel == ModRiskLevel.Forbidden;
             string? cat = option.Category;
             if (string.IsNullOrWhiteSpace(cat))
                 cat = "未分类";

@@ -62,7 +62,11 @@ public partial class ModSelectPage : Page, IWizardPage
     {
         if (GetRowModel(sender) is { } row)
         {
-            ResetOption(row.Option);
+            // The binding has already written the new value; the rows, summary, tabs and HUD
+            // preview are refreshed to show it.
+            wT7NYG_DTe = row.Option;
+            EtRUKnZ9(BbNbbj, true);
+            pTt0gw();
             // Marking the click handled stops it bubbling further up to ancestor handlers.
             e.Handled = true;
         }
@@ -71,7 +75,7 @@ public partial class ModSelectPage : Page, IWizardPage
     private void OnOptionCheckboxChecked(object sender, RoutedEventArgs e)
     {
         if (GetRowModel(sender) is { } row)
-            ResetOption(row.Option);
+            EtRUKnZ9(BbNbbj, true);
     }
 
     private void OnResetSingleOption(object sender, RoutedEventArgs e)

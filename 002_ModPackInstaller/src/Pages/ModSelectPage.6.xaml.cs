@@ -53,7 +53,7 @@ namespace ModPackInstaller.Pages
             }
 
             var total = selectedMod.Options.Count;
-            var enabled = selectedMod.Options.Count(o => o.IsEnabled);
+            var enabled = selectedMod.Options.Count(o => o.ToggleValue);
             var dirty = selectedMod.Options.Count(o => o.IsDirty);
             // The badge uses the recursive count, while the summary's changed figure counts
             // top-level options only, so the two can differ.

@@ -16,19 +16,19 @@ namespace ModPackInstaller.Pages;
 
 public partial class ModSelectPage : Page, IWizardPage
 {
-    private static readonly SolidColorBrush HudGreenVis;
-    private static readonly SolidColorBrush HudGreenVisDim;
-    private static readonly SolidColorBrush HudAmberArtillery;
-    private static readonly SolidColorBrush HudPinkVis;
-    private static readonly SolidColorBrush HudPinkVisDim;
-    private static readonly SolidColorBrush HudBlueCamo;
-    private static readonly SolidColorBrush HudBlueCamoDim;
-    private static readonly SolidColorBrush HudGreyBorder;
-    private static readonly SolidColorBrush HudGreyDimmed;
-    private static readonly SolidColorBrush HudRedVis;
-    private static readonly SolidColorBrush HudRedVisDim;
-    private static readonly SolidColorBrush HudWhiteMarker;
-    private static readonly SolidColorBrush HudMutedText;
+    private static readonly SolidColorBrush Fp1Dbp_X;
+    private static readonly SolidColorBrush GP4WFyIN;
+    private static readonly SolidColorBrush tZGtMkXcgQW;
+    private static readonly SolidColorBrush xzFKyvJcjQ4;
+    private static readonly SolidColorBrush Ao8xtnQ7Za;
+    private static readonly SolidColorBrush wTZ_q4WW;
+    private static readonly SolidColorBrush hJi83K;
+    private static readonly SolidColorBrush wXmgw0Z;
+    private static readonly SolidColorBrush OYDJXKD;
+    private static readonly SolidColorBrush J05Ic3I4;
+    private static readonly SolidColorBrush cEcvjRZ;
+    private static readonly SolidColorBrush Yvpkcl;
+    private static readonly SolidColorBrush Kj46Cj;
 
     private MainWindow? _mainWindow;
     private List<ModListItemViewModel> _allMods = [];
@@ -58,90 +58,26 @@ public partial class ModSelectPage : Page, IWizardPage
     /// </summary>
     private InstalledSettingsSyncResult _remembered = new(false, 0, 0);
 
-    internal TextBox TbSearch;
-    internal ListBox ListCategories;
-    internal ListBox ListMods;
-    internal TextBlock TbSelectedCount;
-    internal TextBlock TbSelectedSize;
-    internal TextBlock TbConfiguratorTitle;
-    internal TextBlock TbActiveModulesSummary;
-    internal TextBlock TbDirtyBadge;
-    internal Button BtnPresetFairPlay;
-    internal Button BtnPresetLegit;
-    internal Button BtnPresetFullHud;
-    internal Button BtnPresetFps;
-    internal Button BtnPresetReset;
-    internal Button BtnExpandAllGroups;
-    internal Button BtnCollapseAllGroups;
-    internal Button BtnImportProfile;
-    internal Button BtnExportProfile;
-    internal TextBlock TbPresetDescription;
-    internal ToggleButton ToggleModOptions;
-    internal StackPanel ModOptionsPanel;
-    internal Border NoModOptionsCard;
-    internal TextBlock TbNoModOptions;
-    internal Button BtnSwitchToConfigurableMod;
-    internal ItemsControl ModOptionsList;
-    internal Button BtnTabInspector;
-    internal Button BtnTabDiff;
-    internal ScrollViewer TabInspectorPanel;
-    internal Button BtnInspResetOption;
-    internal TextBlock TbInspTitle;
-    internal TextBlock TbInspDescription;
-    internal TextBlock TbInspValueCompare;
-    internal TextBlock TbInspRiskReason;
-    internal TextBlock TbInspId;
-    internal TextBlock TbInspTargetFile;
-    internal TextBlock TbInspJsonKey;
-    internal TextBlock TbHudPresetTag;
-    internal Image ImgPreview;
-    internal StackPanel NoPreviewPanel;
-    internal TextBlock TbNoPreview;
-    internal Grid HudPreviewPanel;
-    internal Border HudChipShaytan;
-    internal TextBlock TbHudShaytanState;
-    internal Border HudChipPreset;
-    internal TextBlock TbHudPresetChip;
-    internal Border HudChipTundra;
-    internal TextBlock TbHudTundra;
-    internal Border HudChipXray;
-    internal TextBlock TbHudXray;
-    internal System.Windows.Shapes.Path HudAnglesArcPath;
-    internal System.Windows.Shapes.Path HudTankContourPath;
-    internal System.Windows.Shapes.Path HudFoliageOverlay;
-    internal Ellipse HudOuterRing;
-    internal Ellipse HudInnerRing;
-    internal Border HudAimPointMarker;
-    internal Grid HudStrikePointMarker;
-    internal System.Windows.Shapes.Path HudDiamondFrame;
-    internal Ellipse HudStrikePointDot;
-    internal Border HudReloadBox;
-    internal TextBlock TbHudReloadTimer;
-    internal TextBlock TbHudReloadCmp;
-    internal Border HudArmorBox;
-    internal Border HudTargetInfoBadge;
-    internal TextBlock TbHudTargetInfo;
-    internal Border HudFlyTimeBadge;
-    internal Border HudAnglesBadge;
-    internal Border HudMrlBadge;
-    internal TextBlock TbModTitle;
-    internal TextBlock TbModCategory;
-    internal TextBlock TbDescription;
-    internal ToggleButton ToggleSettings;
-    internal Button BtnOptionsAll;
-    internal Button BtnOptionsNone;
-    internal Grid SettingsPanel;
-    internal CheckBox CbDeployUninstaller;
-    internal CheckBox CbSaveLogsToGame;
-    internal CheckBox CbBackupConfigs;
-    internal CheckBox CbClearGameCache;
-    internal CheckBox CbClearXvmCache;
-    internal CheckBox CbClearDownloads;
-    internal ScrollViewer TabDiffPanel;
-    internal TextBlock TbDiffCountSummary;
-    internal Border NoDiffEntriesBanner;
-    internal ItemsControl JsonDiffList;
-    internal ItemsControl DeployPackagesList;
+    private string? KG8UkRkXO;
+    private bool B4mZeJF9u;
+    private string? zFsxOV4Pqg;
+    private long ZVDqnjQqTt7;
+    private bool CxdBGqe2u;
+    private bool _isRefreshing;
+
+    private List<ModListItemViewModel> tb_Qs7Ljj7h => _allMods;
+    private List<CategoryViewModel> bCk75yoNyE { get => _categories; set => _categories = value; }
+    private ModItem? BbNbbj { get => _configuredMod; set => _configuredMod = value; }
+    private InstallService? PMS2Ps0w4 => _installService;
+    private MainWindow? tc7cdXDIge => _mainWindow;
+    private ObservableCollection<ModOptionRowViewModel> jetxOS => _modOptionRows;
+    private ModOptionItem? wT7NYG_DTe { get => _selectedOption; set => _selectedOption = value; }
+    private ICollectionView zjeHdPmk => _collectionView;
+    private ModListItemViewModel? q3cRx9IZK { get => _selectedMod; set => _selectedMod = value; }
+    private HashSet<string> kYniGKlVf => _expandedGroups;
+    private ObservableCollection<ModOptionDiffEntry> _jsonDiffEntries => _diffEntriesSession;
+    private ObservableCollection<string> _activeModulesPlainVm => _deployPackages;
+    private InstalledSettingsSyncResult _syncUiSnapshot => _remembered;
 
     public ModSelectPage(MainWindow? w = null)
     {
@@ -204,7 +140,7 @@ public partial class ModSelectPage : Page, IWizardPage
         if (_installService is null && w.Mods.Count > 0)
         {
             _installService = new InstallService(w.PayloadRoot, w.AssetsRoot, w.ToolsRoot, null);
-            _allMods = w.Mods.Select(m => new ModListItemViewModel(m)).ToList();
+            _allMods = w.Mods.Select(m => new ModListItemViewModel(m) { IsSelected = w.IsRememberedModuleSelected(m.Id) }).ToList();
             _collectionView = CollectionViewSource.GetDefaultView(_allMods);
             ListMods.ItemsSource = _collectionView;
 
@@ -223,7 +159,7 @@ public partial class ModSelectPage : Page, IWizardPage
         {
             // The options were loaded against the old game folder, so they are forced to reload;
             // on the same folder the current rows are kept.
-            LoadModOptions(_configuredMod, force: true);
+            LoadModOptions(_configuredMod, preserveScrollPosition: false);
         }
         // The summary and panel state are refreshed on every attach, including when no mods were
         // loaded.
@@ -246,4 +182,55 @@ public partial class ModSelectPage : Page, IWizardPage
         // Null when no mod has any options.
         return _allMods.Select(m => m.Mod).FirstOrDefault(m => m.Options.Count > 0);
     }
+
+    private static readonly SolidColorBrush AccentCyanBrush = new(Colors.DarkCyan);
+    private static readonly SolidColorBrush BgDarkBrush = new(Color.FromRgb(0x20, 0x24, 0x2A));
+    private static readonly SolidColorBrush DimBrush = new(Colors.Gray);
+    private static readonly SolidColorBrush PresetAccentBrush = new(Colors.Orange);
+    private static readonly SolidColorBrush PresetBgBrush = new(Color.FromRgb(0x2A, 0x22, 0x18));
+    private static readonly SolidColorBrush PresetDimBrush = new(Colors.DimGray);
+    private static readonly SolidColorBrush UsGreenBrush = new(Colors.LimeGreen);
+    private static readonly SolidColorBrush UsGreenBgBrush = new(Color.FromRgb(0x18, 0x2A, 0x1C));
+    private static readonly SolidColorBrush UsGreenDimBrush = new(Colors.DarkGray);
+
+    private static void UpdateHudStatusBadge(Border chip, TextBlock label, bool active, string text, Brush accent, Brush bg, Brush dim)
+    {
+        label.Text = text;
+        label.Foreground = active ? accent : dim;
+        chip.Background = bg;
+        chip.BorderBrush = active ? accent : dim;
+    }
+
+    private void WireAutoDependencies()
+    {
+        // Ticking or unticking a mod refreshes the count, size, footer and diff tab.
+        foreach (var item in _allMods)
+            item.PropertyChanged += (_, _) => { UpdateMainWindowState(); UpdateTabHeaders(); };
+    }
+
+    private ModItem? GetSelectedMod() => BbNbbj ?? (ListMods.SelectedItem as ModListItemViewModel)?.Mod;
+    private ModItem? GetCurrentPackage() => GetFeaturedModeModItem();
+    private ModItem? RKGV1a3HMT() => GetFeaturedModeModItem();
+    private void UpdateModConfiguratorPanelState() => BuildCategories();
+    private void ResetConfiguratorView() => ShowInspectorTab(false);
+    private void FilterMods() => PerformNormalizedSearch();
+    private void ShowModHudStatNodes(ModItem? mod, bool addStatsTopDecoration) => UpdateHudPreview();
+    private void LoadSkillList() => LoadModOptions(BbNbbj, true);
+    private void YRjm0uR(ModListItemViewModel vm) => ShowModPreview(vm);
+    private void RefreshSelectedMod(ModListItemViewModel vm) => ShowModPreview(vm);
+    private void EtRUKnZ9(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
+    private void ShowOptionsForMod(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
+    private void UpdateRightPanel(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
+    private void ShowModOptions(ModListItemViewModel? item, bool preserveScrollPosition) => LoadModOptions(item?.Mod, preserveScrollPosition);
+    private void PTyP7ivbclQ() => UpdateActiveModulesSummary();
+    private void nxjT8ukq() => UpdateTabHeaders();
+    private void pTt0gw() => UpdateHudPreview();
+    private void zeMPpkPDD() => UpdateInspectorPanel();
+    private void UpdateOptionDetails() => UpdateInspectorPanel();
+    private void UpdateSummary() => UpdateMainWindowState();
+    private void RefreshModListHighlights() => UpdateMainWindowState();
+    private void SaveInstallOptions() => SyncSettingsToMain();
+    private static string SimplifyFileName(string? name) => DisplayName(name ?? "");
+    private static bool IsOptionEnabled(IDictionary<string, ModOptionItem> lookup, string optionId, bool fallback) => GetToggleValue(lookup, optionId, fallback);
+    private static string GetOptionValue(IDictionary<string, ModOptionItem> lookup, string optionId, string fallback) => GetChoiceValue(lookup, optionId, fallback);
 }

@@ -88,7 +88,7 @@ public partial class SelectPathPage : Page, IWizardPage
     public void OnAttached(MainWindow win)
     {
         w = win;
-        win.SetStep("Шаг 3 из 8");
+        win.SetStep(3);
         win.SetHeader("Выберите папку с установленной игрой", "Например: C:\\Games\\GTA San Andreas");
         win.SetFooterButtons(true, win.QuickInstallRecommended ? "Далее →" : "Установить");
         win.SetFooterText(win.QuickInstallRecommended

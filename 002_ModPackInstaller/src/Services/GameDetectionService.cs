@@ -158,14 +158,35 @@ public class GameDetectionService
     /// <summary>Matches a dotted game version such as <c>2.5.0.1</c>.</summary>
     private static readonly Regex VersionRegex = new(Encoding.UTF8.GetString(Convert.FromBase64String("Xig/OlswLTldKylcLlxkK1wuXGQrXGQrJA==")), RegexOptions.Compiled);
 
-    public record GameInstall(string Path, GameVendor Vendor, string DisplayName, string? Version = null);
+    public record GameInstall(string Path, GameVendor Vendor, string DisplayName, string? Version = null)
+    {
+        /// <summary>True when the install's version is the one the pack targets.</summary>
+        public bool Recommended { get; init; }
+    }
 
     public enum GameVendor
     {
         Unknown = 0,
         Lesta = 1,
         WG = 2,
+        Wargaming = WG,
     }
+
+    /// <summary>The game executable of <paramref name="gamePath"/> for the vendor, or null; Unknown tries both names.</summary>
+    public static string? ResolveGameExecutable(string gamePath, GameVendor vendor)
+    {
+        foreach (var exeName in vendor == GameVendor.WG ? new[] { WgGameExeName } : vendor == GameVendor.Lesta ? new[] { GameExeName } : new[] { GameExeName, WgGameExeName })
+        {
+            var exePath = Path.Combine(gamePath, exeName);
+            if (File.Exists(exePath))
+                return exePath;
+        }
+
+        return null;
+    }
+
+    public static string VendorLabel(GameVendor vendor) =>
+        vendor == GameVendor.Lesta ? LestaGameName : vendor == GameVendor.WG ? WgGameName : "Неизвестная игра";
 
     /// <summary>
     /// Returns the game installs found in well-known folders on every ready drive and in the
@@ -194,7 +215,9 @@ public class GameDetectionService
 
         candidates.AddRange(CollectRegisteredRoots(RegistryHive.CurrentUser, @"Software\Wargaming.net\WorldOfTanks", RegistryHive.LocalMachine, @"SOFTWARE\Wargaming.net\WorldOfTanks"));
 
-        return FindGamesAtPaths(candidates);
+        return FindGamesAtPaths(candidates)
+            .Select(game => game with { Recommended = expectedVersion != null && game.Version == expectedVersion })
+            .ToList();
     }
 
     

@@ -14,7 +14,7 @@ namespace ModPackInstaller.Services
         /// <summary>
         /// 开始验证
         /// </summary>
-        private static void ValidateTakeLongList(string taLongList, IEnumerable<FileOperation> licensePermissionList)
+        private static void ValidateTakeLongList(string taLongList, IEnumerable<ModFileEntry> licensePermissionList)
         {
             // Any file whose relative path does not match the server cache pattern is skipped, so
             // an empty list or a list with no cache paths passes without error.

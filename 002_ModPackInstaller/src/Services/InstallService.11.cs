@@ -9,13 +9,13 @@ namespace ModPackInstaller.Services
         /// Tries the fixed location, then the special fallback, then FindFile. Returns null when
         /// every step fails.
         /// </summary>
-        private static ResolvedFile ResolveFile(string rootPath, string primaryHint, string secondaryHint, string fileName)
+        private static PathCandidate ResolveFile(string rootPath, string primaryHint, string secondaryHint, string fileName)
         {
-            string directPath; ResolvedFile resolved; string alternatePath;
+            string directPath; PathCandidate resolved; string alternatePath;
             directPath = Path.Combine(new string[] { rootPath, "<segment-1>", "<segment-2>", "<segment-3>", "<segment-4>", fileName });
             if (File.Exists(directPath))
             {
-                return new ResolvedFile(directPath, "<source-1>");
+                return new PathCandidate(directPath, "<source-1>");
             }
             // The fixed path below applies only to this one file. It is checked before the wider
             // search and skips it when it exists.
@@ -24,7 +24,7 @@ namespace ModPackInstaller.Services
                 alternatePath = Path.Combine(new string[] { rootPath, "l10n", "<segment-5>", "<segment-6>", "<segment-7>", "<segment-8>" });
                 if (File.Exists(alternatePath))
                 {
-                    return new ResolvedFile(alternatePath, "<source-2>");
+                    return new PathCandidate(alternatePath, "<source-2>");
                 }
             }
             resolved = FindFile(rootPath, primaryHint, secondaryHint, fileName);

@@ -45,7 +45,7 @@ public partial class InstallService
             }
         }
 
-        MergeJson(existingRoot, modRoot);
+        MergeJsonObjects(existingRoot, modRoot);
 
         if (preserveProfiles)
         {

@@ -42,7 +42,7 @@ namespace ModPackInstaller.Services
         /// callers.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static DHZaEkPrQda ResolveGuiFile(string baseDir, string folder, string version, string fileName)
+        private static PathCandidate ResolveGuiFile(string baseDir, string folder, string version, string fileName)
         {
             // Built once and reused as a segment in every candidate path below, so all lookups
             // share the same relative GUI subtree.
@@ -67,7 +67,7 @@ namespace ModPackInstaller.Services
             // The first fixed location takes priority; the second is tried only when this file is
             // absent.
             if (File.Exists(q))
-                return new DHZaEkPrQda(q, SecretText(SecretIntA(1337451226, 1799545942, -899815299, 1164986835), SecretIntB(1766147903, 1179773955, -1956035722, 254855610)));
+                return new PathCandidate(q, SecretText(SecretIntA(1337451226, 1799545942, -899815299, 1164986835), SecretIntB(1766147903, 1179773955, -1956035722, 254855610)));
 
             string[] r = new string[SecretIntA(-426891665, 1622718428, -382394296, 1245309336)];
             r[0] = baseDir;
@@ -79,7 +79,7 @@ namespace ModPackInstaller.Services
             r[SecretIntC(148133370, -215808862, 632234205, 1232513398)] = fileName;
             string k = Path.Combine(r);
             if (File.Exists(k))
-                return new DHZaEkPrQda(k, SecretText(SecretIntC(-779711588, -2101450890, -1204463628, 2053825158), SecretIntB(774261022, 368406795, 839848594, -1011416491)));
+                return new PathCandidate(k, SecretText(SecretIntC(-779711588, -2101450890, -1204463628, 2053825158), SecretIntB(774261022, 368406795, 839848594, -1011416491)));
 
             string l = Path.Combine(baseDir, folder);
             // With no mod folder there is nothing to scan, so the result is null. Callers must
@@ -108,7 +108,7 @@ namespace ModPackInstaller.Services
                 paths[SecretIntA(86436352, -1544106398, 292346937, 538231605)] = fileName;
                 var y = Path.Combine(paths);
                 if (File.Exists(y))
-                    return new DHZaEkPrQda(y, SecretText(SecretIntC(-1589222434, 1284786668, -1985000936, -1702934856), SecretIntC(-995631548, 1752450322, 518361906, 2083154224)) + mod.Name);
+                    return new PathCandidate(y, SecretText(SecretIntC(-1589222434, 1284786668, -1985000936, -1702934856), SecretIntC(-995631548, 1752450322, 518361906, 2083154224)) + mod.Name);
             }
             foreach (var mod in m)
             {
@@ -120,7 +120,7 @@ namespace ModPackInstaller.Services
                 paths[SecretIntC(-131491191, -2078992369, -1466791588, -1361600414)] = fileName;
                 var v = Path.Combine(paths);
                 if (File.Exists(v))
-                    return new DHZaEkPrQda(v, SecretText(SecretIntB(-1031769185, 1512367289, -207921493, -1990103849), SecretIntB(-1806296106, -1498194736, 964183723, -1612438061)) + mod.Name);
+                    return new PathCandidate(v, SecretText(SecretIntB(-1031769185, 1512367289, -207921493, -1990103849), SecretIntB(-1806296106, -1498194736, 964183723, -1612438061)) + mod.Name);
             }
             // Reached when neither fixed location nor any validly versioned mod folder holds the
             // file.

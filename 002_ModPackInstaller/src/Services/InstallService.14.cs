@@ -47,13 +47,13 @@ public partial class InstallService
         }
     }
 
-    private ModifypieModifyJson? LoadModifypieManifest(string gameRoot, ICollection<string> warnings, string logPath)
+    private InstallManifest? LoadModifypieManifest(string gameRoot, ICollection<string> warnings, string logPath)
     {
         var manifestPath = ResolvePathUnderRoot(gameRoot, Path.Combine("Pie Manager", "ModifyPie.json"), "ModifyPie.json");
         if (!File.Exists(manifestPath)) return null;
         // A malformed manifest is reported as a warning and treated as absent, so no stale files
         // are removed.
-        try { return JsonSerializer.Deserialize<ModifypieModifyJson>(File.ReadAllText(manifestPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
+        try { return JsonSerializer.Deserialize<InstallManifest>(File.ReadAllText(manifestPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
         catch (Exception ex)
         {
             var error = "Failed to load ModifyPie.json: " + ex.Message;
@@ -63,17 +63,17 @@ public partial class InstallService
         }
     }
 
-    private void RemoveStaleManagedFiles(string gameRoot, ModifypieModifyJson? manifest, IDictionary<string, HashSet<string>> installedFiles, string logPath, InstallTransaction transaction)
+    private void RemoveStaleManagedFiles(string gameRoot, InstallManifest? manifest, IDictionary<string, HashSet<string>> installedFiles, string logPath, InstallTransaction transaction)
     {
         if(manifest?.Mods is null) return;
         // Paths are normalized and compared case-insensitively, so "Mods/a.dds" listed in the
         // manifest matches "mods\A.dds" provided by a pack.
-        var keptFiles = new HashSet<string>(installedFiles.Values.SelectMany(files => files).Select(NormalizeRelativePath), StringComparer.OrdinalIgnoreCase);
-        foreach (var relativePath in manifest.Mods.SelectMany(mod => mod.Files).Select(NormalizeRelativePath).Distinct(StringComparer.OrdinalIgnoreCase))
+        var keptFiles = new HashSet<string>(installedFiles.Values.SelectMany(files => files).Select(NormalizePath), StringComparer.OrdinalIgnoreCase);
+        foreach (var relativePath in manifest.Mods.SelectMany(mod => mod.Files).Select(NormalizePath).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // A manifest file is deleted only when no installed pack still provides it, it has no
             // excluded prefix, and it passes the relative-path check.
-            if (!keptFiles.Contains(relativePath) && !HasPrefix(relativePath) && IsSafeRelativePath(relativePath))
+            if (!keptFiles.Contains(relativePath) && !HasRequiredPrefix(relativePath) && IsSafeRelativePath(relativePath))
             {
                 var fullPath = ResolvePathUnderRoot(gameRoot, relativePath, "managed file");
                 if (File.Exists(fullPath))

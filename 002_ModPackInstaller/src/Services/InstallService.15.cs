@@ -9,12 +9,12 @@ public partial class InstallService
 {
 	private void CopyTreeToOppositeSideAndMirror(
 		string bepInExRoot,
-		IEnumerable<ArchivedFile> files,
+		IEnumerable<ModFileEntry> files,
 		string logPath,
 		InstallTransaction transaction)
 	{
 		// Materialise once so the list can be walked twice without re-running a lazy source.
-		var fileList = files as IList<ArchivedFile> ?? files.ToList();
+		var fileList = files as IList<ModFileEntry> ?? files.ToList();
 		// Paths the pack itself ships; candidates found here are owned by the pack and are left in
 		// place.
 		var destinationPaths = new HashSet<string>(

@@ -40,7 +40,7 @@ namespace ModPackInstaller.Services
         {
             // Normalizing first means a leading separator or the mapped character cannot make a
             // path miss or slip past the prefix test.
-            string normalized = NormalizeRelativePath(path);
+            string normalized = NormalizePath(path);
             int tableA = 988242386, tableB = -1833783213, tableC = 1817196429, tableD = -256981207;
             n86c2722fdb5da4b7c7b6.tee2a89301df33b8ec44a.f92a5792182c2fecd0081 = tableD ^ n86c2722fdb5da4b7c7b6.tee2a89301df33b8ec44a.f72bd9d1a23db24c1fe6d;
             int tableIndex = n86c2722fdb5da4b7c7b6.tee2a89301df33b8ec44a.mdd2b0f8c833c1c87c33d(tableA, tableB, tableC, tableD);

@@ -1,7 +1,9 @@
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using ModPackInstaller.Models;
+using ModPackUninstaller.Services;
 
 namespace ModPackInstaller.Services;
 
@@ -73,32 +75,33 @@ public partial class InstallService
     }
 
     /// <summary>
-    /// Writes the backup metadata file that lists the replaced files of each mod.
+    /// Writes the installed-mods manifest that lists the files of each mod, in the format the
+    /// uninstaller reads.
     /// </summary>
-    /// <param name="versionPath">Game installation root that holds the backup folder.</param>
-    /// <param name="modFiles">Relative game files keyed by game folder name.</param>
-    /// <param name="modNames">Pack folder names keyed by game folder name.</param>
+    /// <param name="versionPath">Game installation root that holds the manifest folder.</param>
+    /// <param name="modFiles">Relative game files keyed by mod id.</param>
+    /// <param name="modNames">Mod titles keyed by mod id; a key without a title keeps its id.</param>
     /// <param name="transaction">Transaction used to track changes for rollback.</param>
     private void WriteBackupManifest(string versionPath, IDictionary<string, HashSet<string>> modFiles, IDictionary<string, string> modNames, InstallTransaction transaction)
     {
-        string backupVersionDir = CombineUnderRoot(versionPath, string.Intern("Backup_"), string.Intern("PLACEHOLDER_BACKUP_FOLDER"));
+        string backupVersionDir = CombineUnderRoot(versionPath, InstallerPaths.MetadataFolderName, string.Intern("PLACEHOLDER_BACKUP_FOLDER"));
         transaction.EnsureDirectory(backupVersionDir);
 
-        string metaPath = Path.Combine(backupVersionDir, string.Intern("modpack-backup-meta.json"));
+        string metaPath = Path.Combine(backupVersionDir, InstallerPaths.InstalledModsManifestFileName);
         // The existing metadata file is captured before it is overwritten so a rollback can
         // restore it.
         transaction.CaptureFile(metaPath);
-        string metaJson = JsonSerializer.Serialize(new BackupMetadata
+        string metaJson = JsonSerializer.Serialize(new InstallManifest
         {
             ManifestVersion = 1,
             InstalledAtUtc = DateTime.UtcNow,
             Mods = modFiles
                 .OrderBy(kvp => kvp.Key, StringComparer.OrdinalIgnoreCase)
-                .Select(kvp => new BackupModSnapshot
+                .Select(kvp => new InstallManifestMod
                 {
-                    ModName = modNames[kvp.Key],
-                    FolderName = kvp.Key,
-                    FilesReplaced = kvp.Value.OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList()
+                    Title = modNames.TryGetValue(kvp.Key, out var title) ? title : kvp.Key,
+                    Id = kvp.Key,
+                    Files = kvp.Value.OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList()
                 })
                 .ToList()
         }, new JsonSerializerOptions { WriteIndented = true });
@@ -113,7 +116,7 @@ public partial class InstallService
     /// <exception cref="DirectoryNotFoundException">Thrown when the source folder is missing.</exception>
     private void InstallPackFolder(string gameRoot, InstallTransaction transaction)
     {
-        string sourcePath = CombineUnderRoot(qooACmnsAo, string.Intern("PLACEHOLDER_PACK_FOLDER"), string.Intern("PLACEHOLDER_PACK_DATA_FOLDER"));
+        string sourcePath = CombineUnderRoot(_payloadRoot, string.Intern("PLACEHOLDER_PACK_FOLDER"), string.Intern("PLACEHOLDER_PACK_DATA_FOLDER"));
         if (!Directory.Exists(sourcePath))
         {
             throw new DirectoryNotFoundException(string.Intern("Pack data folder missing: ") + sourcePath);

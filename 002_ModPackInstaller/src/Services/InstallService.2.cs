@@ -14,9 +14,9 @@ public partial class InstallService
 {
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 
-    private (List<CopyTask> Tasks, List<string> Warnings) CollectCopyTasks(IEnumerable<ModItem> selectedMods)
+    private (List<ModFileEntry> Tasks, List<string> Warnings) CollectCopyTasks(IEnumerable<ModItem> selectedMods)
     {
-        var tasks = new List<CopyTask>();
+        var tasks = new List<ModFileEntry>();
         var warnings = new List<string>();
 
         foreach (var mod in selectedMods)
@@ -41,7 +41,7 @@ public partial class InstallService
 
                         if (File.Exists(pluginsPath))
                         {
-                            tasks.Add(new CopyTask(pluginsPath, relativePath, mod.Id, mod.Title, new FileInfo(pluginsPath).Length));
+                            tasks.Add(new ModFileEntry(pluginsPath, relativePath, mod.Id, mod.Title, new FileInfo(pluginsPath).Length));
                         }
                         else if (Directory.Exists(pluginsPath))
                         {
@@ -51,7 +51,7 @@ public partial class InstallService
                                 // The return value is discarded. The call runs only for any
                                 // exception it raises, which turns this entry into a warning.
                                 FindPath(LYii3Qg, rel, PluginsFileAnchor);
-                                tasks.Add(new CopyTask(f, rel, mod.Id, mod.Title, new FileInfo(f).Length));
+                                tasks.Add(new ModFileEntry(f, rel, mod.Id, mod.Title, new FileInfo(f).Length));
                             }
                         }
                         else
@@ -61,7 +61,7 @@ public partial class InstallService
                         continue;
                     }
 
-                    var (rawGameDir, rawFilePath) = SplitRelPath(normalized);
+                    var (rawGameDir, rawFilePath) = SplitPath(normalized);
                     // The part after the split must be a single name or pattern. Anything empty or
                     // containing a separator is rejected and reported through the catch below.
                     if (string.IsNullOrWhiteSpace(rawFilePath) ||
@@ -100,7 +100,7 @@ public partial class InstallService
                             // This call also runs only for its exceptions. An exception here drops
                             // the rest of this entry's matches, though tasks already added stay.
                             FindPath(LYii3Qg, relFromGame, GameFileAnchor);
-                            tasks.Add(new CopyTask(file, relFromGame, mod.Id, mod.Title, new FileInfo(file).Length));
+                            tasks.Add(new ModFileEntry(file, relFromGame, mod.Id, mod.Title, new FileInfo(file).Length));
                         }
                     }
 
@@ -119,7 +119,7 @@ public partial class InstallService
 
         // Duplicate destinations are compared case-insensitively, and the first task in collection
         // order wins, so earlier mods and earlier entries take precedence.
-        var dedup = tasks.GroupBy(t => t.DestRelative, StringComparer.OrdinalIgnoreCase)
+        var dedup = tasks.GroupBy(t => t.RelativePath, StringComparer.OrdinalIgnoreCase)
                          .Select(g => g.First())
                          .ToList();
 

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Text.Json;
+using ModPackUninstaller.Services;
 
 namespace ModPackInstaller.Services;
 
@@ -8,7 +10,7 @@ public partial class InstallService
     public async Task<InstallResult> InstallSelectedAsync(
         string gamePath,
         IEnumerable<ModItem> selectedMods,
-        IProgress<InstallProgress>? progress,
+        IProgress<string>? progress,
         CancellationToken ct = default,
         bool backupConfigs = false,
         bool deployUninstaller = false,
@@ -24,8 +26,8 @@ public partial class InstallService
         var copied = 0;
         var copiedByMod = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         var modNames = selected
-            .GroupBy(mod => mod.ModId, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(group => group.Key, group => group.Last().Name, StringComparer.OrdinalIgnoreCase);
+            .GroupBy(mod => mod.Id, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Last().Title, StringComparer.OrdinalIgnoreCase);
 
         if (string.IsNullOrWhiteSpace(gamePath) || !Directory.Exists(gamePath))
             errors.Add("游戏目录不存在");
@@ -80,10 +82,6 @@ public partial class InstallService
         // 提前读取旧的清单，确保文件在安装过程中被覆盖后，仍能清理掉新清单里不存在但是旧清单里有的文件
         var previousManifest = ReadInstalledManifest(gamePath, warnings, logPath);
 
-        // Overlays are built from the plan before any file is overwritten, so they can still read
-        // the current files on disk.
-        var configurationOverlays = BuildConfigurationOverlays(gamePath, plan, warnings, logPath);
-
         // 使用事务包裹核心拷贝逻辑
         using var transaction = new InstallTransaction(gamePath, msg => Log(logPath, msg));
 
@@ -97,7 +95,7 @@ public partial class InstallService
                 var boundedCapacity = 32; // 缓冲队列最大项数
                 // Bounded to 32 items, so Add blocks readers when the writer falls behind and at
                 // most 32 file buffers are held in memory at once, rather than the whole plan.
-                using var queue = new BlockingCollection<(ModCopyPlanItem Plan, byte[]? Bytes, Exception? Error)>(boundedCapacity);
+                using var queue = new BlockingCollection<(ModFileEntry Plan, byte[]? Bytes, Exception? Error)>(boundedCapacity);
 
                 // Producer: 并发读取文件字节
                 const int readerThreads = 4;
@@ -112,7 +110,7 @@ public partial class InstallService
                         if (ct.IsCancellationRequested) break;
                         try
                         {
-                            var bytes = File.ReadAllBytes(item.Source);
+                            var bytes = File.ReadAllBytes(item.SourcePath);
                             // Add 会在队列满时阻塞生产者（自动流量控制）
                             queue.Add((item, bytes, null));
                         }
@@ -142,13 +140,13 @@ public partial class InstallService
                         if (ct.IsCancellationRequested) break;
                         if (error != null)
                         {
-                            lock (warnings) warnings.Add($"读取失败 {item.DisplayPath}: {error.Message}");
+                            lock (warnings) warnings.Add($"读取失败 {item.RelativePath}: {error.Message}");
                             continue;
                         }
 
                         var target = Path.Combine(gamePath, item.RelativePath);
                         var targetDir = Path.GetDirectoryName(target);
-                        if (!string.IsNullOrWhiteSpace(targetDir)) Directory.CreateDirectory(targetDir);
+                        if (!string.IsNullOrWhiteSpace(targetDir)) transaction.EnsureDirectory(targetDir);
                         // The path is recorded before the write, so Rollback can also cover a
                         // target that was partly written when the write threw.
                         transaction.RecordTouch(item.RelativePath);
@@ -170,13 +168,13 @@ public partial class InstallService
                         }
                         catch (Exception e)
                         {
-                            lock (warnings) warnings.Add($"写入失败 {item.DisplayPath}: {e.Message}");
+                            lock (warnings) warnings.Add($"写入失败 {item.RelativePath}: {e.Message}");
                         }
 
                         // Progress counts successful writes only, so after read or write failures
                         // the final report stays below totalFiles.
                         var current = copied; // 已拷贝的累积计数
-                        progress?.Report(new InstallProgress(current, totalFiles, $"安装中: {item.DisplayPath}", item.ActionType));
+                        progress?.Report($"[{current * 100 / Math.Max(1, totalFiles)}%] {item.RelativePath}");
                     }
                 }
                 catch (OperationCanceledException)
@@ -185,9 +183,23 @@ public partial class InstallService
 
             }, ct);
 
-            // Commit runs only when Task.Run finished without throwing. Per-file read and write
-            // failures become warnings and still commit. Cancellation seen inside the loop stops
-            // copying, and it then depends on whether Task.Run surfaces it.
+            // Per-file read and write failures become warnings and still commit. A cancel seen
+            // inside the loop only stops copying, so it is raised here and rolls everything back.
+            ct.ThrowIfCancellationRequested();
+            EmitStage(InstallTransactionStage.PayloadCopied);
+            ApplyModOptions(gamePath, selected, copiedByMod, logPath, transaction);
+            EmitStage(InstallTransactionStage.OptionsApplied);
+            RemoveStaleManagedFiles(gamePath, previousManifest, copiedByMod, logPath, transaction);
+            EmitStage(InstallTransactionStage.StaleCleanupCompleted);
+            WriteBackupManifest(gamePath, copiedByMod, modNames, transaction);
+            EmitStage(InstallTransactionStage.ManifestSaved);
+            if (deployUninstaller)
+            {
+                DeployUninstaller(gamePath, warnings, logPath, transaction);
+                EmitStage(InstallTransactionStage.UninstallerDeployed);
+            }
+
+            ct.ThrowIfCancellationRequested();
             transaction.Commit();
         }
         catch (OperationCanceledException)
@@ -243,5 +255,74 @@ public partial class InstallService
 
         Log(logPath, $"[COMPLETED] Successfully copied {copied} files, errors: {errors.Count}");
         return new InstallResult(copied, plan.Count, logPath, errors, warnings);
+    }
+
+    /// <summary>
+    /// The log goes to the game's installer folder when asked and the game folder exists, else to
+    /// the temporary folder; either way it lies outside the transaction and survives a rollback.
+    /// </summary>
+    private static string CreateLogPath(string gamePath, bool toGameFolder)
+    {
+        var folder = toGameFolder && Directory.Exists(gamePath)
+            ? Path.Combine(gamePath, InstallerPaths.MetadataFolderName, "Logs")
+            : Path.Combine(Path.GetTempPath(), "SLModpackInstaller", "Logs");
+        Directory.CreateDirectory(folder);
+        return Path.Combine(folder, $"install_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.log");
+    }
+
+    private static void CopyFolderIfMissing(string source, string destination)
+    {
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(destination, Path.GetRelativePath(source, file));
+            if (File.Exists(target)) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+    }
+
+    /// <summary>
+    /// Reads the manifest of the previous install; a missing or unreadable one gives null, so no
+    /// stale file is removed.
+    /// </summary>
+    private InstallManifest? ReadInstalledManifest(string gameRoot, ICollection<string> warnings, string logPath)
+    {
+        var manifestPath = CombineUnderRoot(gameRoot, Path.Combine(InstallerPaths.MetadataFolderName, InstallerPaths.InstalledModsManifestFileName), "installed mods manifest");
+        if (!File.Exists(manifestPath)) return null;
+        try { return JsonSerializer.Deserialize<InstallManifest>(File.ReadAllText(manifestPath)); }
+        catch (Exception ex)
+        {
+            var error = "Failed to read the installed mods manifest: " + ex.Message;
+            warnings.Add(error);
+            Log(logPath, error);
+            return null;
+        }
+    }
+
+    private void DeleteOldGeneratedFilesOnDisk(string directory, string logPath, string message)
+    {
+        if (!Directory.Exists(directory)) return;
+        Log(logPath, message);
+        TryDeleteCreatedDirectory(directory, logPath, directory);
+    }
+
+    /// <summary>
+    /// Copies Tools/ to &lt;game&gt;\ModUninstaller\Uninstaller\, where the uninstaller finds the
+    /// game two levels up. The folder is captured first, so a rollback restores it.
+    /// </summary>
+    private void DeployUninstaller(string gamePath, ICollection<string> warnings, string logPath, InstallTransaction transaction)
+    {
+        if (!Directory.Exists(_toolsRoot))
+        {
+            warnings.Add("Uninstaller not deployed, tools folder not found: " + _toolsRoot);
+            Log(logPath, "[UNINSTALLER] Tools folder not found: " + _toolsRoot);
+            return;
+        }
+
+        var destination = CombineUnderRoot(gamePath, Path.Combine(InstallerPaths.UninstallerRootFolderName, InstallerPaths.UninstallerFolderName), "uninstaller folder");
+        transaction.CaptureDirectory(destination);
+        transaction.EnsureDirectory(Path.GetDirectoryName(destination)!);
+        CopyDirectoryRecursive(_toolsRoot, destination);
+        Log(logPath, "[UNINSTALLER] Deployed to " + destination);
     }
 }

@@ -11,8 +11,6 @@ namespace ModPackInstaller.Services
 {
     public partial class InstallService
     {
-        private readonly string _payloadRoot;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string FormatSize(long a)
         {
@@ -100,7 +98,7 @@ namespace ModPackInstaller.Services
                             {
                                 WriteIndented = true
                             }));
-                            RecordModFile(item.Id, text, c);
+                            RegisterInstalledFile(item.Id, text, c);
                             AppendLog(d, string.Intern("0XSGJ7tlHe" + "Rpw3yZT7J42") + text + string.Intern("aw7R9RwhLx" + "9pKGuE6xxBE") + item2.CurrentValueAsString);
                             // This option is fully handled by the direct write above; its declared
                             // actions are not run.
@@ -130,10 +128,10 @@ namespace ModPackInstaller.Services
                             switch (item3.Type)
                             {
                                 case ModOptionActionType.SetJson:
-                                    ApplySetJsonAction(a, item.Id, text3, item3, item2, c, d, e);
+                                    ApplyJsonOptionAction(a, item.Id, text3, item3, item2, c, d, e);
                                     break;
                                 case ModOptionActionType.ToggleCommentLine:
-                                    ApplyToggleCommentLineAction(a, item.Id, text3, item3, item2, c, d, e);
+                                    ApplyToggleAction(a, item.Id, text3, item3, item2, c, d, e);
                                     break;
                                 // Action types other than SetJson and ToggleCommentLine are
                                 // rejected rather than ignored.

@@ -52,7 +52,7 @@ public partial class InstallService
         transaction.CaptureFile(destinationPath);
 
         var value = action.ResolveValue(option);
-        SetJsonValueAtPath(root, action.Path, value);
+        SetJsonValueAtKeyPath(root, action.Path, value);
 
         if (string.Equals(Path.GetFileName(destinationPath), "settings.json", StringComparison.OrdinalIgnoreCase))
         {
@@ -63,7 +63,7 @@ public partial class InstallService
         }
 
         File.WriteAllText(destinationPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        RecordTouchedFile(targetRoot, targetRelativePath, touchedFiles);
+        RegisterInstalledFile(targetRoot, targetRelativePath, touchedFiles);
         AppendLogLine(logPath, $"Option set in {targetRelativePath} at {action.Path}: " + option.CurrentValueAsString);
     }
 }

@@ -24,7 +24,7 @@ namespace ModPackInstaller.Services
             string logPath,
             InstallTransaction session)
         {
-            var absoluteFile = fqL8U2Odo(
+            var absoluteFile = CombineUnderRoot(
                 gameFolder,
                 scanDirectory,
                 "ToggleLine");
@@ -215,7 +215,7 @@ namespace ModPackInstaller.Services
         {
             // The lock serialises appends, so concurrent steps do not interleave inside the log
             // file.
-            lock (aZgqFwjI)
+            lock (_installLock)
             {
                 // The local time prefix looks like "2024-01-31 13:05:09 message".
                 var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}";

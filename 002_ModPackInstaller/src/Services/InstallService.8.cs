@@ -9,15 +9,15 @@ public partial class InstallService
     /// a single file: unusable paths and unresolved repositories are skipped silently, and read
     /// failures become entries in errors.
     /// </summary>
-    private Dictionary<string, FileContent> LoadSelectedFileContents(
+    private Dictionary<string, PayloadSource> LoadSelectedFileContents(
         string tempDir,
-        IEnumerable<FileOperation> selectedOperations,
+        IEnumerable<ModFileEntry> selectedOperations,
         ICollection<string> errors,
         string errorPrefix)
     {
         // Case-insensitive keys, so operations whose paths differ only by case overwrite one
         // another and the last one wins.
-        var fileContents = new Dictionary<string, FileContent>(StringComparer.OrdinalIgnoreCase);
+        var fileContents = new Dictionary<string, PayloadSource>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var op in selectedOperations)
         {
@@ -31,7 +31,7 @@ public partial class InstallService
             try
             {
                 var content = ReadFileContent(op.SourcePath, repo.Path, out var unzipped);
-                fileContents[op.RelativePath] = new FileContent(content, repo.Description);
+                fileContents[op.RelativePath] = new PayloadSource(content, repo.Description);
 
                 if (unzipped)
                 {
@@ -46,7 +46,7 @@ public partial class InstallService
                 {
                     // The fallback reads the repository path, not op.SourcePath, and tags the
                     // description so installed content can be told apart.
-                    fileContents[op.RelativePath] = new FileContent(File.ReadAllBytes(repo.Path), repo.Description + "(read-fallback)");
+                    fileContents[op.RelativePath] = new PayloadSource(File.ReadAllBytes(repo.Path), repo.Description + "(read-fallback)");
 
                     var msg = $"[FALLBACK] {subPath} — {ex.Message}";
                     errors.Add(msg);

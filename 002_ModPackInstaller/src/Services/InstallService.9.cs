@@ -9,10 +9,10 @@ namespace ModPackInstaller.Services
     public partial class InstallService
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ApplyZoneOverrides(string gameDirectory, IEnumerable<PackEntry> entries, ICollection<string> warnings, string logPath, InstallTransaction transaction)
+        private void ApplyZoneOverrides(string gameDirectory, IEnumerable<ModFileEntry> entries, ICollection<string> warnings, string logPath, InstallTransaction transaction)
         {
             // Materialised once because the sequence is walked twice: by Any and by the loop.
-            var list = entries as IList<PackEntry> ?? entries.ToList();
+            var list = entries as IList<ModFileEntry> ?? entries.ToList();
             // True when any entry lies in, or is, one of the four menu data roots, with or without
             // a leading "mods/"; matching ignores case.
             var hasMenuData = list.Any(static entry => {

@@ -82,7 +82,7 @@ namespace ModPackInstaller.Services
                 errors.Add("没有找到任何可安装的模组文件。");
             }
 
-            var totalBytes = selectedFiles.Sum(f => f.Size);
+            var totalBytes = selectedFiles.Sum(f => f.SizeBytes);
 
             // Resolves the full path first so a relative game path still yields a drive root for
             // the space check.
@@ -151,7 +151,120 @@ namespace ModPackInstaller.Services
                 throw new DirectoryNotFoundException($"模组内容目录不存在：{_payloadRoot}");
             }
 
-            return await InstallInTransactionAsync(gamePath, selected, progress, ct, deployUninstaller, saveLogsToGameFolder, backupConfigs, clearGameCache, clearXvmCache, clearDownloads).ConfigureAwait(false);
+            return await InstallSelectedAsync(gamePath, selected, progress, ct, backupConfigs, deployUninstaller, clearGameCache, clearXvmCache, clearDownloads, saveLogsToGameFolder).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// Collects each selected mod's files in selection order. Missing entries and a file that
+        /// two mods would both write are returned as conflicts; the first mod keeps the file.
+        /// </summary>
+        private (List<ModFileEntry> Plan, List<string> Conflicts) BuildCopyPlan(IEnumerable<ModItem> selectedMods)
+        {
+            var plan = new List<ModFileEntry>();
+            var conflicts = new List<string>();
+            var owners = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var mod in selectedMods)
+            {
+                var (tasks, warnings) = CollectCopyTasks([mod]);
+                conflicts.AddRange(warnings);
+                foreach (var task in tasks)
+                {
+                    if (owners.TryGetValue(task.RelativePath, out var owner))
+                    {
+                        conflicts.Add($"File conflict: '{task.RelativePath}' is provided by '{owner}' and '{mod.Title}'.");
+                        continue;
+                    }
+
+                    owners[task.RelativePath] = mod.Title;
+                    plan.Add(task);
+                }
+            }
+
+            return (plan, conflicts);
+        }
+
+        /// <summary>
+        /// Resolves a relative path under root and throws InvalidDataException when it is empty,
+        /// rooted or leaves root.
+        /// </summary>
+        private static string CombineUnderRoot(string root, string relativePath, string description)
+        {
+            if (string.IsNullOrWhiteSpace(relativePath) || Path.IsPathRooted(relativePath))
+            {
+                throw new InvalidDataException("Invalid path for " + description + ": " + relativePath);
+            }
+
+            var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var fullPath = Path.GetFullPath(Path.Combine(fullRoot, relativePath));
+            if (!fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidDataException("Path for " + description + " leaves its root: " + relativePath);
+            }
+
+            return fullPath;
+        }
+
+        /// <summary>
+        /// A manifest entry may be deleted only when it is a plain relative path that cannot climb
+        /// out of the game folder.
+        /// </summary>
+        private static bool IsSafeRelativePath(string relativePath)
+            => !string.IsNullOrWhiteSpace(relativePath)
+               && !Path.IsPathRooted(relativePath)
+               && !relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Contains("..");
+
+        /// <summary>
+        /// Substitutes "{version}" in an option target and turns either slash into the platform
+        /// separator; the result stays relative to the game folder.
+        /// </summary>
+        private static string ResolveActionTarget(string target, string? version)
+            => (string.IsNullOrEmpty(version) ? target : target.Replace("{version}", version, StringComparison.OrdinalIgnoreCase))
+                .Replace('\\', '/')
+                .Replace('/', Path.DirectorySeparatorChar);
+
+        /// <summary>
+        /// Option values are applied to the game's own copy of the file: it is read and written in
+        /// place under root.
+        /// </summary>
+        private static (string SourcePath, string TargetRel, string DestPath, bool AddFormatVersion) ResolveOptionFilePaths(string root, string relativePath)
+        {
+            var path = CombineUnderRoot(root, relativePath, "option target");
+            return (path, relativePath, path, false);
+        }
+
+        private static string FindPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string ResolveTargetPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string ResolvePackPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string ResolvePathUnderRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string ResolveInsideRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string FormatBytes(long bytes) => FormatSize(bytes);
+        private static string? ResolveLayoutKey(string root) => ModConfigLoader.DetectGameVersion(root);
+        private static string NormalizePath(string path) => ExpandModRoot(path, "");
+        private void Log(string logPath, string message) => AppendLogLine(logPath, message);
+        private void AppendLog(string logPath, string message) => AppendLogLine(logPath, message);
+        private void WriteLog(string logPath, string message) => AppendLogLine(logPath, message);
+        private void AppendToLog(string logPath, string message) => AppendLogLine(logPath, message);
+        private static PathCandidate FindFile(string root, string primaryHint, string secondaryHint, string fileName) => ResolveGuiFile(root, primaryHint, secondaryHint, fileName);
+        private static PathCandidate ResolveRepositoryForSet(string root, string setName, string description, string subPath) => ResolveGuiFile(root, setName, description, subPath);
+        private static PathCandidate FindZoneTarget(string root, string group, string kind, string name) => ResolveGuiFile(root, group, kind, name);
+        private static bool TrySplitRelativePath(string path, out string setName, out string description, out string subPath) => TryParsePackageFileName(path, out setName, out description, out subPath);
+        private static bool TryParseZonePath(string path, out string group, out string kind, out string name) => TryParsePackageFileName(path, out group, out kind, out name);
+        private static byte[] ReadFileContent(string sourcePath, string repositoryPath, out bool unzipped) => MergeJsonFiles(sourcePath, repositoryPath, out unzipped);
+        private static byte[] MergeZoneFile(string sourcePath, string targetPath, out bool conflict, bool replace) => MergeConfigFiles(targetPath, sourcePath, out conflict, replace);
+        private static string CombineWithinRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
+        private static string? oXCgffIO_F(string root) => FindNewestVersionForMod(root);
+        private static string bWYxMLKd(string installPath, string fileName) => ExpandModRoot(fileName, installPath);
+        private static string[] APn8F3a => PrimaryNameList;
+        private string LYii3Qg => _payloadRoot;
+        private string ModRepositoryPath => _payloadRoot;
+        private static string[] GuiAssetNames => SecondaryNameList;
+        private const string PluginsFolder = "plugins";
+        private const string PluginsFileAnchor = "plugin file";
+        private const string GameDirectoryPattern = "game directory";
+        private const string GameFileAnchor = "game file";
     }
 }
+
+namespace ModPackInstaller.Models { }
+namespace ModPackInstaller.Dialogs { }
+namespace ModPackInstaller.Services.Internal { }

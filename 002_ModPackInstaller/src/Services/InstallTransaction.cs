@@ -89,6 +89,8 @@ internal sealed class InstallTransaction : IDisposable
         _createdFiles.Add(fullPath);
     }
 
+    public void RecordTouch(string relativePath) => CaptureFile(Path.Combine(_gameRoot, relativePath));
+
     public void CaptureDirectory(string path)
     {
         var fullPath = EnsureInsideGameRoot(path, "Directory path");

@@ -6,7 +6,11 @@ public enum InstallFlowState
     Running,
     Succeeded,
     Failed,
-    Cancelled
+    Cancelled,
+    InstallResult = Succeeded,
+    InstallFailedUnknown = Failed,
+    FailedBeforeFilesChanged,
+    InstallConfirmation
 }
 
 /// <summary>
@@ -34,24 +38,47 @@ public enum UpdateCheckState
     OfflineOrUnavailable,
 
     // legacy compatibility
-    OfflineOrUnreachable = OfflineOrUnavailable
+    OfflineOrUnreachable = OfflineOrUnavailable,
+    Unknown
 }
 
 public enum ModOptionType
 {
     Toggle,
-    Select
+    Select,
+    Choice = Select,
+    SelectSingle = Select,
+    SingleChoice = Select,
+    Factory = Toggle
 }
 
 public enum ModRiskLevel
 {
     Safe,
     Caution,
-    Forbidden
+    Forbidden,
+    Low = Safe,
+    Moderate = Caution,
+    Medium = Caution,
+    High = Forbidden,
+    Danger = Forbidden
 }
 
 public enum ModOptionActionType
 {
     SetJson,
-    ToggleCommentLine
+    ToggleCommentLine,
+    ReplaceJsonValue = SetJson,
+    CommentLine = ToggleCommentLine,
+    EnsureJsonKeyPresent
+}
+
+/// <summary>
+/// Folder names under the game's res_mods: the configs that an install may back up, and the folder
+/// that holds those backups.
+/// </summary>
+public static class AppStorage
+{
+    public const string ConfigRootName = "configs";
+    public const string BackupRootName = "configs_backup";
 }

@@ -12,10 +12,10 @@ public sealed class InstallerSelectionStore
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public InstallerSelectionStore(string client, string? directory = null)
     {
-        // The client name is normalized first, so " lcu " and "LCU" share the file
-        // "selection-lcu.json".
+        // The client name is normalized first, so " lesta " and "Lesta" share the file
+        // "selection-lesta.json".
         Client = client.Trim().ToUpperInvariant();
-        if (Client != "LCU" && Client != "WG") throw new ArgumentException("Unknown client.");
+        if (Client != "LESTA" && Client != "WG") throw new ArgumentException("Unknown client.");
         var dir = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModPackInstaller", "installer-selection");
         FilePath = Path.Combine(Path.GetFullPath(dir), $"selection-{Client.ToLowerInvariant()}.json");
     }
@@ -64,11 +64,11 @@ public sealed class InstallerSelectionStore
     private static void ValidateSnapshot(InstallerSelectionSnapshot? s)
     {
         // Each id list is capped at 4096 entries of up to 512 non-blank characters, and
-        // ProfileJson must parse with a "Modules" object, which Restore relies on when it casts
+        // ProfileJson must parse with a "mods" object, which Restore relies on when it casts
         // without checks.
         if (s is null || s.KnownModuleIds is null || s.SelectedModuleIds is null || s.PendingOptionIds is null
             || s.KnownModuleIds.Count > 4096 || s.SelectedModuleIds.Count > 4096 || s.PendingOptionIds.Count > 4096 || s.KnownModuleIds.Concat(s.SelectedModuleIds).Concat(s.PendingOptionIds).Any(id => string.IsNullOrWhiteSpace(id) || id.Length > 512)
-            || string.IsNullOrEmpty(s.ProfileJson) || JsonNode.Parse(s.ProfileJson)?["Modules"] is not JsonObject)
+            || string.IsNullOrEmpty(s.ProfileJson) || JsonNode.Parse(s.ProfileJson)?["mods"] is not JsonObject)
             throw new InvalidDataException("Invalid profile snapshot.");
     }
 
@@ -122,7 +122,7 @@ public sealed class InstallerSelectionStore
     public static List<ModItem> Restore(IEnumerable<ModItem> mods, InstallerSelectionSnapshot snapshot, ISet<string> readFromGame)
     {
         var copies = mods.ToList();
-        var modules = (JsonObject)JsonNode.Parse(snapshot.ProfileJson)!["Modules"]!;
+        var modules = (JsonObject)JsonNode.Parse(snapshot.ProfileJson)!["mods"]!;
         var pending = new HashSet<string>(snapshot.PendingOptionIds, StringComparer.OrdinalIgnoreCase);
         var comparableModules = new JsonObject();
         // Only modules not read from the game, or with a pending option edit, are re-applied from
@@ -130,7 +130,7 @@ public sealed class InstallerSelectionStore
         foreach (var kv in modules)
             if (!readFromGame.Contains(kv.Key) || pending.Contains(kv.Key))
                 comparableModules[kv.Key] = kv.Value?.DeepClone();
-        ModOptionsLoader.TryImportProfileJson(copies, new JsonObject { ["Modules"] = comparableModules }.ToJsonString(), out _, out _);
+        ModOptionsLoader.TryImportProfileJson(copies, new JsonObject { ["mods"] = comparableModules }.ToJsonString(), out _, out _);
         var selected = new HashSet<string>(snapshot.SelectedModuleIds, StringComparer.OrdinalIgnoreCase);
         // The result holds only mods whose id was selected in the snapshot, in the order of the
         // given mods.

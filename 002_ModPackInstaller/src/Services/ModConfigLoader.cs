@@ -15,6 +15,11 @@ public class ModItem
     public string Description { get; set; } = "";
     public List<string> Files { get; set; } = [];
     public List<ModOptionItem> Options { get; set; } = [];
+    public string Name => Title;
+    public string DisplayName => Title;
+    public string? ComponentCategory { get; set; }
+    public string? Subcategory { get; set; }
+    public bool? Unlockable { get; set; }
 }
 
 public static class ModConfigLoader

@@ -7,8 +7,9 @@ namespace ModPackInstaller.Services;
 /// <summary>
 /// 모드 옵션 선택 항목
 /// </summary>
-public class ModOptionChoiceItem
+public class ModOptionChoiceItem : ModOptionItem
 {
+    public bool Selected { get; set; }
     public string Id { get; set; } = "";
     public string Label { get; set; } = "";
     public string Description { get; set; } = "";

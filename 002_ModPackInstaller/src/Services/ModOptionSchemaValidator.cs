@@ -446,3 +446,5 @@ public static class ModOptionSchemaValidator
         return fullTarget;
     }
 }
+
+public record ModOptionSchemaValidationResult(int ActionsChecked, List<string> Errors);

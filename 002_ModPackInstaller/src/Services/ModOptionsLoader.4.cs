@@ -16,9 +16,9 @@ public static partial class ModOptionsLoader {
   private static JsonNode GetNodeAtPath(JsonObject root, string path)
   {
     JsonNode current = root;
-    // Segments are split on the group-separator character; empty segments are dropped, so an empty
-    // path returns the root itself.
-    var segments = path.Split('\x1d', StringSplitOptions.RemoveEmptyEntries);
+    // Segments are split on dots; empty segments are dropped, so an empty path returns the root
+    // itself.
+    var segments = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
     for (int index = 0; index < segments.Length; index++) {
       var segment = segments[index];
       // A path stepping through a value or array yields null rather than throwing.
@@ -145,35 +145,8 @@ public static partial class ModOptionsLoader {
   public static Dictionary<string, ModOptionItem> BuildLookup(IEnumerable<ModOptionItem> options)
   {
     var dict = new Dictionary<string, ModOptionItem>(StringComparer.OrdinalIgnoreCase);
-    FillLookupFresh(options, dict);
+    IndexOptions(options, dict);
     return dict;
-  }
-
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-  public static IEnumerable<ModOptionItem> EnumerateVisible(IEnumerable<ModOptionItem> options, IDictionary<string, ModOptionItem> lookup)
-  {
-    foreach (var opt in options) {
-      var ok = true;
-      // An option with a dependency shows only while its parent exists, is a toggle and is
-      // switched on.
-      if (!string.IsNullOrWhiteSpace (opt.DependsOn)) {
-        if (!lookup.TryGetValue(opt.DependsOn, out var parent) || parent.Type != ModOptionType.Toggle || !parent.ToggleValue)
-          ok = false;
-      }
-      if (ok) yield return opt;
-    }
-  }
-
-  /// <summary>미리보기: 표시 중이거나 변경된(dirty) 옵션 열거.</summary>
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-  public static IEnumerable<ModOptionItem> EnumerateVisibleOrDirty(IEnumerable<ModOptionItem> options, IDictionary<string, ModOptionItem> lookup)
-  {
-    foreach (var opt in options) {
-      var parentOk = string.IsNullOrWhiteSpace (opt.DependsOn)
-        || (lookup.TryGetValue(opt.DependsOn, out var parent) && parent.Type == ModOptionType.Toggle && parent.ToggleValue);
-      // Changed options stay listed even when hidden, so their changes are not lost from view.
-      if (parentOk || opt.IsDirty) yield return opt;
-    }
   }
 
   public static List<ModOptionDiffEntry> BuildJsonDiffEntries(IEnumerable<ModItem> mods)
@@ -187,7 +160,7 @@ public static partial class ModOptionsLoader {
       var lookup = BuildLookup (mod.Options);
       foreach (var opt in EnumerateVisibleOrDirty(mod.Options, lookup)) {
         if (!opt.IsDirty) continue;
-        AddDiffEntry (opt, list);
+        ForwardSingleToggleDiff (opt, list);
       }
     }
     return list;

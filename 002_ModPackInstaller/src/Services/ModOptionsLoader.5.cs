@@ -29,7 +29,7 @@ public static partial class ModOptionsLoader
         return parent.Type switch
         {
             ModOptionType.Toggle => parent.ToggleValue,
-            _ => option.VisibleWhenParentValues.Any(v => string.Equals(v, parent.ChoiceValue, StringComparison.OrdinalIgnoreCase))
+            _ => option.VisibleWhenParentValues.Any(v => string.Equals(v, parent.SelectedChoiceId, StringComparison.OrdinalIgnoreCase))
         };
     }
 
@@ -144,7 +144,7 @@ public static partial class ModOptionsLoader
     {
         // Any action type other than "CreateFile" is treated as CommentLine.
         return string.Equals(value, "CreateFile", StringComparison.OrdinalIgnoreCase)
-            ? ModOptionActionType.CreateFile
+            ? ModOptionActionType.SetJson
             : ModOptionActionType.CommentLine;
     }
 

@@ -6,11 +6,6 @@ namespace ModPackInstaller.Services;
 public static partial class ModOptionsLoader
 {
     /// <summary>
-    /// Changed is passed in separately, not derived from the two counts.
-    /// </summary>
-    public readonly record struct InstalledSettingsSyncResult(bool Changed, int AddedCount, int UpdatedCount);
-
-    /// <summary>
     /// Keyed by mod name with case-insensitive lookup, so "map4" and "MAP4" find the same entry; a
     /// duplicate key in this initializer throws when the class is first used. The string is a
     /// resource key for the reason text, always "ModRisk." plus the mod name.
@@ -42,10 +37,4 @@ public static partial class ModOptionsLoader
         ["CharActiveActiveAlpha"] = (ModRiskLevel.Medium, "ModRisk.CharActiveActiveAlpha"),
         ["CharActiveActiveMax"] = (ModRiskLevel.Low, "ModRisk.CharActiveActiveMax"),
     };
-
-    /// <summary>
-    /// Shared result for a sync that changed nothing: no additions, no updates. Being a readonly
-    /// record struct, it compares equal to any other new(false, 0, 0).
-    /// </summary>
-    private static readonly InstalledSettingsSyncResult UnchangedSyncResult = new(false, 0, 0);
 }

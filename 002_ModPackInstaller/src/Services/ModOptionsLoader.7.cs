@@ -1,9 +1,10 @@
+using System.IO;
 using System.Xml.Linq;
 using ModPackInstaller.Models;
 
 namespace ModPackInstaller.Services;
 
-public static class ModOptionsLoader
+public static partial class ModOptionsLoader
 {
     public static (List<ModOptionItem> Tree, Dictionary<string, string> Values) Load(string xmlPath)
     {
@@ -65,54 +66,6 @@ public static class ModOptionsLoader
         }
 
         throw new FileNotFoundException($"Unable to locate XML file '{fileName}' under '{folderPath}'.");
-    }
-
-    public static bool IsVisible(ModOptionItem item, IDictionary<string, ModOptionItem> allById)
-    {
-        if (item.ControlType == ModOptionDisplayType.Empty)
-        {
-            return false;
-        }
-
-        var current = item.Parent;
-        while (current is not null)
-        {
-            if (current.ControlType == ModOptionDisplayType.Empty)
-            {
-                return false;
-            }
-
-            if (current.ControlType == ModOptionDisplayType.Switcher)
-            {
-                if (current.Children.Any())
-                {
-                    // Children are tested in order and the first whose resolved value is not "0"
-                    // wins; an id missing from the index resolves to "0", so it never counts as
-                    // active.
-                    var activeChild = current.Children.FirstOrDefault(child => Resolve(child.Id, allById) != "0");
-                    // Only the item named by the active child's EnabledId stays shown; with no
-                    // active child, nothing under this switcher is visible.
-                    if (activeChild is null || activeChild.EnabledId != item.Id)
-                    {
-                        return false;
-                    }
-                }
-                else
-                {
-                    // A switcher with no children compares its own current value to the item's
-                    // EnabledId, ignoring case.
-                    var value = Resolve(current.Id, allById);
-                    if (!string.Equals(value, item.EnabledId, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return false;
-                    }
-                }
-            }
-
-            current = current.Parent;
-        }
-
-        return true;
     }
 
     public static bool IsVisibleOrDirty(ModOptionItem item, IDictionary<string, ModOptionItem> allById)

@@ -59,14 +59,14 @@ public static partial class ModOptionsLoader
         // Choice ids compare case-insensitively; an unknown initial id leaves no baseline actions.
         var initialChoice = option.Choices.FirstOrDefault(c => string.Equals(c.Id, option.InitialSelectedChoiceId, StringComparison.OrdinalIgnoreCase));
         var selectedActions = selectedChoice?.Actions ?? [];
-        var manifestualActions = GetManifestualActions(selectedActions);
-        if (manifestualActions.Count == 0)
+        var choiceActions = GetManifestualActions(selectedActions);
+        if (choiceActions.Count == 0)
         {
             entries.Add(new ModOptionDiffEntry(option.Id, option.Title, option.PrimaryTargetFile, ResolveFileFormat(option.PrimaryTargetFile), option.PrimaryJsonKey, option.InitialSelectedChoiceId, option.SelectedChoiceId, option.RiskLevel));
             return;
         }
         var initialActions = initialChoice?.Actions ?? [];
-        foreach (var action in manifestualActions)
+        foreach (var action in choiceActions)
         {
             var file = !string.IsNullOrWhiteSpace(action.Target) ? action.Target.Replace('\\', '/') : option.PrimaryTargetFile;
             var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.ModOptionsTypeLoader14 + action.MatchLine;

@@ -57,7 +57,7 @@ namespace ModPackInstaller.Services
                 // Config entries whose ModId matches no loaded mod are ignored, and a later entry
                 // for the same mod replaces the earlier one's options.
                 if (modMap.TryGetValue(modDto.ModId, out var mod))
-                    mod.Options = BuildOptions(modDto.Options, null, GetConfigDirectory(configPath));
+                    mod.Options = BuildOptions(modDto.Options, null, GuessPackageClient(configPath));
             }
         }
 
@@ -137,7 +137,7 @@ namespace ModPackInstaller.Services
             {
                 if (option.Type == ModOptionType.Toggle)
                 {
-                    if (TryReadToggle(option, gamePath, gameVersion, cache, ref scannedEntries, out var value))
+                    if (TryReadToggleState(option, gamePath, gameVersion, cache, ref scannedEntries, out var value))
                     {
                         option.SyncInstalledToggle(value);
                         appliedEntries++;
@@ -148,7 +148,7 @@ namespace ModPackInstaller.Services
                 }
                 else if (option.Type == ModOptionType.Select)
                 {
-                    if (TryReadSelect(option, gamePath, gameVersion, cache, ref scannedEntries, out var choiceOptionId))
+                    if (TryReadSelectedChoice(option, gamePath, gameVersion, cache, ref scannedEntries, out var choiceOptionId))
                     {
                         option.SyncInstalledChoice(choiceOptionId);
                         appliedEntries++;

@@ -12,6 +12,8 @@ namespace ModPackInstaller.Services;
 /// </summary>
 public sealed class PackageMetadata
 {
+    public const string DefaultFileName = "metadata.json";
+
     public int SchemaVersion { get; set; }
     public string Product { get; set; } = "WoTM";
 
@@ -135,7 +137,7 @@ public sealed class PackageMetadata
             errors.Add("Could not parse metadata.xml from payload; mods_config will fall back to defaults.");
         }
         else if (!string.IsNullOrWhiteSpace(GameVersion)
-            && !string.Equals(GameVersion, detectedVersion, StringComparison.OrdinalIgnoreCase))
+            && !detectedVersion.StartsWith(GameVersion + ".", StringComparison.OrdinalIgnoreCase))
         {
             errors.Add($"Payload targets game {detectedVersion}, but package was built for {GameVersion}.");
         }

@@ -40,10 +40,10 @@ public sealed class InstallerSelectionSnapshot
 public sealed class InstallerSelectionMemory
 {
     /// <summary>
-    /// New instances start at version 3; a value read from older JSON keeps whatever number that
-    /// file stored.
+    /// New instances start at version 1, the one the store accepts; a value read from JSON keeps
+    /// whatever number that file stored.
     /// </summary>
-    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = 3;
+    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = 1;
     [JsonPropertyName("client")] public string Client { get; set; } = "";
     [JsonPropertyName("gamePath")] public string GamePath { get; set; } = "";
     /// <summary>

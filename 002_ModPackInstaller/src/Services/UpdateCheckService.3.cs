@@ -37,12 +37,12 @@ public static partial class UpdateCheckService
             return true;
         }
 
-        (int currentVersionCode, int currentRevisionCode) = ParseBuildId(currentBuildId);
-        (int remoteVersionCode, int remoteRevisionCode) = ParseBuildId(remoteBuildId);
+        (Version? currentVersionCode, int currentRevisionCode) = ParseBuildId(currentBuildId);
+        (Version? remoteVersionCode, int remoteRevisionCode) = ParseBuildId(remoteBuildId);
 
-        // Zero means the build identifier was absent or did not match, so it takes part in no
+        // Null means the build identifier was absent or did not match, so it takes part in no
         // comparison.
-        if (remoteVersionCode > 0 && currentVersionCode > 0)
+        if (remoteVersionCode != null && currentVersionCode != null)
         {
             if (remoteVersionCode != currentVersionCode)
             {
@@ -58,7 +58,7 @@ public static partial class UpdateCheckService
                 return true;
             }
         }
-        else if (remoteVersionCode > 0 && currentVersionCode == 0)
+        else if (remoteVersionCode != null && currentVersionCode == null)
         {
             return true;
         }
@@ -90,20 +90,20 @@ public static partial class UpdateCheckService
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static (int versionCode, int revisionCode) ParseBuildId(string? a)
+    private static (Version? versionCode, int revisionCode) ParseBuildId(string? a)
     {
         if (string.IsNullOrWhiteSpace(a))
         {
-            return (0, 0);
+            return (null, 0);
         }
 
         Match match = z94jn7iz6.Match(a);
         if (!match.Success)
         {
-            return (0, 0);
+            return (null, 0);
         }
 
-        int versionCode = int.TryParse(match.Groups[("rev")].Value, out int versionCodeVal) ? versionCodeVal : 0;
+        Version? versionCode = Version.TryParse(match.Groups[("ver")].Value, out Version? versionCodeVal) ? versionCodeVal : null;
         int revisionCodeVal = 0;
 
         if (match.Groups[("rev")].Success && int.TryParse(match.Groups[("rev")].Value, out int revVal))

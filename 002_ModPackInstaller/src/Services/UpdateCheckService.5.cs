@@ -9,7 +9,7 @@ namespace ModPackInstaller.Services;
 /// Lightweight "is there an update?" probe against the Gitea repo. A fetch is only attempted
 /// when the bot user's api token is configured; without the token every call no-ops.
 /// </summary>
-public static class UpdateCheckService {
+public static partial class UpdateCheckService {
     /// <summary>
     /// Returns the newest release tag (e.g. "v2.3.5") from the lightweight packlist manifest
     /// on the main branch, fetched through the raw-file endpoint with the bot user's api token

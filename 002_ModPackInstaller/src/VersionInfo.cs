@@ -1,0 +1,7 @@
+namespace ModPackInstaller
+{
+    public static partial class VersionInfo
+    {
+        public const string Codename = "SYRAVIA";
+    }
+}
