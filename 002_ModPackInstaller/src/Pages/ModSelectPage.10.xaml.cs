@@ -8,6 +8,20 @@ namespace ModPackInstaller.Pages;
 
 public partial class ModSelectPage : Page, IWizardPage
 {
+    private void OnModSelected(object sender, RoutedEventArgs e)
+    {
+        var mod = GetSelectedMod();
+        if (mod == null) return;
+
+        // The flag is cleared in finally, so an exception from PopulateOptions cannot leave the
+        // page stuck in the loading state.
+        _loading = true;
+        try { PopulateOptions(mod.Options); }
+        finally { _loading = false; }
+
+        UpdateModSelection(_selectedMod, true);
+        UpdateCheckStates();
+    }
     private void ExportProfile_Click(object sender, RoutedEventArgs e)
     {
         // With no window or no mods there is nothing to export, so no dialog is shown.

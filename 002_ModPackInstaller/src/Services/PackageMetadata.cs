@@ -136,6 +136,7 @@ public sealed class PackageMetadata
         {
             errors.Add("Could not parse metadata.xml from payload; mods_config will fall back to defaults.");
         }
+        // GameVersion names the game's three parts; the payload's version folder adds a fourth.
         else if (!string.IsNullOrWhiteSpace(GameVersion)
             && !detectedVersion.StartsWith(GameVersion + ".", StringComparison.OrdinalIgnoreCase))
         {
