@@ -64,6 +64,13 @@ public partial class ModSelectPage : Page, IWizardPage
     private long ZVDqnjQqTt7;
     private bool CxdBGqe2u;
     private bool _isRefreshing;
+    private bool _isApplyingPreset;
+    private bool _suppressModOptionsEvents;
+    private bool _settingPresetSelection;
+    private bool _syncingSelection;
+    private bool _suppressOptionValueChanged;
+    private bool _loading;
+    private Button? _presetFolderButton;
 
     private List<ModListItemViewModel> tb_Qs7Ljj7h => _allMods;
     private List<CategoryViewModel> bCk75yoNyE { get => _categories; set => _categories = value; }
@@ -78,6 +85,7 @@ public partial class ModSelectPage : Page, IWizardPage
     private ObservableCollection<ModOptionDiffEntry> _jsonDiffEntries => _diffEntriesSession;
     private ObservableCollection<string> _activeModulesPlainVm => _deployPackages;
     private InstalledSettingsSyncResult _syncUiSnapshot => _remembered;
+    private List<ModListItemViewModel> _modItems => _allMods;
 
     public ModSelectPage(MainWindow? w = null)
     {
@@ -233,4 +241,49 @@ public partial class ModSelectPage : Page, IWizardPage
     private static string SimplifyFileName(string? name) => DisplayName(name ?? "");
     private static bool IsOptionEnabled(IDictionary<string, ModOptionItem> lookup, string optionId, bool fallback) => GetToggleValue(lookup, optionId, fallback);
     private static string GetOptionValue(IDictionary<string, ModOptionItem> lookup, string optionId, string fallback) => GetChoiceValue(lookup, optionId, fallback);
+    private void UpdateSelectionSummary() => UpdateMainWindowState();
+    private void UpdateCheckStates() => UpdateMainWindowState();
+    private void PersistModSelectState() => UpdateMainWindowState();
+    private void ApplyModListFilters() => PerformNormalizedSearch();
+    private void UpdateModSelection(ModListItemViewModel? item, bool preserveScrollPosition) => LoadModOptions(item?.Mod, preserveScrollPosition);
+    private void RefreshDetailPanel(ModListItemViewModel? item, bool ensureOptionsLookup) => LoadModOptions(item?.Mod, ensureOptionsLookup);
+    private void RefreshModTree(List<ModListItemViewModel> items, bool preserveScrollPosition) => LoadModOptions(BbNbbj, preserveScrollPosition);
+    private void RefreshModOptionVisuals() => LoadModOptions(BbNbbj, true);
+    private void LoadModOptionsPanel(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
+    private void PopulateOptionComboBoxesFromPreset(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
+    private void BuildDynamicOptions(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
+    private void PopulateOptions(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
+    private void RefreshOptionHintAfterSelection() => UpdateInspectorPanel();
+    private void UpdateOptionsHint() => UpdateInspectorPanel();
+    private ModItem? GetSelectedPreset() => GetSelectedMod();
+    private static void ResetOptions(IEnumerable<ModOptionItem> options) => ResetOptionStates(options);
+    private void ClearOptionsForSelectedMod() => ResetOptionStates(GetSelectedMod()?.Options ?? []);
+    private void ClearAllOptionSelections() => ResetOptionStates(GetSelectedMod()?.Options ?? []);
+    private static void SetOption(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
+    private static void SetModOptionCheckbox(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
+    private static void SetCheckBoxFromLookup(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
+    private static void SetOptionByName(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
+    private static void SetOptionValue(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
+    private static void SetModOptionValue(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
+    private static void SetDirectComboSelection(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
+    private static void SelectChoiceByName(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
+    private static void UpdateVisibility(UIElement element, bool visible) => element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+    // The option controls are bound two-way, so the model already holds what the controls show.
+    private static void SyncOptionUiFromControls() { }
+    private static void UpdatePresetDescription() { }
+    private void BeginPresetApply() => ClearPresetHighlights();
+
+    private void ClearPresetHighlights()
+    {
+        foreach (var button in new[] { BtnPresetFairPlay, BtnPresetLegit, BtnPresetFullHud, BtnPresetFps, BtnPresetReset })
+            SetPresetHighlight(button, false);
+    }
+
+    private static void SetPresetHighlight(Button? button, bool highlighted)
+    {
+        if (button != null)
+            button.FontWeight = highlighted ? FontWeights.Bold : FontWeights.Normal;
+    }
+
+    private static System.Threading.Tasks.Task EmitFomodCounterToggle(ToggleButton toggle, bool suppressEvents) => System.Threading.Tasks.Task.CompletedTask;
 }
