@@ -69,6 +69,7 @@ public enum ModOptionActionType
     SetJson,
     ToggleCommentLine,
     ReplaceJsonValue = SetJson,
+    CreateFile = SetJson,
     CommentLine = ToggleCommentLine,
     EnsureJsonKeyPresent
 }

@@ -144,7 +144,7 @@ public static partial class ModOptionsLoader
     {
         // Any action type other than "CreateFile" is treated as CommentLine.
         return string.Equals(value, "CreateFile", StringComparison.OrdinalIgnoreCase)
-            ? ModOptionActionType.SetJson
+            ? ModOptionActionType.CreateFile
             : ModOptionActionType.CommentLine;
     }
 
