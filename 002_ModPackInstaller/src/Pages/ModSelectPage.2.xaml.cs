@@ -34,7 +34,7 @@ namespace ModPackInstaller.Pages {
                 bCk75yoNyE.Add(new CategoryViewModel { Name = "Все", Count = currentPackage.Options.Count, FilterValue = null, IsOptionCategory = true });
                 // Option categories follow the "all" entry in the order they first appear, unsorted.
                 foreach (var g in currentPackage.Options.GroupBy(o => o.Category).ToList())
-                    bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = g.Key, IsOptionCategory = true });
+                    bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = string.IsNullOrWhiteSpace(g.Key) ? "未分类" : g.Key, IsOptionCategory = true });
             } else {
                 // Mod categories are sorted by name; the "all" count covers every list item,
                 // ticked or not.
@@ -99,6 +99,7 @@ namespace ModPackInstaller.Pages {
                 ShowModHudStatNodes(null, addStatsTopDecoration: true);
                 return;
             }
+            if (BbNbbj != item.Mod) wT7NYG_DTe = null;
             BbNbbj = item.Mod;
             q3cRx9IZK = item;
             TbModTitle.Text = item.Mod.Title;

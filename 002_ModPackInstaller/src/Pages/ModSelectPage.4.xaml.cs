@@ -144,8 +144,8 @@ public partial class ModSelectPage : Page, IWizardPage
         var selectedTabStyle = TryFindResource("ModDetailsSelectedTabButtonStyle") as Style
             ?? TryFindResource("TabButtonSelectedStyle") as Style;
 
-        BtnTabInspector.Style = showDiff ? selectedTabStyle : tabStyle;
-        BtnTabDiff.Style = showDiff ? tabStyle : selectedTabStyle;
+        BtnTabInspector.Style = showDiff ? tabStyle : selectedTabStyle;
+        BtnTabDiff.Style = showDiff ? selectedTabStyle : tabStyle;
     }
 
     /// <summary>

@@ -120,6 +120,7 @@ namespace ModPackInstaller.Pages
             if (_selectedMod != null)
                 ShowModOptions(_selectedMod, true);
             UpdateOptionDetails();
+            UpdateHudPreview();
         }
     }
 }

@@ -64,12 +64,7 @@ public partial class ModSelectPage : Page, IWizardPage
     private long ZVDqnjQqTt7;
     private bool CxdBGqe2u;
     private bool _isRefreshing;
-    private bool _isApplyingPreset;
-    private bool _suppressModOptionsEvents;
-    private bool _settingPresetSelection;
-    private bool _syncingSelection;
-    private bool _suppressOptionValueChanged;
-    private bool _loading;
+    private bool _isApplyingPreset, _suppressModOptionsEvents, _settingPresetSelection, _syncingSelection, _suppressOptionValueChanged, _loading;
     private Button? _presetFolderButton;
 
     private List<ModListItemViewModel> tb_Qs7Ljj7h => _allMods;
@@ -216,6 +211,7 @@ public partial class ModSelectPage : Page, IWizardPage
             item.PropertyChanged += (_, _) => { UpdateMainWindowState(); UpdateTabHeaders(); };
     }
 
+    private void BtnSwitchToConfigurableMod_Click(object sender, RoutedEventArgs e) => SelectDefaultMod();
     private ModItem? GetSelectedMod() => BbNbbj ?? (ListMods.SelectedItem as ModListItemViewModel)?.Mod;
     private ModItem? GetCurrentPackage() => GetFeaturedModeModItem();
     private ModItem? RKGV1a3HMT() => GetFeaturedModeModItem();
@@ -271,19 +267,9 @@ public partial class ModSelectPage : Page, IWizardPage
     // The option controls are bound two-way, so the model already holds what the controls show.
     private static void SyncOptionUiFromControls() { }
     private static void UpdatePresetDescription() { }
-    private void BeginPresetApply() => ClearPresetHighlights();
-
-    private void ClearPresetHighlights()
-    {
-        foreach (var button in new[] { BtnPresetFairPlay, BtnPresetLegit, BtnPresetFullHud, BtnPresetFps, BtnPresetReset })
-            SetPresetHighlight(button, false);
-    }
-
-    private static void SetPresetHighlight(Button? button, bool highlighted)
-    {
-        if (button != null)
-            button.FontWeight = highlighted ? FontWeights.Bold : FontWeights.Normal;
-    }
+    private static void BeginPresetApply() { }
+    private static void ClearPresetHighlights() { }
+    private static void SetPresetHighlight(Button? button, bool highlighted) { }
 
     private static System.Threading.Tasks.Task EmitFomodCounterToggle(ToggleButton toggle, bool suppressEvents) => System.Threading.Tasks.Task.CompletedTask;
 }
