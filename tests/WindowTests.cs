@@ -1,4 +1,5 @@
 using ModPackInstaller;
+using ModPackInstaller.Services;
 using Xunit;
 
 namespace ModPack.Tests;
@@ -38,5 +39,20 @@ public sealed class WindowTests : IDisposable
         var social = SocialConfigLoader.LoadFromIni(ini);
 
         Assert.All(new[] { social.TelegramUrl, social.DonateUrl, social.WebsiteUrl, social.BotUrl }, Assert.Empty);
+    }
+
+    // Start opens the remembered-selection store with the package's own client name for every
+    // package bound to a vendor; the store must accept each of them.
+    [Theory]
+    [InlineData("WG", "selection-wg.json")]
+    [InlineData("Lesta", "selection-lesta.json")]
+    public void SelectionStoreAcceptsEveryVendorPackageClient(string client, string fileName)
+    {
+        var package = new PackageMetadata { Client = client };
+        Assert.NotEqual(GameDetectionService.GameVendor.Unknown, package.ExpectedVendor);
+
+        var store = new InstallerSelectionStore(package.Client, _dir);
+
+        Assert.Equal(Path.Combine(_dir, fileName), store.FilePath);
     }
 }

@@ -375,7 +375,7 @@ namespace ModPackInstaller
 
             selectionMemoryDirectory = directory;
             selectionMemoryStore = new InstallerSelectionStore(
-                Package.ExpectedVendor == GameDetectionService.GameVendor.Lesta ? "LCU" : Package.Client,
+                Package.Client,
                 directory);
 
             selectionMemory = selectionMemoryStore.Load(out string? message);

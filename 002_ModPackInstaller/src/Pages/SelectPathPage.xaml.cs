@@ -90,7 +90,7 @@ public partial class SelectPathPage : Page, IWizardPage
         w = win;
         win.SetStep(3);
         win.SetHeader("Выберите папку с установленной игрой", "Например: C:\\Games\\GTA San Andreas");
-        win.SetFooterButtons(true, win.QuickInstallRecommended ? "Далее →" : "Установить");
+        win.SetFooterButtons(true, win.QuickInstallRecommended ? "Установить" : "Далее →");
         win.SetFooterText(win.QuickInstallRecommended
             ? win.HasRememberedSelection ? "Ваш предыдущий выбор будет восстановлен автоматически." : "Все компоненты будут восстановлены по умолчанию."
             : "");
