@@ -69,25 +69,21 @@ public sealed class InstallTests : IDisposable
         return mods;
     }
 
-    // The user turns on both of A's options: a JSON value and a commented-out line.
-    private static void AddOptions(ModItem mod, bool factoryJson = false)
+    // modOption.ini as the window attaches it; the user turns on both of A's options: a JSON value
+    // and a commented-out line.
+    private void AddOptions(List<ModItem> mods, bool factoryJson = false)
     {
-        var json = new ModOptionItem { Id = "enabled", Type = ModOptionType.Toggle };
-        json.Actions.Add(new ModOptionActionItem
-        {
-            Type = ModOptionActionType.SetJson, Target = "SeasonalPackData/{version}/configs/a.json",
-            Path = "settings.enabled", ValueWhenTrue = true, ValueWhenFalse = false,
-        });
-        json.InitializeToggle(factoryJson);
-        json.ToggleValue = true;
-        var line = new ModOptionItem { Id = "x", Type = ModOptionType.Toggle };
-        line.Actions.Add(new ModOptionActionItem
-        {
-            Type = ModOptionActionType.ToggleCommentLine, Target = "SeasonalPackData/{version}/configs/a.cfg", MatchLine = "enable_x=1",
-        });
-        line.InitializeToggle(false);
-        line.ToggleValue = true;
-        mod.Options = [json, line];
+        var ini = Path.Combine(root, "modOption.ini");
+        File.WriteAllText(ini, $$"""
+            { "mods": [ { "modId": "A", "options": [
+              { "id": "enabled", "type": "Toggle", "defaultValue": {{(factoryJson ? "true" : "false")}},
+                "actions": [ { "type": "CreateFile", "target": "SeasonalPackData/{version}/configs/a.json",
+                  "path": "settings.enabled", "valueWhenTrue": true, "valueWhenFalse": false } ] },
+              { "id": "x", "type": "Toggle", "defaultValue": false,
+                "actions": [ { "type": "CommentLine", "target": "SeasonalPackData/{version}/configs/a.cfg", "matchLine": "enable_x=1" } ] } ] } ] }
+            """);
+        ModOptionsLoader.AttachOptionsToMods(mods, ini);
+        mods[0].Options.ForEach(o => o.ToggleValue = true);
     }
 
     private InstallService Service(Action<InstallTransactionStage>? fault = null) =>
@@ -108,7 +104,7 @@ public sealed class InstallTests : IDisposable
     {
         var mods = LoadMods();
         Assert.Equal(["A", "B"], mods.Select(m => m.Id));
-        AddOptions(mods[0]);
+        AddOptions(mods);
         var service = Service();
 
         var precheck = service.ValidateInstallPlan(Game, mods);
@@ -157,7 +153,7 @@ public sealed class InstallTests : IDisposable
             JsonSerializer.Serialize(new { ManifestVersion = 1, Mods = new[] { new { Id = "Old", Title = "Old", Files = new[] { "stale.txt" } } } }));
         var before = Snapshot();
         var mods = LoadMods();
-        AddOptions(mods[0]);
+        AddOptions(mods);
         using var cts = new CancellationTokenSource();
         var reached = new List<InstallTransactionStage>();
         var service = Service(stage =>
@@ -202,7 +198,7 @@ public sealed class InstallTests : IDisposable
             "missing file" => "SeasonalPackData/$version$/b/none.txt",
             _ => "SeasonalPackData/$version$/b/*",
         });
-        AddOptions(mods[0], factoryJson: fault == "schema");
+        AddOptions(mods, factoryJson: fault == "schema");
         var game = fault == "no game" ? Path.Combine(root, "nogame") : Game;
         if (fault == "no payload") Directory.Delete(Payload, true);
         var before = Snapshot();
@@ -227,16 +223,23 @@ public sealed class InstallTests : IDisposable
         Assert.Equal(before.OrderBy(p => p.Key), Snapshot().OrderBy(p => p.Key));
     }
 
+    // The second install keeps the option value read back from the game (not changed, so not
+    // dirty) although the copy puts the payload's factory file in place again.
     [Fact]
-    public async Task SecondInstall_RemovesFilesThePreviousInstallHadAndTheNewOneDoesNot()
+    public async Task SecondInstall_RemovesStaleFilesAndKeepsTheOptionValuesReadFromTheGame()
     {
         var mods = LoadMods();
+        AddOptions(mods);
         Assert.Empty((await Service().CopySelectedModsAsync(Game, mods, null, deployUninstaller: false)).Errors);
         Assert.All(FilesB, f => Assert.True(File.Exists(Path.Combine(Game, f))));
+        mods = LoadMods();
+        AddOptions(mods);
+        ModOptionsLoader.SyncOptionsFromInstalledGame(mods, Game);
 
         var result = await Service().CopySelectedModsAsync(Game, [mods[0]], null, deployUninstaller: false);
 
         Assert.Empty(result.Errors);
+        Assert.True(JsonNode.Parse(Read(FilesA[0]))!["settings"]!["enabled"]!.GetValue<bool>());
         Assert.All(FilesB, f => Assert.False(File.Exists(Path.Combine(Game, f))));
         Assert.All(FilesA, f => Assert.True(File.Exists(Path.Combine(Game, f))));
         Assert.False(Directory.Exists(UninstDir));

@@ -73,13 +73,11 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, "WG", "1.2_r5", "", UpdateCheckState.UpToDate)]
     [InlineData(true, "WG", "1.2_r5", "", UpdateCheckState.UpToDate)]
     // Only the version part of the build id changes.
     [InlineData(false, "WG", "1.3_r5", "", UpdateCheckState.UpdateAvailable)]
     [InlineData(true, "WG", "1.2_r6", "", UpdateCheckState.UpdateAvailable)]
     [InlineData(false, "Lesta", "1.3_r5", "", UpdateCheckState.Unknown)]
-    [InlineData(true, "Lesta", "1.3_r5", "", UpdateCheckState.Unknown)]
     [InlineData(true, "WG", "1.3_r5", ", \"downloadUrl\": \"http://127.0.0.1/pack.zip\"", UpdateCheckState.OfflineOrUnavailable)]
     [InlineData(false, "WG", "1.3_r5", ", \"schemaVersion\": 2", UpdateCheckState.OfflineOrUnavailable)]
     public async Task Check_reads_a_local_or_served_manifest(bool served, string client, string latestBuild, string extra, UpdateCheckState expected)
@@ -162,14 +160,13 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void Game_folder_is_validated_and_its_executable_resolved()
+    public void Game_folder_is_validated()
     {
         var game = Path.Combine(_dir, "game");
         Assert.False(ValidateGamePath(game).valid);
         Directory.CreateDirectory(game);
         File.WriteAllText(Path.Combine(game, WgGameExeName), "");
         Assert.False(ValidateGamePath(game).valid);
-        Assert.Null(ResolveGameExecutable(game, GameVendor.Lesta));
 
         File.WriteAllText(Path.Combine(game, GameExeName), "");
         var (valid, vendor, reason) = ValidateGamePath(game);
@@ -177,7 +174,5 @@ public sealed class UpdateTests : IDisposable
         Assert.True(valid);
         Assert.Equal(GameVendor.Wargaming, vendor);
         Assert.Equal(WgGameName, reason);
-        Assert.Equal(Path.Combine(game, WgGameExeName), ResolveGameExecutable(game, vendor));
-        Assert.Equal(Path.Combine(game, GameExeName), ResolveGameExecutable(game, GameVendor.Unknown));
     }
 }

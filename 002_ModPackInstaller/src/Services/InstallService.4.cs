@@ -53,7 +53,7 @@ namespace ModPackInstaller.Services
                 Dictionary<string, ModOptionItem> dictionary = ModOptionsLoader.BuildLookup(item.Options);
                 foreach (ModOptionItem item2 in ModOptionsLoader.EnumerateVisibleOrDirty(item.Options, dictionary))
                 {
-                    if (item2.IsDirty && item2.MinSchemaVersion <= schemaVersion)
+                    if ((item2.IsDirty || item2.IsFactoryModified) && item2.MinSchemaVersion <= schemaVersion)
                     {
                         if (string.Equals(item2.Id, string.Intern("mSlkZMSqrGa" + "1OaQVMSYZhR"), StringComparison.Ordinal))
                         {

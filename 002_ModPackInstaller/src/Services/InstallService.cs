@@ -183,26 +183,7 @@ namespace ModPackInstaller.Services
             return (plan, conflicts);
         }
 
-        /// <summary>
-        /// Resolves a relative path under root and throws InvalidDataException when it is empty,
-        /// rooted or leaves root.
-        /// </summary>
-        private static string CombineUnderRoot(string root, string relativePath, string description)
-        {
-            if (string.IsNullOrWhiteSpace(relativePath) || Path.IsPathRooted(relativePath))
-            {
-                throw new InvalidDataException("Invalid path for " + description + ": " + relativePath);
-            }
-
-            var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            var fullPath = Path.GetFullPath(Path.Combine(fullRoot, relativePath));
-            if (!fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidDataException("Path for " + description + " leaves its root: " + relativePath);
-            }
-
-            return fullPath;
-        }
+        private static string CombineUnderRoot(string root, string relativePath, string description) => ModOptionSchemaValidator.ResolveUnderRoot(root, relativePath);
 
         /// <summary>
         /// A manifest entry may be deleted only when it is a plain relative path that cannot climb

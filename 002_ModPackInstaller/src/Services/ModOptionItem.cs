@@ -33,22 +33,6 @@ namespace ModPackInstaller.Services
         public List<ModOptionChoiceItem> Choices { get; set; } = new();
         public List<ModOptionActionItem> Actions { get; set; } = new();
 
-        // Members of the XML option model (ModOptionsLoader.Load).
-        public ModOptionDisplayType ControlType { get; set; }
-        public ModOptionItem? Parent { get; set; }
-        public string Name { get; set; } = "";
-        public string EnabledId { get; set; } = "";
-        public bool EnabledByDefault { get; set; }
-        public ModOptionDisplayType DefaultValue { get; set; }
-        public string Tooltip { get; set; } = "";
-        public string Url { get; set; } = "";
-        public bool IsWarning { get; set; }
-        public string DependenciesText { get; set; } = "";
-        public string Value { get; set; } = "";
-        public string CurrentValue => Value;
-        public bool IsRestartRequired { get; set; }
-        public bool DefaultSelected { get; set; }
-
         public bool ToggleValue
         {
             get => _toggleValue;

@@ -7,9 +7,8 @@ namespace ModPackInstaller.Services;
 /// <summary>
 /// 모드 옵션 선택 항목
 /// </summary>
-public class ModOptionChoiceItem : ModOptionItem
+public class ModOptionChoiceItem
 {
-    public bool Selected { get; set; }
     public string Id { get; set; } = "";
     public string Label { get; set; } = "";
     public string Description { get; set; } = "";

@@ -427,7 +427,7 @@ public static class ModOptionSchemaValidator
     /// a separator, so "..\\" segments cannot leave the root, and a sibling folder such as "root2"
     /// does not match "root".
     /// </summary>
-    private static string ResolveUnderRoot(string root, string target)
+    internal static string ResolveUnderRoot(string root, string target)
     {
         if (Path.IsPathRooted(target))
         {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text.Json.Serialization;
 
 namespace ModPackInstaller.Services;
 
@@ -23,6 +22,5 @@ public sealed class UpdateManifest
     public string? PageUrl { get; set; }
     public string? BotUrl { get; set; }
 
-    [JsonConverter(typeof(FlexibleChangelogConverter))]
     public List<string> Changelog { get; set; } = new();
 }
