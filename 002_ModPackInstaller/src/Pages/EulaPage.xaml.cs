@@ -58,8 +58,8 @@ namespace ModPackInstaller.Pages {
             if (sender is not Button b || b.Tag is not string tag) return;
             _filter = tag;
             // Sync the visible highlight states on the three toggle buttons.
-            if (TryFindResource("MBtnArmed") is Style armStyle &&
-                TryFindResource("MBtn") is Style activeStyle) {
+            if (TryFindResource("MBtn") is Style armStyle &&
+                TryFindResource("MBtnArmed") is Style activeStyle) {
                 BtnFilterAll.Style     = tag == "all"      ? armStyle : activeStyle;
                 BtnFilterOffer.Style   = tag == "offer"    ? armStyle : activeStyle;
                 BtnFilterFairPlay.Style = tag == "fairplay" ? armStyle : activeStyle;
