@@ -17,7 +17,7 @@ public sealed class OptionsTests : IDisposable
           { "id": "clock", "type": "Toggle", "defaultValue": false, "defaultValueByClient": { "lesta": true },
             "actions": [ { "type": "CreateFile", "target": "res/config/hud.json", "path": "ui.clock", "valueWhenTrue": 1, "valueWhenFalse": 0 } ],
             "options": [ { "id": "seconds", "type": "Toggle", "defaultValue": true,
-              "actions": [ { "type": "CreateFile", "target": "res/config/hud.json", "path": "ui.seconds" } ] } ] },
+              "actions": [ { "type": "CreateFile", "target": "res/ui/hud.json", "path": "ui.seconds" } ] } ] },
           { "id": "theme", "type": "Select", "defaultValue": "dark",
             "choices": [
               { "id": "dark", "label": "Dark", "actions": [ { "type": "CreateFile", "target": "res/{version}/theme.json", "path": "theme.name", "value": "dark" } ] },
@@ -56,8 +56,10 @@ public sealed class OptionsTests : IDisposable
         Directory.CreateDirectory(Path.Combine(game, "mods", "__embedded", "1.2.3.4"));
         Directory.CreateDirectory(Path.Combine(game, "mods\\__embedded", "1.2.3.4")); // the same folder on Windows
         Directory.CreateDirectory(Path.Combine(game, "res", "config"));
+        Directory.CreateDirectory(Path.Combine(game, "res", "ui"));
         Directory.CreateDirectory(Path.Combine(game, "res", "1.2.3.4"));
-        File.WriteAllText(Path.Combine(game, "res", "config", "hud.json"), """{ "ui": { "clock": 0, "seconds": false } }""");
+        File.WriteAllText(Path.Combine(game, "res", "config", "hud.json"), """{ "ui": { "clock": 0 } }""");
+        File.WriteAllText(Path.Combine(game, "res", "ui", "hud.json"), """{ "ui": { "seconds": false } }"""); // same name, other folder
         File.WriteAllText(Path.Combine(game, "res", "1.2.3.4", "theme.json"), """{ "theme": { "name": "light" } }""");
         return game;
     }
@@ -106,7 +108,7 @@ public sealed class OptionsTests : IDisposable
         var read = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var result = ModOptionsLoader.SyncOptionsFromInstalledGame(mods, MakeGame(), read);
 
-        Assert.Equal(new InstalledSettingsSyncResult(true, 2, 3), result);
+        Assert.Equal(new InstalledSettingsSyncResult(true, 3, 3), result);
         Assert.Same(result, ModOptionsLoader.LastSyncResult);
         Assert.Equal(new[] { "clock", "seconds", "theme" }, read.OrderBy(x => x));
         var clock = Opt(mods, "clock");
@@ -209,10 +211,13 @@ public sealed class OptionsTests : IDisposable
         Assert.Equal(new[] { "hud" }, selected.Select(m => m.Id));
         Assert.Equal("light", Opt(fresh, "theme").SelectedChoiceId);
 
-        File.WriteAllText(store.FilePath, "{ damaged");
-        var backup = store.Load(out warning);
-        Assert.Equal("g1", backup!.GamePath);
-        Assert.Contains("last good backup", warning);
+        // A main file that does not parse, or parses but fails the checks, falls back alike.
+        foreach (var damaged in new[] { "{ damaged", "null" })
+        {
+            File.WriteAllText(store.FilePath, damaged);
+            Assert.Equal("g1", store.Load(out warning)!.GamePath);
+            Assert.Contains("last good backup", warning);
+        }
         Assert.True(store.TrySave(memory, out warning), warning);
         Assert.Single(Directory.GetFiles(dir, "selection-lesta.json.damaged-*"));
         Assert.Equal("g2", store.Load(out _)!.GamePath);

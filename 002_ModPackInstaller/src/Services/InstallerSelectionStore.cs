@@ -109,7 +109,7 @@ public sealed class InstallerSelectionStore
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private static bool IsMemoryReadError(Exception ex) => ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException;
+    private static bool IsMemoryReadError(Exception ex) => ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException or InvalidDataException;
 
     public static InstallerSelectionSnapshot Capture(IEnumerable<ModItem> mods, IEnumerable<ModItem> selected, string version)
     {

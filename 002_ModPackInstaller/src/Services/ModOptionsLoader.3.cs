@@ -21,9 +21,9 @@ namespace ModPackInstaller.Services
                 return null;
             }
 
-            // The cache is keyed by bare file name, so two different relative paths ending in the
-            // same name share one entry.
-            if (modPackDefaults.TryGetValue(fileName, out JsonObject cachedNode))
+            // The cache is keyed by the normalized relative path, so two targets that only share a
+            // file name are read separately.
+            if (modPackDefaults.TryGetValue(text, out JsonObject cachedNode))
             {
                 return cachedNode;
             }
@@ -157,7 +157,7 @@ namespace ModPackInstaller.Services
                             }
                         }
 
-                        modPackDefaults[fileName] = jsonObject;
+                        modPackDefaults[text] = jsonObject;
                         modDefaultsLoaded++;
                         return jsonObject;
                     }
@@ -167,9 +167,9 @@ namespace ModPackInstaller.Services
                 }
             }
 
-            // Caching the miss means later calls for this name return null without searching the
+            // Caching the miss means later calls for this path return null without searching the
             // disk again.
-            modPackDefaults[fileName] = null;
+            modPackDefaults[text] = null;
             return null;
         }
     }
