@@ -12,10 +12,6 @@ namespace ModPackInstaller
     }
 }
 
-namespace ModPackInstaller.Models
-{
-}
-
 namespace ModPackInstaller.ViewModels
 {
 }

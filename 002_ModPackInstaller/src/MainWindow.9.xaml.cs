@@ -78,7 +78,6 @@ public partial class MainWindow : Window
             var extractDir = Path.Combine(Path.GetDirectoryName(resultPath)!, Path.GetFileNameWithoutExtension(resultPath));
             await Task.Run(() => System.IO.Compression.ZipFile.ExtractToDirectory(resultPath, extractDir, true));
             resultPath = Directory.EnumerateFiles(extractDir, "ModPackInstaller.exe", SearchOption.AllDirectories).FirstOrDefault()
-                ?? Directory.EnumerateFiles(extractDir, "*.exe").FirstOrDefault()
                 ?? throw new FileNotFoundException("The update package holds no installer executable.", resultPath);
 
             // If the window started closing during the await, its controls are no longer updated.

@@ -82,8 +82,19 @@ namespace ModPackInstaller
         private string? UyzMES;
         private List<ModItem> woERpiOzy;
         private List<ModItem> ebILytH;
-        private bool pKsdCy2, GwYQFd7WSZ, ZrBOJIi, NO1FUtxoqv, ceX3b9bjl, EYmnKUZ1, AcR4G2a1;
-        private string rGAtLBU, lhIx41xD6tg, Yj3P85Ec, rTs4qw1CHNJ, PSHsNe_y, GpWCgCy6;
+        private bool pKsdCy2;
+        private bool GwYQFd7WSZ;
+        private bool ZrBOJIi;
+        private bool NO1FUtxoqv;
+        private bool ceX3b9bjl;
+        private bool EYmnKUZ1;
+        private bool AcR4G2a1;
+        private string rGAtLBU;
+        private string lhIx41xD6tg;
+        private string Yj3P85Ec;
+        private string rTs4qw1CHNJ;
+        private string PSHsNe_y;
+        private string GpWCgCy6;
         private Action<UpdateCheckResult>? WFPGvELo;
         private CancellationTokenSource? _cts;
         private PackageMetadata HJT0uJwZ { get => package!; set => package = value; }
@@ -387,7 +398,7 @@ namespace ModPackInstaller
             {
                 GamePath = selectionMemory.GamePath;
                 QuickInstallRecommended = true;
-                // Script ids match case-insensitively. A remembered id with no mod in the current
+                // Mod ids match case-insensitively (IsSelected). A remembered id with no mod in the current
                 // list is dropped silently, and a mod not remembered starts unselected.
                 SelectedMods = Mods!
                     .Where(IsSelected)

@@ -47,7 +47,7 @@ public class ModListItemViewModel : System.ComponentModel.INotifyPropertyChanged
     public string CategoryTitle => _mod.Category;
 
     /// <summary>
-    /// Nothing sets it yet, so no mod counts as a system-group mod.
+    /// Nothing sets it, so no mod counts as a system-group mod.
     /// </summary>
     public ModCategory? CategoryGroupKind { get; set; }
 

@@ -122,7 +122,7 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
 
     public bool IsToggle => Option.Type == ModOptionType.Toggle;
 
-    public bool IsSelect => Option.Type == ModOptionType.Select;
+    public bool IsSelect => Option.Type == ModOptionType.SelectSingle;
 
     public bool HasBadge => Option.HasBadge;
 
@@ -165,9 +165,9 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
     {
         get
         {
-            if (Option.RiskLevel == ModRiskLevel.Safe)
+            if (Option.RiskLevel == ModRiskLevel.Low)
                 return "安";
-            if (Option.RiskLevel == ModRiskLevel.Caution)
+            if (Option.RiskLevel == ModRiskLevel.Moderate)
                 return "留";
             return "危";
         }
@@ -185,30 +185,30 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
     public string RowTooltip => $"{(Option.HasBadge ? $"{Option.Title}  [{Option.Badge}]" : Option.Title)}\n{(string.IsNullOrWhiteSpace(Option.Description) ? "这个选项的说明还没有补充。" : Option.Description)}{Environment.NewLine}{Option.RiskBadgeText}";
 
     public Brush RiskStripeBrush =>
-        Option.RiskLevel == ModRiskLevel.Safe
+        Option.RiskLevel == ModRiskLevel.Low
             ? SafeRiskStripeBrush
-            : Option.RiskLevel == ModRiskLevel.Caution
+            : Option.RiskLevel == ModRiskLevel.Moderate
                 ? CautionRiskStripeBrush
                 : DangerRiskStripeBrush;
 
     public Brush RiskBackground =>
-        Option.RiskLevel == ModRiskLevel.Safe
+        Option.RiskLevel == ModRiskLevel.Low
             ? SafeRiskBackground
-            : Option.RiskLevel == ModRiskLevel.Caution
+            : Option.RiskLevel == ModRiskLevel.Moderate
                 ? CautionRiskBackground
                 : DangerRiskBackground;
 
     public Brush RiskBorderBrush =>
-        Option.RiskLevel == ModRiskLevel.Safe
+        Option.RiskLevel == ModRiskLevel.Low
             ? SafeRiskBorderBrush
-            : Option.RiskLevel == ModRiskLevel.Caution
+            : Option.RiskLevel == ModRiskLevel.Moderate
                 ? CautionRiskBorderBrush
                 : DangerRiskBorderBrush;
 
     public Brush RiskForeground =>
-        Option.RiskLevel == ModRiskLevel.Safe
+        Option.RiskLevel == ModRiskLevel.Low
             ? SafeRiskForegroundBrush
-            : Option.RiskLevel == ModRiskLevel.Caution
+            : Option.RiskLevel == ModRiskLevel.Moderate
                 ? CautionRiskForegroundBrush
                 : DangerRiskForegroundBrush;
 

@@ -66,7 +66,7 @@ public partial class ModSelectPage : Page, IWizardPage
 
     private static void ApplyChoiceOptionState(IDictionary<string, ModOptionItem> byId, string id, string choiceId)
     {
-        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Select) return;
+        if (!byId.TryGetValue(id, out var opt) || opt.Type != ModOptionType.Choice) return;
         var choice = opt.Choices.FirstOrDefault(c => c.Id == choiceId);
         // An unknown choice id leaves the current selection unchanged.
         if (choice == null) return;

@@ -27,7 +27,7 @@ public partial class ModSelectPage : Page, IWizardPage
 	{
 		// A choice option with no selected id also falls back, so callers never get null or an
 		// empty id.
-		if (lookup.TryGetValue(optionId, out var option) && option.Type == ModOptionType.Select && !string.IsNullOrEmpty(option.SelectedChoiceId))
+		if (lookup.TryGetValue(optionId, out var option) && option.Type == ModOptionType.Choice && !string.IsNullOrEmpty(option.SelectedChoiceId))
 		{
 			return option.SelectedChoiceId;
 		}

@@ -53,7 +53,7 @@ namespace ModPackInstaller.Pages
             if (string.Equals(condition, "Caution可用", StringComparison.OrdinalIgnoreCase))
                 return option.RiskLevel == ModRiskLevel.Caution;
             if (string.Equals(condition, "Danger可用", StringComparison.OrdinalIgnoreCase))
-                return option.RiskLevel == ModRiskLevel.Forbidden;
+                return option.RiskLevel == ModRiskLevel.Danger;
             string? cat = option.Category;
             if (string.IsNullOrWhiteSpace(cat))
                 cat = "未分类";

@@ -75,7 +75,7 @@ public partial class ModSelectPage : Page, IWizardPage
     private void OnOptionCheckboxChecked(object sender, RoutedEventArgs e)
     {
         if (GetRowModel(sender) is { } row)
-            EtRUKnZ9(BbNbbj, true);
+            ResetOption(row.Option);
     }
 
     private void OnResetSingleOption(object sender, RoutedEventArgs e)

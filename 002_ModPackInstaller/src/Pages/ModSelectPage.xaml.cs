@@ -64,7 +64,12 @@ public partial class ModSelectPage : Page, IWizardPage
     private long ZVDqnjQqTt7;
     private bool CxdBGqe2u;
     private bool _isRefreshing;
-    private bool _isApplyingPreset, _suppressModOptionsEvents, _settingPresetSelection, _syncingSelection, _suppressOptionValueChanged, _loading;
+    private bool _isApplyingPreset;
+    private bool _suppressModOptionsEvents;
+    private bool _settingPresetSelection;
+    private bool _syncingSelection;
+    private bool _suppressOptionValueChanged;
+    private bool _loading;
     private Button? _presetFolderButton;
 
     private List<ModListItemViewModel> tb_Qs7Ljj7h => _allMods;

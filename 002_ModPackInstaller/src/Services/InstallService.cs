@@ -246,6 +246,5 @@ namespace ModPackInstaller.Services
     }
 }
 
-namespace ModPackInstaller.Models { }
 namespace ModPackInstaller.Dialogs { }
 namespace ModPackInstaller.Services.Internal { }

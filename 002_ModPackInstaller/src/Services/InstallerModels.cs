@@ -48,7 +48,6 @@ public enum ModOptionType
     Select,
     Choice = Select,
     SelectSingle = Select,
-    SingleChoice = Select,
     Factory = Toggle
 }
 

@@ -37,4 +37,10 @@ public static partial class ModOptionsLoader
         ["CharActiveActiveAlpha"] = (ModRiskLevel.Medium, "ModRisk.CharActiveActiveAlpha"),
         ["CharActiveActiveMax"] = (ModRiskLevel.Low, "ModRisk.CharActiveActiveMax"),
     };
+
+    /// <summary>
+    /// Shared result for a sync that found nothing: no files read, no options matched. Being a
+    /// record, it compares equal to any other new(false, 0, 0).
+    /// </summary>
+    private static readonly InstalledSettingsSyncResult UnchangedSyncResult = new(false, 0, 0);
 }

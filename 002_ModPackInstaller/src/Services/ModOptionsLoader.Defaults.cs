@@ -1,8 +1,8 @@
 namespace ModPackInstaller.Services;
 
 /// <summary>
-/// Names used by LoadModPackDefaults. Their values are absent from the first commit; those are left
-/// empty, so their candidate paths and swaps do nothing. The version placeholder is the one action
+/// Names used by LoadModPackDefaults. Their values are unknown and left empty, so their candidate
+/// paths and swaps do nothing. The version placeholder is the one action
 /// targets use elsewhere (ModOptionSchemaValidator.ResolvePayloadJsonTarget).
 /// </summary>
 public static partial class ModOptionsLoader
