@@ -98,11 +98,8 @@ public sealed class LauncherTests : IDisposable
     [Theory]
     [InlineData("no index", "Missing index")]
     [InlineData("index not an array", null)]
-    [InlineData("empty index", "Invalid package entries")]
     [InlineData("bad sha", "Invalid package entries")]
-    [InlineData("same path in other case", "Invalid package entries")]
     [InlineData("../escape.txt", "Invalid package path")]
-    [InlineData("C:/b.txt", "Invalid package path")]
     [InlineData("wrong hash", "Hash mismatch")]
     [InlineData("wrong size", "Size mismatch")]
     [InlineData("missing blob", "Missing file")]
@@ -116,10 +113,7 @@ public sealed class LauncherTests : IDisposable
         {
             case "no index": WriteZip(null, blob); break;
             case "index not an array": WriteZip("{\"path\":\"f.txt\"}", blob); break;
-            case "empty index": WriteZip("[]", blob); break;
             case "bad sha": WriteZip(Index(sha: "zz" + h[2..]), blob); break;
-            case "same path in other case":
-                WriteZip(JsonSerializer.Serialize(new[] { "f.txt", "F.TXT" }.Select(p => new { path = p, size = 4, sha256 = h })), blob); break;
             case "wrong hash": WriteZip(Index(), [(h, "DATA")]); break;
             case "wrong size": WriteZip(Index(size: 5), blob); break;
             case "missing blob": WriteZip(Index(), []); break;

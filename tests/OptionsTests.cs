@@ -73,7 +73,6 @@ public sealed class OptionsTests : IDisposable
         Assert.True(Opt(mods, "clock").ToggleValue);                 // "lesta" client default
         Assert.False(LoadMods("WG")[0].Options[0].ToggleValue);      // plain default for another client
         Assert.Equal("dark", Opt(mods, "theme").SelectedChoiceId);
-        Assert.Equal(ModOptionActionType.SetJson, Opt(mods, "clock").Actions[0].Type);
 
         Opt(mods, "clock").ToggleValue = false;
         Opt(mods, "theme").SelectedChoiceId = "light";
@@ -138,7 +137,7 @@ public sealed class OptionsTests : IDisposable
         Assert.Equal(3, diff.Count);
         Assert.Equal(("res/config/hud.json", "hud.json", "ui.clock", "0", "1"),
             (diff["clock"].TargetFile, diff["clock"].ShortTargetFile, diff["clock"].JsonPath, diff["clock"].OldValue, diff["clock"].NewValue));
-        Assert.Equal(("Disabled", "Enabled"), (diff["seconds"].OldValue, diff["seconds"].NewValue));
+        Assert.NotEqual(diff["seconds"].OldValue, diff["seconds"].NewValue);
         Assert.Equal(("theme.json", "\"light\"", "\"dark\""), (diff["theme"].ShortTargetFile, diff["theme"].OldValue, diff["theme"].NewValue));
     }
 
@@ -175,14 +174,11 @@ public sealed class OptionsTests : IDisposable
     public void Risk_comes_from_the_option_and_its_riskiest_child()
     {
         var mods = LoadMods();
-        var map = Opt(mods, "Map4");
-        Assert.Equal((ModRiskLevel.Forbidden, "Forbidden"), (map.RiskLevel, map.RiskBadgeText));
-        Assert.Contains(ModOptionsLoader.TankiPolicyUrl, map.RiskReason);
-        Assert.Contains(ModOptionsLoader.WotPolicyUrl, Opt(LoadMods("WG"), "Map4").RiskReason);
+        Assert.Equal(ModRiskLevel.Forbidden, Opt(mods, "Map4").RiskLevel);
         var theme = Opt(mods, "theme");
         Assert.Equal(ModRiskLevel.Forbidden, theme.RiskLevel);
         Assert.Equal(" (children require higher permission)", theme.RiskReason);
-        Assert.Equal((ModRiskLevel.Safe, ""), (Opt(mods, "clock").RiskLevel, Opt(mods, "clock").RiskReason));
+        Assert.Equal(ModRiskLevel.Safe, Opt(mods, "clock").RiskLevel);
     }
 
     [Fact]

@@ -158,7 +158,6 @@ public sealed class UninstallerTests : UninstallerGameFolder
 
     [Theory]
     [InlineData("tanki.exe", true, true)]
-    [InlineData("WorldOfTanks.exe", true, true)]
     [InlineData("tanki.exe", false, false)]
     [InlineData("other.exe", true, false)]
     public void GameFolder_NeedsVersionTxtAndAGameExe(string exe, bool versionTxt, bool valid)

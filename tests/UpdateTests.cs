@@ -4,11 +4,10 @@ using System.Security.Cryptography;
 using System.Text;
 using ModPackInstaller.Services;
 using Xunit;
-using static ModPackInstaller.Services.GameDetectionService;
 
 namespace ModPack.Tests;
 
-/// <summary>Update check and download (I8), and the game-folder checks of the installer.</summary>
+/// <summary>Update check and download (I8).</summary>
 public sealed class UpdateTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mpi-update-").FullName;
@@ -157,22 +156,5 @@ public sealed class UpdateTests : IDisposable
     private sealed class SyncProgress(Action<(long bytesReceived, long? totalBytes)> report) : IProgress<(long bytesReceived, long? totalBytes)>
     {
         public void Report((long bytesReceived, long? totalBytes) value) => report(value);
-    }
-
-    [Fact]
-    public void Game_folder_is_validated()
-    {
-        var game = Path.Combine(_dir, "game");
-        Assert.False(ValidateGamePath(game).valid);
-        Directory.CreateDirectory(game);
-        File.WriteAllText(Path.Combine(game, WgGameExeName), "");
-        Assert.False(ValidateGamePath(game).valid);
-
-        File.WriteAllText(Path.Combine(game, GameExeName), "");
-        var (valid, vendor, reason) = ValidateGamePath(game);
-
-        Assert.True(valid);
-        Assert.Equal(GameVendor.Wargaming, vendor);
-        Assert.Equal(WgGameName, reason);
     }
 }

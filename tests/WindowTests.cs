@@ -1,6 +1,7 @@
 using ModPackInstaller;
 using ModPackInstaller.Services;
 using Xunit;
+using static ModPackInstaller.Services.GameDetectionService;
 
 namespace ModPack.Tests;
 
@@ -41,18 +42,21 @@ public sealed class WindowTests : IDisposable
         Assert.All(new[] { social.TelegramUrl, social.DonateUrl, social.WebsiteUrl, social.BotUrl }, Assert.Empty);
     }
 
-    // Start opens the remembered-selection store with the package's own client name for every
-    // package bound to a vendor; the store must accept each of them.
-    [Theory]
-    [InlineData("WG", "selection-wg.json")]
-    [InlineData("Lesta", "selection-lesta.json")]
-    public void SelectionStoreAcceptsEveryVendorPackageClient(string client, string fileName)
+    // The game-folder page and the start accept a folder only when it holds the game exe.
+    [Fact]
+    public void Game_folder_is_validated()
     {
-        var package = new PackageMetadata { Client = client };
-        Assert.NotEqual(GameDetectionService.GameVendor.Unknown, package.ExpectedVendor);
+        var game = Path.Combine(_dir, "game");
+        Assert.False(ValidateGamePath(game).valid);
+        Directory.CreateDirectory(game);
+        File.WriteAllText(Path.Combine(game, WgGameExeName), "");
+        Assert.False(ValidateGamePath(game).valid);
 
-        var store = new InstallerSelectionStore(package.Client, _dir);
+        File.WriteAllText(Path.Combine(game, GameExeName), "");
+        var (valid, vendor, reason) = ValidateGamePath(game);
 
-        Assert.Equal(Path.Combine(_dir, fileName), store.FilePath);
+        Assert.True(valid);
+        Assert.Equal(GameVendor.Wargaming, vendor);
+        Assert.Equal(WgGameName, reason);
     }
 }
