@@ -155,12 +155,12 @@ public static class GameDetectionService
 
         if (ValidateGamePath(path))
         {
-            // When both executables exist, the "tanki.exe" name is recorded.
-            var exeName = File.Exists(Path.Combine(path, GameExeName))
-                ? GameExeName
-                : WgGameExeName;
+            // When both executables exist, the "tanki.exe" game's name is recorded.
+            var displayName = File.Exists(Path.Combine(path, GameExeName))
+                ? LestaGameName
+                : WgGameName;
 
-            results.Add(new GameInstall(path, exeName));
+            results.Add(new GameInstall(path, displayName));
         }
     }
 

@@ -642,11 +642,12 @@ public class ModUninstallService
         }
 
         // Trailing separators are trimmed so the equality and prefix checks below compare against
-        // one canonical form of the root.
+        // one canonical form of the root. The path is combined with the untrimmed folder, so a
+        // drive root stays "D:\" and does not become the drive-relative "D:".
         string gameRoot = _gameDir
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-        string fullPath = Path.GetFullPath(Path.Combine(gameRoot, normalized));
+        string fullPath = Path.GetFullPath(Path.Combine(_gameDir, normalized));
 
         // A path that resolves to the root itself (for example ".") is returned rather than
         // rejected; callers that delete files only act when File.Exists is true, so the root
@@ -809,10 +810,16 @@ public class ModUninstallService
             if (Directory.EnumerateFileSystemEntries(fullPath).Any())
                 break;
 
-            // A non-recursive delete throws if the folder filled up again since the emptiness
-            // check; the caller's catch then records the file as failed even though it was
-            // deleted.
-            Directory.Delete(fullPath, recursive: false);
+            // A folder that cannot be removed (it filled up again since the emptiness check, or
+            // another process holds it) ends the walk; the file itself was deleted.
+            try
+            {
+                Directory.Delete(fullPath, recursive: false);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                break;
+            }
 
             parentDirectory = Path.GetDirectoryName(fullPath);
         }
