@@ -249,12 +249,13 @@ public sealed class InstallTests : IDisposable
 
     // I1: metadata.json names a three-part game version; the payload's version folders have four.
     [Theory]
-    [InlineData("1.2.3", 0)]
-    [InlineData("1.2.4", 1)]
-    public void PackageMetadata_LoadsAndMatchesThePayloadVersion(string gameVersion, int errors)
+    [InlineData("1.2.3", "WG", 0)]
+    [InlineData("1.2.4", "WG", 1)]
+    [InlineData("1.2.3", "Any", 0)] // a package for any client
+    public void PackageMetadata_LoadsAndMatchesThePayloadVersion(string gameVersion, string client, int errors)
     {
         var path = Path.Combine(root, "metadata.json");
-        File.WriteAllText(path, $$"""{ "SchemaVersion": 1, "Product": "WoTM", "Client": "WG", "GameVersion": "{{gameVersion}}", "PayloadFlavor": "client" }""");
+        File.WriteAllText(path, $$"""{ "SchemaVersion": 1, "Product": "WoTM", "Client": "{{client}}", "GameVersion": "{{gameVersion}}", "PayloadFlavor": "client" }""");
         Put(Payload, $"SeasonalPackData/{Ver}/x_win.pyd", "pyd");
         Put(Payload, "DLLMod.dll", "dll");
 

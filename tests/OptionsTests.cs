@@ -58,6 +58,8 @@ public sealed class OptionsTests : IDisposable
         Directory.CreateDirectory(Path.Combine(game, "res", "config"));
         Directory.CreateDirectory(Path.Combine(game, "res", "ui"));
         Directory.CreateDirectory(Path.Combine(game, "res", "1.2.3.4"));
+        Directory.CreateDirectory(Path.Combine(game, "3")); // folders named as parts of the version, no Version
+        Directory.CreateDirectory(Path.Combine(game, "4"));
         File.WriteAllText(Path.Combine(game, "res", "config", "hud.json"), """{ "ui": { "clock": 0 } }""");
         File.WriteAllText(Path.Combine(game, "res", "ui", "hud.json"), """{ "ui": { "seconds": false } }"""); // same name, other folder
         File.WriteAllText(Path.Combine(game, "res", "1.2.3.4", "theme.json"), """{ "theme": { "name": "light" } }""");

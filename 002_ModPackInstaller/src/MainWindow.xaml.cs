@@ -305,6 +305,7 @@ namespace ModPackInstaller
             ModOptionsPath = selectedModOptionsPath;
             Mods = selectedMods;
             SelectedMods = new List<ModItem>();
+            QuickInstallRecommended = false;
             // Cleared so the mod selection page is rebuilt against the new mod list instead of
             // showing the old package's items.
             modSelectPage = null!;

@@ -53,7 +53,7 @@ public partial class ModSelectPage : Page, IWizardPage
         var hasMrl         = IsOptionEnabled(lookup, "MRL", true);
 
         TbHudPresetTag.Text = hasShaytan
-            ? "LIVE Presets" + presetTag
+            ? "LIVE Presets: " + presetTag
             : "❌ No Presets";
 
         UpdateHudStatusBadge(HudChipShaytan, TbHudShaytanState, hasShaytan, hasShaytan ? "Active" : "Off",

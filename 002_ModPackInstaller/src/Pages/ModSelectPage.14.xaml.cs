@@ -147,7 +147,7 @@ namespace ModPackInstaller.Pages
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LoadMainWindowState(object sender, RoutedEventArgs e)
         {
-            // Every option is turned on by default, then persisted straight away.
+            // The All button: switches on every install setting, then pushes them to the main window.
             CbDeployUninstaller.IsChecked = true;
             CbSaveLogsToGame.IsChecked = true;
             CbBackupConfigs.IsChecked = true;

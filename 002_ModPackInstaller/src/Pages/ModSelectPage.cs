@@ -43,9 +43,8 @@ namespace ModPackInstaller.Pages
                 SetOption(lookup, "13. Rey Dau Re-Texture (HD)", false);
                 SetOption(lookup, "14. Jyuratodos Re-Texture (4K) [BEAUTIFICATION]", true);
                 SetOption(lookup, "15. Jyuratodos Re-Texture (HD)", true);
-                // This entry assigns a value instead of toggling, so the named option receives the
-                // second string rather than true or false.
-                SetOptionValue(lookup, "16. Completely Remove Item Weight", "17. Damage Overhaul v2.16");
+                SetOption(lookup, "16. Completely Remove Item Weight", false);
+                SetOption(lookup, "17. Damage Overhaul v2.16", false);
                 SetOption(lookup, "18. Low HP Threshold", false);
                 SetOption(lookup, "19. Improve Intensify Actions", false);
                 SetOption(lookup, "20. QOL Improvements", false);

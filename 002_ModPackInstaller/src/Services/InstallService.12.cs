@@ -80,8 +80,9 @@ public partial class InstallService
         // match.
         var noBackslashes = url.Replace('\\', '/');
         // Matches names ending, for example, in "-64-latency.zip" or "-32-bandwidth-unpurged.zip",
-        // ignoring case. Group 1 is the architecture and group 2 the variant.
-        var match = Regex.Match(noBackslashes, @".*-(64|32)-(latency|bandwidth)(?:-unpurged)?\.zip$", RegexOptions.IgnoreCase);
+        // ignoring case. The match stays within the last segment, so it is the file name; group 1
+        // is the architecture and group 2 the variant.
+        var match = Regex.Match(noBackslashes, @"[^/]*-(64|32)-(latency|bandwidth)(?:-unpurged)?\.zip$", RegexOptions.IgnoreCase);
 
         architecture = match.Success ? match.Groups[1].Value : "";
         variant = match.Success ? match.Groups[2].Value : "";

@@ -34,7 +34,7 @@ public partial class InstallService
 				continue;
 
 			movedCopiedPaths.Add(match.Groups[1].Value + "|" + match.Groups[2].Value);
-			skippedAssetPaths.Add(match.Groups[0].Value);
+			skippedAssetPaths.Add(Path.Combine(match.Groups[1].Value, match.Groups[2].Value));
 		}
 
 		// One stamp per call, so every move and copy below lands under the same backup folder; the
@@ -49,7 +49,7 @@ public partial class InstallService
 
 			var mirrorRoot = ResolveInsideRoot(
 				bepInExRoot,
-				Path.Combine(folderName, relativePath, "test_u", "somlwb", "gui", "test_folder"),
+				Path.Combine("BepInEx", folderName, relativePath, "test_u", "somlwb", "gui", "test_folder"),
 				"mirror root");
 			var oppositeManaged = Path.Combine(mirrorRoot, "VehicleManager");
 			var mirroredManaged = Path.Combine(mirrorRoot, "test_assets");

@@ -112,13 +112,13 @@ public partial class InstallService
                         {
                             var bytes = File.ReadAllBytes(item.SourcePath);
                             // Add 会在队列满时阻塞生产者（自动流量控制）
-                            queue.Add((item, bytes, null));
+                            queue.Add((item, bytes, null), ct);
                         }
                         catch (Exception e)
                         {
                             // A read failure is still queued, so the single writer turns it into a
                             // warning. Reader threads never touch the shared lists.
-                            queue.Add((item, null, e));
+                            queue.Add((item, null, e), ct);
                         }
                     }
                 }, ct)).ToArray();

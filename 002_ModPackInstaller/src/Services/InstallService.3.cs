@@ -77,7 +77,7 @@ public partial class InstallService
                         if (key is not null && Regex.IsMatch(key, @"^[A-Z0-9]{4}$"))
                         {
                             string targetFile = Path.Combine(dcRoot, "BepInEx/plugins/The Stable/StableKeyValues.json");
-                            transaction?.EnsureDirectory(newTargetLocation);
+                            transaction?.EnsureDirectory(Path.GetDirectoryName(newTargetLocation)!);
                             transaction?.CaptureFile(targetFile);
                             // Writes {"value":"AB12"} for a code of AB12.
                             File.WriteAllText(targetFile,

@@ -157,7 +157,7 @@ namespace ModPackInstaller.Services
                 foreach (var folder in Directory.EnumerateDirectories(folderPath))
                 {
                     var dir = Path.GetFileName(folder);
-                    if (!Regex.IsMatch(dir, @"^[^ \.]*$"))
+                    if (!Regex.IsMatch(dir, @"^[^ ]*$"))
                     {
                         continue;
                     }

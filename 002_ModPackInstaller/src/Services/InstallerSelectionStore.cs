@@ -125,8 +125,9 @@ public sealed class InstallerSelectionStore
         var modules = (JsonObject)JsonNode.Parse(snapshot.ProfileJson)!["mods"]!;
         var pending = new HashSet<string>(snapshot.PendingOptionIds, StringComparer.OrdinalIgnoreCase);
         var comparableModules = new JsonObject();
-        // Only modules not read from the game, or with a pending option edit, are re-applied from
-        // the snapshot, so values the game already holds are not overwritten by older saved ones.
+        // The profile lists option ids flat under "mods". Only options not read from the game, or
+        // with a pending edit, are re-applied from the snapshot, so values the game already holds
+        // are not overwritten by older saved ones.
         foreach (var kv in modules)
             if (!readFromGame.Contains(kv.Key) || pending.Contains(kv.Key))
                 comparableModules[kv.Key] = kv.Value?.DeepClone();

@@ -44,6 +44,7 @@ namespace ModPackInstaller.Services
                     NotifyPropertyChanged();
                     NotifyPropertyChanged(nameof(IsDirty));
                     NotifyPropertyChanged(nameof(IsFactoryModified));
+                    NotifyPropertyChanged(nameof(CurrentValueAsString));
                     NotifyPropertyChanged(nameof(CurrentValueDisplay));
                 }
             }

@@ -88,11 +88,11 @@ namespace ModPackInstaller.Services
                 {
                     // Only folders whose names occur inside detectedVersion are kept, and they are
                     // tried newest first. A kept name that does not parse as a Version after '-'
-                    // becomes '.' throws here, outside the try below.
+                    // becomes '.' is tried last.
                     List<string> versionFolders = Directory.EnumerateDirectories(versionsDirectory)
                         .Select(Path.GetFileName)
                         .Where(name => detectedVersion != null && detectedVersion.Contains(name))
-                        .OrderByDescending(name => new Version(name.Replace("-", ".")))
+                        .OrderByDescending(name => Version.TryParse(name.Replace("-", "."), out var version) ? version : null)
                         .ToList();
                     foreach (string item in versionFolders)
                     {

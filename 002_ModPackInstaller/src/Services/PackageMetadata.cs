@@ -90,11 +90,6 @@ public sealed class PackageMetadata
             && !string.Equals(meta.Client, "Any", System.StringComparison.Ordinal))
             throw new InvalidDataException("metadata.json: unexpected Client=" + meta.Client + ".");
 
-        // A package that passes the test above with Client="Any" still stops here, so Load never
-        // returns metadata with an Unknown vendor.
-        if (meta.ExpectedVendor == GameDetectionService.GameVendor.Unknown)
-            throw new InvalidDataException("metadata.json: package does not name a game client.");
-
         if (meta.ExpectedVendor != GameDetectionService.GameVendor.Unknown
             && (string.IsNullOrWhiteSpace(meta.GameVersion)
                 || meta.GameVersion.Split('.').Length != 3
