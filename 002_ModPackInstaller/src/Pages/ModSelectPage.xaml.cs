@@ -264,7 +264,6 @@ public partial class ModSelectPage : Page, IWizardPage
     private static void SetModOptionCheckbox(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
     private static void SetCheckBoxFromLookup(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
     private static void SetOptionByName(IDictionary<string, ModOptionItem> lookup, string id, bool value) => ApplySelectOptionState(lookup, id, value);
-    private static void SetOptionValue(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
     private static void SetModOptionValue(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
     private static void SetDirectComboSelection(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
     private static void SelectChoiceByName(IDictionary<string, ModOptionItem> lookup, string id, string choiceId) => ApplyChoiceOptionState(lookup, id, choiceId);
