@@ -44,7 +44,7 @@ public static class Program
 
         var logBuilder = new StringBuilder();
         logBuilder.AppendLine($"=== ModPack Uninstaller CLI Log - {DateTime.Now:yyyy-MM-dd HH:mm:ss} ===");
-        logBuilder.AppendLine($"Mode: Console (--mods)");
+        logBuilder.AppendLine("Mode: Console (--mods)");
         logBuilder.AppendLine($"Requested mods: {string.Join(", ", modNames)}");
 
         // Stays null until the service is built, so errors raised before that reach only the
@@ -113,7 +113,6 @@ public static class Program
                 .Select(name => installedMods.FirstOrDefault(m =>
                     string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)))
                 .Where(m => m != null)
-                .Select(m => m!)
                 .ToList();
 
             // Only a total miss is an error; a partial match goes ahead with the mods that were

@@ -2,7 +2,7 @@ using System.IO;
 
 namespace ModPackUninstaller.Services;
 
-public static partial class UninstallerPathResolver
+public static class UninstallerPathResolver
 {
     public static string ResolveGameRoot(string baseDirectory)
     {
