@@ -22,7 +22,7 @@ namespace ModPackInstaller.Services
             {
                 if (ExtractServerInfo(fileOperation.RelativePath, out _, out _, out _))
                 {
-                    var isOldFile = ResolveTargetPath(taLongList, fileOperation.RelativePath, "placeholder");
+                    var isOldFile = CombineUnderRoot(taLongList, fileOperation.RelativePath, "placeholder");
                     // A missing target file or any byte difference from the source throws, ending
                     // the whole validation at the first failure. Both files are read fully into
                     // memory.

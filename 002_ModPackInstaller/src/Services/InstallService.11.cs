@@ -27,7 +27,7 @@ namespace ModPackInstaller.Services
                     return new PathCandidate(alternatePath, "<source-2>");
                 }
             }
-            resolved = FindFile(rootPath, primaryHint, secondaryHint, fileName);
+            resolved = ResolveGuiFile(rootPath, primaryHint, secondaryHint, fileName);
             if (resolved != null)
             {
                 return resolved;
@@ -36,7 +36,7 @@ namespace ModPackInstaller.Services
             // search for its own name found nothing.
             if (string.Equals(fileName, "<file-name-2>", StringComparison.OrdinalIgnoreCase))
             {
-                return FindFile(rootPath, primaryHint, secondaryHint, "<file-name-3>");
+                return ResolveGuiFile(rootPath, primaryHint, secondaryHint, "<file-name-3>");
             }
             return null;
         }

@@ -49,7 +49,7 @@ public partial class InstallService
 
     private InstallManifest? LoadModifypieManifest(string gameRoot, ICollection<string> warnings, string logPath)
     {
-        var manifestPath = ResolvePathUnderRoot(gameRoot, Path.Combine("Pie Manager", "ModifyPie.json"), "ModifyPie.json");
+        var manifestPath = CombineUnderRoot(gameRoot, Path.Combine("Pie Manager", "ModifyPie.json"), "ModifyPie.json");
         if (!File.Exists(manifestPath)) return null;
         // A malformed manifest is reported as a warning and treated as absent, so no stale files
         // are removed.
@@ -58,7 +58,7 @@ public partial class InstallService
         {
             var error = "Failed to load ModifyPie.json: " + ex.Message;
             warnings.Add(error);
-            AppendLog(logPath, "Failed: " + error);
+            AppendLogLine(logPath, "Failed: " + error);
             return null;
         }
     }
@@ -75,14 +75,14 @@ public partial class InstallService
             // excluded prefix, and it passes the relative-path check.
             if (!keptFiles.Contains(relativePath) && !HasRequiredPrefix(relativePath) && IsSafeRelativePath(relativePath))
             {
-                var fullPath = ResolvePathUnderRoot(gameRoot, relativePath, "managed file");
+                var fullPath = CombineUnderRoot(gameRoot, relativePath, "managed file");
                 if (File.Exists(fullPath))
                 {
                     // The file is captured in the transaction before deletion so it can be
                     // restored if the install rolls back.
                     transaction.CaptureFile(fullPath);
                     File.Delete(fullPath);
-                    AppendLog(logPath, "Removed managed file: " + relativePath);
+                    AppendLogLine(logPath, "Removed managed file: " + relativePath);
                 }
             }
         }

@@ -47,7 +47,7 @@ public partial class InstallService
 			var folderName = parts[0];
 			var relativePath = parts[1];
 
-			var mirrorRoot = ResolveInsideRoot(
+			var mirrorRoot = CombineUnderRoot(
 				bepInExRoot,
 				Path.Combine("BepInEx", folderName, relativePath, "test_u", "somlwb", "gui", "test_folder"),
 				"mirror root");
@@ -58,10 +58,10 @@ public partial class InstallService
 			if (Directory.Exists(oppositeManaged) && Directory.Exists(mirroredManaged))
 			{
 				var relativeTarget = Path.Combine("BepInEx", "patchers", stamp, folderName, relativePath, "test_folder");
-				var assetTarget = ResolveInsideRoot(bepInExRoot, relativeTarget, "asset target");
+				var assetTarget = CombineUnderRoot(bepInExRoot, relativeTarget, "asset target");
 
 				transaction.MoveDirectory(mirroredManaged, assetTarget);
-				WriteLog(logPath, $"Moved mirrored assets from {folderName}\\{relativePath} to {assetTarget}");
+				AppendLogLine(logPath, $"Moved mirrored assets from {folderName}\\{relativePath} to {assetTarget}");
 			}
 		}
 
@@ -71,7 +71,7 @@ public partial class InstallService
 				continue;
 
 			var candidatePaths = new List<string>();
-			foreach (var assetName in GuiAssetNames)
+			foreach (var assetName in SecondaryNameList)
 			{
 				candidatePaths.Add(Path.Combine("BepInEx", assetPath, "test_u", "somlwb", "gui", "test_folder", assetName));
 			}
@@ -83,12 +83,12 @@ public partial class InstallService
 				if (destinationPaths.Contains(relativeCopyPath))
 					continue;
 
-				var mirroredMovesCopiesPath = ResolveInsideRoot(bepInExRoot, relativeCopyPath, "mirrored file");
+				var mirroredMovesCopiesPath = CombineUnderRoot(bepInExRoot, relativeCopyPath, "mirrored file");
 				if (!File.Exists(mirroredMovesCopiesPath))
 					continue;
 
 				var backupRelativePath = Path.Combine("BepInEx", "patchers", stamp, relativeCopyPath);
-				var destinationPath = ResolveInsideRoot(bepInExRoot, backupRelativePath, "backup target");
+				var destinationPath = CombineUnderRoot(bepInExRoot, backupRelativePath, "backup target");
 
 				// Both files are captured before copying and deleting, so rollback can restore the
 				// source and any earlier file at the target.
@@ -100,7 +100,7 @@ public partial class InstallService
 				File.Copy(mirroredMovesCopiesPath, destinationPath, overwrite: true);
 				File.Delete(mirroredMovesCopiesPath);
 
-				WriteLog(logPath, "Copied mirrored " + relativeCopyPath + " into " + destinationPath);
+				AppendLogLine(logPath, "Copied mirrored " + relativeCopyPath + " into " + destinationPath);
 			}
 		}
 	}

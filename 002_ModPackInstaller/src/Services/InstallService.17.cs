@@ -78,16 +78,16 @@ public partial class InstallService
     /// Writes the installed-mods manifest that lists the files of each mod, in the format the
     /// uninstaller reads.
     /// </summary>
-    /// <param name="versionPath">Game installation root that holds the manifest folder.</param>
+    /// <param name="gameRoot">Game installation root that holds the manifest folder.</param>
     /// <param name="modFiles">Relative game files keyed by mod id.</param>
     /// <param name="modNames">Mod titles keyed by mod id; a key without a title keeps its id.</param>
     /// <param name="transaction">Transaction used to track changes for rollback.</param>
-    private void WriteBackupManifest(string versionPath, IDictionary<string, HashSet<string>> modFiles, IDictionary<string, string> modNames, InstallTransaction transaction)
+    private void WriteInstalledManifest(string gameRoot, IDictionary<string, HashSet<string>> modFiles, IDictionary<string, string> modNames, InstallTransaction transaction)
     {
-        string backupVersionDir = CombineUnderRoot(versionPath, InstallerPaths.MetadataFolderName, string.Intern("PLACEHOLDER_BACKUP_FOLDER"));
-        transaction.EnsureDirectory(backupVersionDir);
+        string metadataDir = CombineUnderRoot(gameRoot, InstallerPaths.MetadataFolderName, string.Intern("PLACEHOLDER_BACKUP_FOLDER"));
+        transaction.EnsureDirectory(metadataDir);
 
-        string metaPath = Path.Combine(backupVersionDir, InstallerPaths.InstalledModsManifestFileName);
+        string metaPath = Path.Combine(metadataDir, InstallerPaths.InstalledModsManifestFileName);
         // The existing metadata file is captured before it is overwritten so a rollback can
         // restore it.
         transaction.CaptureFile(metaPath);
@@ -168,7 +168,7 @@ public partial class InstallService
     /// <param name="path">Directory path to delete.</param>
     /// <param name="logPath">Log file path.</param>
     /// <param name="displayPath">Folder text written to the log.</param>
-    private void TryDeleteCreatedDirectory(string path, string logPath, string displayPath)
+    private void TryDeleteDirectory(string path, string logPath, string displayPath)
     {
         if (!Directory.Exists(path))
         {
@@ -180,11 +180,11 @@ public partial class InstallService
         try
         {
             Directory.Delete(path, recursive: true);
-            AppendToLog(logPath, string.Intern("  Removed created folder: ") + displayPath);
+            AppendLogLine(logPath, string.Intern("  Removed created folder: ") + displayPath);
         }
         catch (Exception ex)
         {
-            AppendToLog(logPath, string.Intern("  Failed to clean created folder: ") + displayPath + string.Intern(" - ") + ex.Message);
+            AppendLogLine(logPath, string.Intern("  Failed to clean created folder: ") + displayPath + string.Intern(" - ") + ex.Message);
         }
     }
 }

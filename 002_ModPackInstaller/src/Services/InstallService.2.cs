@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
-using ModPackInstaller.Dialogs;
 
 namespace ModPackInstaller.Services;
 
@@ -32,12 +31,12 @@ public partial class InstallService
                     // wildcard path below.
                     if (!normalized.Contains(Path.DirectorySeparatorChar) && !normalized.Contains("\\"))
                     {
-                        string pluginsPath = FindPath(
-                            LYii3Qg,
+                        string pluginsPath = CombineUnderRoot(
+                            ModRepositoryPath,
                             normalized,
                             $"{Path.DirectorySeparatorChar}{PluginsFolder}{Path.DirectorySeparatorChar}"
                         );
-                        string relativePath = Path.GetRelativePath(Path.GetFullPath(LYii3Qg), pluginsPath);
+                        string relativePath = Path.GetRelativePath(Path.GetFullPath(ModRepositoryPath), pluginsPath);
 
                         if (File.Exists(pluginsPath))
                         {
@@ -47,10 +46,10 @@ public partial class InstallService
                         {
                             foreach (var f in Directory.EnumerateFiles(pluginsPath, "*", SearchOption.AllDirectories))
                             {
-                                var rel = Path.GetRelativePath(Path.GetFullPath(LYii3Qg), f);
+                                var rel = Path.GetRelativePath(Path.GetFullPath(ModRepositoryPath), f);
                                 // The return value is discarded. The call runs only for any
                                 // exception it raises, which turns this entry into a warning.
-                                FindPath(LYii3Qg, rel, PluginsFileAnchor);
+                                CombineUnderRoot(ModRepositoryPath, rel, PluginsFileDescription);
                                 tasks.Add(new ModFileEntry(f, rel, mod.Id, mod.Title, new FileInfo(f).Length));
                             }
                         }
@@ -72,8 +71,8 @@ public partial class InstallService
                     }
 
                     string absGameDir = !string.IsNullOrWhiteSpace(rawGameDir)
-                        ? FindPath(LYii3Qg, rawGameDir, GameDirectoryPattern)
-                        : Path.GetFullPath(LYii3Qg);
+                        ? CombineUnderRoot(ModRepositoryPath, rawGameDir, GameDirectoryDescription)
+                        : Path.GetFullPath(ModRepositoryPath);
 
                     // Check if the mod pack contains a directory path that doesn't exist in the install path
                     if (!Directory.Exists(absGameDir))
@@ -95,11 +94,11 @@ public partial class InstallService
                         if (rx.IsMatch(rel))
                         {
                             any = true;
-                            var relFromGame = Path.GetRelativePath(Path.GetFullPath(LYii3Qg), file);
+                            var relFromGame = Path.GetRelativePath(Path.GetFullPath(ModRepositoryPath), file);
                             
                             // This call also runs only for its exceptions. An exception here drops
                             // the rest of this entry's matches, though tasks already added stay.
-                            FindPath(LYii3Qg, relFromGame, GameFileAnchor);
+                            CombineUnderRoot(ModRepositoryPath, relFromGame, GameFileDescription);
                             tasks.Add(new ModFileEntry(file, relFromGame, mod.Id, mod.Title, new FileInfo(file).Length));
                         }
                     }

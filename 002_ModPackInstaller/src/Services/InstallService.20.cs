@@ -45,14 +45,14 @@ public partial class InstallService
 
         // 初始化日志（提前写入，确保即使回滚也能看到日志）
         var logPath = CreateLogPath(gamePath, saveLogsToGameFolder);
-        Log(logPath, $"[INSTALL START] Repo: {ModRepositoryPath}");
-        Log(logPath, $"[PLAN] Files planned: {plan.Count}");
-        Log(logPath, $"[SCHEMA VALIDATION] actions={schemaValidation.ActionsChecked}, errors={schemaValidation.Errors.Count}");
+        AppendLogLine(logPath, $"[INSTALL START] Repo: {ModRepositoryPath}");
+        AppendLogLine(logPath, $"[PLAN] Files planned: {plan.Count}");
+        AppendLogLine(logPath, $"[SCHEMA VALIDATION] actions={schemaValidation.ActionsChecked}, errors={schemaValidation.Errors.Count}");
 
         // 如果有错误，停止安装
         if (errors.Count > 0)
         {
-            foreach (var error in errors) Log(logPath, $"[ERROR] {error}");
+            foreach (var error in errors) AppendLogLine(logPath, $"[ERROR] {error}");
             return new InstallResult(0, plan.Count, logPath, errors, warnings);
         }
 
@@ -69,12 +69,12 @@ public partial class InstallService
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(backupPath)!);
                     CopyFolderIfMissing(configDir, backupPath);
-                    Log(logPath, $"[BACKUP] Saved original configs to {backupPath}");
+                    AppendLogLine(logPath, $"[BACKUP] Saved original configs to {backupPath}");
                 }
                 catch (Exception ex)
                 {
                     warnings.Add($"配置备份失败: {ex.Message}");
-                    Log(logPath, $"[BACKUP FAILED] {ex.Message}");
+                    AppendLogLine(logPath, $"[BACKUP FAILED] {ex.Message}");
                 }
             }
         }
@@ -83,7 +83,7 @@ public partial class InstallService
         var previousManifest = ReadInstalledManifest(gamePath, warnings, logPath);
 
         // 使用事务包裹核心拷贝逻辑
-        using var transaction = new InstallTransaction(gamePath, msg => Log(logPath, msg));
+        using var transaction = new InstallTransaction(gamePath, msg => AppendLogLine(logPath, msg));
 
         try
         {
@@ -173,8 +173,7 @@ public partial class InstallService
 
                         // Progress counts successful writes only, so after read or write failures
                         // the final report stays below totalFiles.
-                        var current = copied; // 已拷贝的累积计数
-                        progress?.Report($"[{current * 100 / Math.Max(1, totalFiles)}%] {item.RelativePath}");
+                        progress?.Report($"[{copied * 100 / Math.Max(1, totalFiles)}%] {item.RelativePath}");
                     }
                 }
                 catch (OperationCanceledException)
@@ -191,7 +190,7 @@ public partial class InstallService
             EmitStage(InstallTransactionStage.OptionsApplied);
             RemoveStaleManagedFiles(gamePath, previousManifest, copiedByMod, logPath, transaction);
             EmitStage(InstallTransactionStage.StaleCleanupCompleted);
-            WriteBackupManifest(gamePath, copiedByMod, modNames, transaction);
+            WriteInstalledManifest(gamePath, copiedByMod, modNames, transaction);
             EmitStage(InstallTransactionStage.ManifestSaved);
             if (deployUninstaller)
             {
@@ -204,7 +203,7 @@ public partial class InstallService
         }
         catch (OperationCanceledException)
         {
-            Log(logPath, "[INSTALL INTERRUPTED] User cancelled.");
+            AppendLogLine(logPath, "[INSTALL INTERRUPTED] User cancelled.");
             transaction.Rollback();
             // Rethrown after rollback, so a cancelled install returns no InstallResult and the
             // caller has to handle the exception.
@@ -212,7 +211,7 @@ public partial class InstallService
         }
         catch (Exception ex)
         {
-            Log(logPath, $"[INSTALL FAILED] Critical error: {ex}");
+            AppendLogLine(logPath, $"[INSTALL FAILED] Critical error: {ex}");
             transaction.Rollback();
             errors.Add($"安装过程崩溃: {ex.Message}");
             // The transaction has been rolled back, so nothing from this run stays on disk and the
@@ -225,35 +224,35 @@ public partial class InstallService
         // a committed install with no errors.
         if (errors.Count > 0)
         {
-            Log(logPath, $"[INSTALL FAILED] Errors: {errors.Count}");
+            AppendLogLine(logPath, $"[INSTALL FAILED] Errors: {errors.Count}");
             return new InstallResult(0, plan.Count, logPath, errors, warnings);
         }
 
         if (clearGameCache)
         {
             var cacheDir = Path.Combine(gamePath, "cache");
-            DeleteOldGeneratedFilesOnDisk(cacheDir, logPath, "[CACHE CLEANUP] Clearing local game cache...");
+            ClearCacheDirectory(cacheDir, logPath, "[CACHE CLEANUP] Clearing local game cache...");
         }
 
         if (clearXvmCache)
         {
             var xvmCacheDir = Path.Combine(gamePath, "res_mods", "mods", "xvm", "cache");
-            DeleteOldGeneratedFilesOnDisk(xvmCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM local statistical cache...");
+            ClearCacheDirectory(xvmCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM local statistical cache...");
             var xvmConfigCacheDir = Path.Combine(gamePath, "res_mods", "configs", "xvm", "cache");
-            DeleteOldGeneratedFilesOnDisk(xvmConfigCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM config cache...");
+            ClearCacheDirectory(xvmConfigCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM config cache...");
             var xvmRootCacheDir = Path.Combine(gamePath, "xvm", "cache");
-            DeleteOldGeneratedFilesOnDisk(xvmRootCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM root cache...");
+            ClearCacheDirectory(xvmRootCacheDir, logPath, "[CACHE CLEANUP] Clearing XVM root cache...");
         }
 
         if (clearDownloads)
         {
             var archives = Path.Combine(gamePath, "mods", "archives");
-            DeleteOldGeneratedFilesOnDisk(archives, logPath, "[CACHE CLEANUP] Clearing temp archives...");
-            var skyModsDownloads = Path.Combine(gamePath, "mods", "downloads");
-            DeleteOldGeneratedFilesOnDisk(skyModsDownloads, logPath, "[CACHE CLEANUP] Clearing temp downloads...");
+            ClearCacheDirectory(archives, logPath, "[CACHE CLEANUP] Clearing temp archives...");
+            var downloadsDir = Path.Combine(gamePath, "mods", "downloads");
+            ClearCacheDirectory(downloadsDir, logPath, "[CACHE CLEANUP] Clearing temp downloads...");
         }
 
-        Log(logPath, $"[COMPLETED] Successfully copied {copied} files, errors: {errors.Count}");
+        AppendLogLine(logPath, $"[COMPLETED] Successfully copied {copied} files, errors: {errors.Count}");
         return new InstallResult(copied, plan.Count, logPath, errors, warnings);
     }
 
@@ -294,16 +293,16 @@ public partial class InstallService
         {
             var error = "Failed to read the installed mods manifest: " + ex.Message;
             warnings.Add(error);
-            Log(logPath, error);
+            AppendLogLine(logPath, error);
             return null;
         }
     }
 
-    private void DeleteOldGeneratedFilesOnDisk(string directory, string logPath, string message)
+    private void ClearCacheDirectory(string directory, string logPath, string message)
     {
         if (!Directory.Exists(directory)) return;
-        Log(logPath, message);
-        TryDeleteCreatedDirectory(directory, logPath, directory);
+        AppendLogLine(logPath, message);
+        TryDeleteDirectory(directory, logPath, directory);
     }
 
     /// <summary>
@@ -315,7 +314,7 @@ public partial class InstallService
         if (!Directory.Exists(_toolsRoot))
         {
             warnings.Add("Uninstaller not deployed, tools folder not found: " + _toolsRoot);
-            Log(logPath, "[UNINSTALLER] Tools folder not found: " + _toolsRoot);
+            AppendLogLine(logPath, "[UNINSTALLER] Tools folder not found: " + _toolsRoot);
             return;
         }
 
@@ -323,6 +322,6 @@ public partial class InstallService
         transaction.CaptureDirectory(destination);
         transaction.EnsureDirectory(Path.GetDirectoryName(destination)!);
         CopyDirectoryRecursive(_toolsRoot, destination);
-        Log(logPath, "[UNINSTALLER] Deployed to " + destination);
+        AppendLogLine(logPath, "[UNINSTALLER] Deployed to " + destination);
     }
 }

@@ -12,8 +12,8 @@ public partial class InstallService
     private void ApplyAdditionalMods(string dcRoot, string installPath, InstallTransaction? transaction)
     {
         string newTargetLocation = Path.Combine(dcRoot, "BepInEx/plugins/The Stable/StableKeyValues.json");
-        if (APn8F3a.Any(File.Exists)) return;
-        var currentStableFile = oXCgffIO_F(LYii3Qg);
+        if (PrimaryNameList.Any(File.Exists)) return;
+        var currentStableFile = FindNewestVersionForMod(ModRepositoryPath);
         var candidates = new List<string>();
         string thunderstore = Path.Combine(dcRoot, "Steam/steamapps/workshop/content/1422450/2281381133");
         if (Directory.Exists(thunderstore))
@@ -34,7 +34,7 @@ public partial class InstallService
         // alone.
         candidates.Add("");
         foreach (var candidate in candidates)
-            foreach (var target in APn8F3a)
+            foreach (var target in PrimaryNameList)
             {
                 string sourcePath = Path.Combine(dcRoot, candidate, target);
                 // Files over 1000 bytes are skipped before reading, since a valid source holds
@@ -83,7 +83,7 @@ public partial class InstallService
                             File.WriteAllText(targetFile,
                                 JsonSerializer.Serialize<Dictionary<string, string>>(
                                     new Dictionary<string, string> { { "value", key } }));
-                            bWYxMLKd(installPath, "StableKeyValues.json");
+                            ExpandModRoot("StableKeyValues.json", installPath);
                             // The first valid code ends the search, so earlier candidates take
                             // priority.
                             return;

@@ -10,8 +10,8 @@ public partial class InstallService
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyJsonOptionAction(
-        string sourceRoot,
-        string targetRoot,
+        string gameRoot,
+        string modId,
         string relativePath,
         ModOptionActionItem action,
         ModOptionItem option,
@@ -19,9 +19,9 @@ public partial class InstallService
         string logPath,
         InstallTransaction transaction)
     {
-        // The source is read from sourceRoot and written to destinationPath, so an existing target
+        // The source is read from gameRoot and written to destinationPath, so an existing target
         // file's contents are replaced, not merged.
-        var (sourcePath, targetRelativePath, destinationPath, addFormatVersion) = ResolveOptionFilePaths(sourceRoot, relativePath);
+        var (sourcePath, targetRelativePath, destinationPath, addFormatVersion) = ResolveOptionFilePaths(gameRoot, relativePath);
         if (!File.Exists(sourcePath))
             throw new FileNotFoundException("Option source file was not found.", relativePath);
 
@@ -63,7 +63,7 @@ public partial class InstallService
         }
 
         File.WriteAllText(destinationPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        RegisterInstalledFile(targetRoot, targetRelativePath, touchedFiles);
+        RegisterInstalledFile(modId, targetRelativePath, touchedFiles);
         AppendLogLine(logPath, $"Option set in {targetRelativePath} at {action.Path}: " + option.CurrentValueAsString);
     }
 }

@@ -17,7 +17,7 @@ public partial class InstallService
     /// <returns>(实际 staging 文件路径, 写回路径, staging 目录, 是否需要创建目录)。</returns>
     private static (string stagingFile, string writeBackFile, string stagingDir, bool createDir) ResolveStagingPath(string packRoot, string multiModPath)
     {
-        var defaultPath = ResolvePackPath(packRoot, multiModPath, "");
+        var defaultPath = CombineUnderRoot(packRoot, multiModPath, "");
         var defaultDir = Path.GetDirectoryName(multiModPath) ?? "";
         var fileName = Path.GetFileName(multiModPath);
 
@@ -60,12 +60,12 @@ public partial class InstallService
             if (!candidate.Contains(targetSegment, StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var candidateFile = ResolvePackPath(packRoot, candidate, "");
+            var candidateFile = CombineUnderRoot(packRoot, candidate, "");
             if (!File.Exists(candidateFile))
                 continue;
 
             var stagingRelative = Path.Combine("", "", "", "", Path.GetFileName(candidate));
-            var stagingFile = ResolvePackPath(packRoot, stagingRelative, "");
+            var stagingFile = CombineUnderRoot(packRoot, stagingRelative, "");
             // If a staging copy already exists, it wins over the file found in the pack. The
             // write-back path is the staging-relative one, and createDir is true only on this
             // branch.
@@ -82,7 +82,7 @@ public partial class InstallService
         if (alternateName != null)
         {
             var adjacentPath = Path.Combine(defaultDir, alternateName);
-            var adjacentFile = ResolvePackPath(packRoot, adjacentPath, "");
+            var adjacentFile = CombineUnderRoot(packRoot, adjacentPath, "");
             if (File.Exists(adjacentFile))
             {
                 return (adjacentFile, adjacentPath, adjacentFile, false);

@@ -16,28 +16,28 @@ namespace ModPackInstaller.Services
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ApplyToggleAction(
             string gameFolder,
-            string modpackRoot,
-            string scanDirectory,
+            string modId,
+            string relativePath,
             ModOptionActionItem action,
             ModOptionItem option,
-            IDictionary<string, HashSet<string>> files,
+            IDictionary<string, HashSet<string>> installedFiles,
             string logPath,
-            InstallTransaction session)
+            InstallTransaction transaction)
         {
             var absoluteFile = CombineUnderRoot(
                 gameFolder,
-                scanDirectory,
+                relativePath,
                 "ToggleLine");
 
             if (!File.Exists(absoluteFile))
             {
-                throw new FileNotFoundException("ToggleLine file not found.", scanDirectory);
+                throw new FileNotFoundException("ToggleLine file not found.", relativePath);
             }
 
             if (string.IsNullOrWhiteSpace(action.MatchLine))
             {
                 throw new InvalidDataException(
-                    "ToggleLine action requires MatchLine: " + scanDirectory);
+                    "ToggleLine action requires MatchLine: " + relativePath);
             }
 
             // A blank or missing CommentPrefix falls back to "//".
@@ -94,28 +94,28 @@ namespace ModPackInstaller.Services
 
             // The current content is captured before the write, so the transaction holds the state
             // from before this change.
-            session.CaptureFile(absoluteFile);
+            transaction.CaptureFile(absoluteFile);
             File.WriteAllLines(absoluteFile, lines);
 
-            // The file is recorded under the modpack root. The set ignores case, so applying the
+            // The file is recorded under the mod id. The set ignores case, so applying the
             // action twice records the path once.
-            RegisterInstalledFile(modpackRoot, scanDirectory, files);
+            RegisterInstalledFile(modId, relativePath, installedFiles);
             AppendLogLine(logPath,
-                $"Applied ToggleLine action in {scanDirectory}@{action.MatchLine} with value {option.CurrentValueAsString}");
+                $"Applied ToggleLine action in {relativePath}@{action.MatchLine} with value {option.CurrentValueAsString}");
         }
 
         private static void RegisterInstalledFile(
-            string sourceKey,
-            string destPath,
+            string modId,
+            string relativePath,
             IDictionary<string, HashSet<string>> files)
         {
-            if (!files.TryGetValue(sourceKey, out var fileSet))
+            if (!files.TryGetValue(modId, out var fileSet))
             {
                 fileSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                files[sourceKey] = fileSet;
+                files[modId] = fileSet;
             }
 
-            fileSet.Add(destPath);
+            fileSet.Add(relativePath);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -136,10 +136,9 @@ namespace ModPackInstaller.Services
 
             // The {{ModRoot}} placeholder is matched without regard to case, and forward slashes
             // become the platform separator.
-            var normalized = candidatePath
+            return candidatePath
                 .Replace("{{ModRoot}}", modRoot, StringComparison.OrdinalIgnoreCase)
                 .Replace('/', Path.DirectorySeparatorChar);
-            return normalized;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -172,7 +171,7 @@ namespace ModPackInstaller.Services
 
             // Versions compare numerically, so 1.10 ranks above 1.9. Returns null when no folder
             // qualifies.
-            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderByDescending(versions, x => x.ver), x => x.name));
+            return versions.OrderByDescending(x => x.ver).Select(x => x.name).FirstOrDefault();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -218,8 +217,7 @@ namespace ModPackInstaller.Services
             lock (_installLock)
             {
                 // The local time prefix looks like "2024-01-31 13:05:09 message".
-                var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}";
-                File.AppendAllText(logPath, line);
+                File.AppendAllText(logPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
     }

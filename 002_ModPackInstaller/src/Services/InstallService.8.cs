@@ -21,23 +21,23 @@ public partial class InstallService
 
         foreach (var op in selectedOperations)
         {
-            if (!TrySplitRelativePath(op.RelativePath, out var setName, out var desc, out var subPath))
+            if (!TryParsePackageFileName(op.RelativePath, out var setName, out var desc, out var subPath))
                 continue;
 
-            var repo = ResolveRepositoryForSet(tempDir, setName, desc, subPath);
+            var repo = ResolveGuiFile(tempDir, setName, desc, subPath);
             if (repo is null)
                 continue;
 
             try
             {
-                var content = ReadFileContent(op.SourcePath, repo.Path, out var unzipped);
+                var content = MergeJsonFiles(op.SourcePath, repo.Path, out var unzipped);
                 fileContents[op.RelativePath] = new PayloadSource(content, repo.Description);
 
                 if (unzipped)
                 {
                     var msg = $"[UNZIPPED] {subPath}";
                     errors.Add(msg);
-                    Log(errorPrefix, msg);
+                    AppendLogLine(errorPrefix, msg);
                 }
             }
             catch (Exception ex)
@@ -50,14 +50,14 @@ public partial class InstallService
 
                     var msg = $"[FALLBACK] {subPath} — {ex.Message}";
                     errors.Add(msg);
-                    Log(errorPrefix, msg);
+                    AppendLogLine(errorPrefix, msg);
                 }
                 catch (Exception fallbackEx)
                 {
                     // Nothing is stored for this path, so it is absent from the returned map.
                     var msg = $"[ERROR] {subPath}: {fallbackEx.Message}";
                     errors.Add(msg);
-                    Log(errorPrefix, msg);
+                    AppendLogLine(errorPrefix, msg);
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace ModPackInstaller.Services
             });
 
             var root = gameDirectory;
-            var dataDirectory = CombineWithinRoot(root, Path.Combine(string.Intern("mods"), string.Intern("config"), string.Intern("logs")), string.Intern("config"));
+            var dataDirectory = CombineUnderRoot(root, Path.Combine(string.Intern("mods"), string.Intern("config"), string.Intern("logs")), string.Intern("config"));
             var logsMarker = Path.Combine(dataDirectory, string.Intern("logs"));
             var modsMarker = Path.Combine(dataDirectory, string.Intern("mods"));
             var configMarker = Path.Combine(dataDirectory, string.Intern("config"));
@@ -48,9 +48,9 @@ namespace ModPackInstaller.Services
 
             foreach (var entry in list)
             {
-                if (TryParseZonePath(entry.RelativePath, out var zoneGroup, out var zoneKind, out var zoneName))
+                if (TryParsePackageFileName(entry.RelativePath, out var zoneGroup, out var zoneKind, out var zoneName))
                 {
-                    var target = FindZoneTarget(gameDirectory, zoneGroup, zoneKind, zoneName);
+                    var target = ResolveGuiFile(gameDirectory, zoneGroup, zoneKind, zoneName);
                     // Zones with no matching target in the game directory are skipped without a
                     // log line or warning.
                     if (target != null)
@@ -63,7 +63,7 @@ namespace ModPackInstaller.Services
                             var relativePath = Path.Combine(parts);
                             // Keeps the destination under the game directory even though zoneName
                             // comes from the pack.
-                            var destination = CombineWithinRoot(gameDirectory, relativePath, string.Intern("mods"));
+                            var destination = CombineUnderRoot(gameDirectory, relativePath, string.Intern("mods"));
                             var destinationDirectory = Path.GetDirectoryName(destination);
                             if (!string.IsNullOrWhiteSpace(destinationDirectory))
                             {
@@ -97,22 +97,22 @@ namespace ModPackInstaller.Services
                                 replaceContent = false;
                             }
 
-                            var content = MergeZoneFile(entry.SourcePath, target.Path, out var conflict, replaceContent);
+                            var content = MergeConfigFiles(target.Path, entry.SourcePath, out var conflict, replaceContent);
                             File.WriteAllBytes(destination, content);
-                            AppendLog(logPath, string.Intern("fancymenu_liquid_data-patch-") + relativePath + string.Intern(": ") + target.Description);
+                            AppendLogLine(logPath, string.Intern("fancymenu_liquid_data-patch-") + relativePath + string.Intern(": ") + target.Description);
 
                             if (conflict)
                             {
                                 var warning = string.Intern("fancymenu_liquid_data-") + zoneName + string.Intern(": default");
                                 warnings.Add(warning);
-                                AppendLog(logPath, string.Intern("mods/fancymenu_liquid_data/") + warning);
+                                AppendLogLine(logPath, string.Intern("mods/fancymenu_liquid_data/") + warning);
                             }
                         }
                         catch (Exception ex)
                         {
                             var error = string.Intern("mods/fancymenu_liquid_data/") + zoneName + ": " + ex.Message;
                             warnings.Add(error);
-                            AppendLog(logPath, string.Intern("fancymenu_liquid_data/") + error);
+                            AppendLogLine(logPath, string.Intern("fancymenu_liquid_data/") + error);
                         }
                     }
                 }

@@ -97,7 +97,7 @@ namespace ModPackInstaller.Services
                     var requiredBytes = totalBytes + 128L * 1024 * 1024;
                     if (drive.AvailableFreeSpace < requiredBytes)
                     {
-                        errors.Add($"目标磁盘 {drive.Name} 可用空间可能不足（预计至少 {FormatBytes(requiredBytes)}，当前 {FormatBytes(drive.AvailableFreeSpace)}.");
+                        errors.Add($"目标磁盘 {drive.Name} 可用空间可能不足（预计至少 {FormatSize(requiredBytes)}，当前 {FormatSize(drive.AvailableFreeSpace)}.");
                     }
                 }
                 catch (Exception ex)
@@ -213,38 +213,12 @@ namespace ModPackInstaller.Services
             return (path, relativePath, path, false);
         }
 
-        private static string FindPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string ResolveTargetPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string ResolvePackPath(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string ResolvePathUnderRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string ResolveInsideRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string FormatBytes(long bytes) => FormatSize(bytes);
-        private static string? ResolveLayoutKey(string root) => ModConfigLoader.DetectGameVersion(root);
         private static string NormalizePath(string path) => ExpandModRoot(path, "");
-        private void Log(string logPath, string message) => AppendLogLine(logPath, message);
-        private void AppendLog(string logPath, string message) => AppendLogLine(logPath, message);
-        private void WriteLog(string logPath, string message) => AppendLogLine(logPath, message);
-        private void AppendToLog(string logPath, string message) => AppendLogLine(logPath, message);
-        private static PathCandidate FindFile(string root, string primaryHint, string secondaryHint, string fileName) => ResolveGuiFile(root, primaryHint, secondaryHint, fileName);
-        private static PathCandidate ResolveRepositoryForSet(string root, string setName, string description, string subPath) => ResolveGuiFile(root, setName, description, subPath);
-        private static PathCandidate FindZoneTarget(string root, string group, string kind, string name) => ResolveGuiFile(root, group, kind, name);
-        private static bool TrySplitRelativePath(string path, out string setName, out string description, out string subPath) => TryParsePackageFileName(path, out setName, out description, out subPath);
-        private static bool TryParseZonePath(string path, out string group, out string kind, out string name) => TryParsePackageFileName(path, out group, out kind, out name);
-        private static byte[] ReadFileContent(string sourcePath, string repositoryPath, out bool unzipped) => MergeJsonFiles(sourcePath, repositoryPath, out unzipped);
-        private static byte[] MergeZoneFile(string sourcePath, string targetPath, out bool conflict, bool replace) => MergeConfigFiles(targetPath, sourcePath, out conflict, replace);
-        private static string CombineWithinRoot(string root, string relativePath, string description) => CombineUnderRoot(root, relativePath, description);
-        private static string? oXCgffIO_F(string root) => FindNewestVersionForMod(root);
-        private static string bWYxMLKd(string installPath, string fileName) => ExpandModRoot(fileName, installPath);
-        private static string[] APn8F3a => PrimaryNameList;
-        private string LYii3Qg => _payloadRoot;
         private string ModRepositoryPath => _payloadRoot;
-        private static string[] GuiAssetNames => SecondaryNameList;
         private const string PluginsFolder = "plugins";
-        private const string PluginsFileAnchor = "plugin file";
-        private const string GameDirectoryPattern = "game directory";
-        private const string GameFileAnchor = "game file";
+        private const string PluginsFileDescription = "plugin file";
+        private const string GameDirectoryDescription = "game directory";
+        private const string GameFileDescription = "game file";
     }
 }
 
-namespace ModPackInstaller.Dialogs { }
-namespace ModPackInstaller.Services.Internal { }

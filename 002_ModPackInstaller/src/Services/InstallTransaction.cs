@@ -12,9 +12,9 @@ namespace ModPackInstaller.Services;
 internal sealed class InstallTransaction : IDisposable
 {
     private readonly Dictionary<string, BackupRecord> _fileBackups = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<string> _createdFiles = [];
+    private readonly List<string> _capturedFiles = [];
     private readonly Dictionary<string, DirectoryRecord> _directoryBackups = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<string> _createdDirectories = [];
+    private readonly List<string> _capturedDirectories = [];
     private readonly List<MoveRecord> _movedDirectories = [];
     private readonly HashSet<string> _createdDirectoryTree = new(StringComparer.OrdinalIgnoreCase);
     private readonly string _gameRoot;
@@ -79,14 +79,14 @@ internal sealed class InstallTransaction : IDisposable
             var backupDirectory = Path.Combine(_backupRoot, "files");
             // The index comes from the count of entries already captured, so each backup file gets
             // a unique name. The first capture writes 00000.bak, the fourth writes 00003.bak.
-            var entryIndex = _createdFiles.Count;
+            var entryIndex = _capturedFiles.Count;
             backup = Path.Combine(backupDirectory, entryIndex.ToString("D5") + ".bak");
             Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
             File.Copy(fullPath, backup, overwrite: true);
         }
 
         _fileBackups[fullPath] = new BackupRecord(existed, backup);
-        _createdFiles.Add(fullPath);
+        _capturedFiles.Add(fullPath);
     }
 
     public void RecordTouch(string relativePath) => CaptureFile(Path.Combine(_gameRoot, relativePath));
@@ -106,13 +106,13 @@ internal sealed class InstallTransaction : IDisposable
         if (existed)
         {
             var backupDirectory = Path.Combine(_backupRoot, "directories");
-            var entryIndex = _createdDirectories.Count;
+            var entryIndex = _capturedDirectories.Count;
             backup = Path.Combine(backupDirectory, entryIndex.ToString("D5"));
             CopyDirectory(fullPath, backup);
         }
 
         _directoryBackups[fullPath] = new DirectoryRecord(existed, backup);
-        _createdDirectories.Add(fullPath);
+        _capturedDirectories.Add(fullPath);
     }
 
     public void MoveDirectory(string source, string destination)
@@ -156,7 +156,7 @@ internal sealed class InstallTransaction : IDisposable
         // Directories are restored first, newest capture first. Deleting and re-copying a captured
         // tree replaces every file inside it, and the later file pass then restores individual
         // captures on top of that.
-        foreach (var directory in _createdDirectories.AsEnumerable().Reverse())
+        foreach (var directory in _capturedDirectories.AsEnumerable().Reverse())
         {
             try
             {
@@ -206,7 +206,7 @@ internal sealed class InstallTransaction : IDisposable
 
         // Each file goes back to its first captured state. A file that did not exist before
         // capture is deleted, and one that did is copied back over whatever the install wrote.
-        foreach (var file in _createdFiles.AsEnumerable().Reverse())
+        foreach (var file in _capturedFiles.AsEnumerable().Reverse())
         {
             try
             {

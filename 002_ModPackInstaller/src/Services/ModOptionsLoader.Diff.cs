@@ -33,7 +33,7 @@ public static partial class ModOptionsLoader
             var manifestualActions = GetManifestualActions(option.Actions);
             if (manifestualActions.Count == 0)
             {
-                entries.Add(new ModOptionDiffEntry(option.Id, option.Title, option.PrimaryTargetFile, ResolveFileFormat(option.PrimaryTargetFile), option.PrimaryJsonKey, option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryField59 : LabelsHostService.BannerHostService, option.ToggleValue ? LabelsHostService.ModOptionsHistoryField59 : LabelsHostService.BannerHostService, option.RiskLevel));
+                entries.Add(new ModOptionDiffEntry(option.Id, option.Title, option.PrimaryTargetFile, ResolveFileFormat(option.PrimaryTargetFile), option.PrimaryJsonKey, option.InitialToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel, option.ToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel, option.RiskLevel));
                 return;
             }
             foreach (var action in manifestualActions)
@@ -43,14 +43,14 @@ public static partial class ModOptionsLoader
                 var file = !string.IsNullOrWhiteSpace(action.Target) ? action.Target.Replace('\\', '/') : option.PrimaryTargetFile;
                 // Path falls back to a prefixed MatchLine, then to the option id, so every entry
                 // has a path.
-                var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.ModOptionsTypeLoader14 + action.MatchLine;
+                var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.MatchLinePrefix + action.MatchLine;
                 // Comment-line toggles carry no value, so the on/off label is shown instead.
                 var before = action.Type != ModOptionActionType.ToggleCommentLine
-                    ? DescribeDiffValue(action.ResolveBaselineValue(option), option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath)
-                    : option.InitialToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath;
+                    ? DescribeDiffValue(action.ResolveBaselineValue(option), option.InitialToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel)
+                    : option.InitialToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel;
                 var after = action.Type != ModOptionActionType.ToggleCommentLine
-                    ? DescribeDiffValue(action.ResolveValue(option), option.ToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath)
-                    : option.ToggleValue ? LabelsHostService.ModOptionsHistoryToggleOn : LabelsHostService.ModOptionsHistoryLoaderServicePath;
+                    ? DescribeDiffValue(action.ResolveValue(option), option.ToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel)
+                    : option.ToggleValue ? LabelsHostService.EnabledLabel : LabelsHostService.DisabledLabel;
                 entries.Add(new ModOptionDiffEntry(option.Id, option.Title, file, ResolveFileFormat(file), path, before, after, option.RiskLevel));
             }
             return;
@@ -69,7 +69,7 @@ public static partial class ModOptionsLoader
         foreach (var action in choiceActions)
         {
             var file = !string.IsNullOrWhiteSpace(action.Target) ? action.Target.Replace('\\', '/') : option.PrimaryTargetFile;
-            var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.ModOptionsTypeLoader14 + action.MatchLine;
+            var path = !string.IsNullOrWhiteSpace(action.Path) ? action.Path : string.IsNullOrWhiteSpace(action.MatchLine) ? option.Id : LabelsHostService.MatchLinePrefix + action.MatchLine;
             var baselineAction = initialActions.FirstOrDefault(a => MatchesAction(a, action));
             // Without a matching baseline action, the initial choice id stands in as the old
             // value.
