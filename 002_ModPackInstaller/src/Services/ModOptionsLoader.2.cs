@@ -17,7 +17,7 @@ public static partial class ModOptionsLoader
     /// still holds the factory toggle value, so callers can use it either way.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    static bool TryReadToggleState(ModOptionItem option, string rootPath, string scope, IDictionary<string, JsonObject> documentCache, ref int loadedFileCount, out bool isEnabled)
+    static bool TryReadToggleState(ModOptionItem option, string rootPath, string gameVersion, IDictionary<string, JsonObject> documentCache, ref int loadedFileCount, out bool isEnabled)
     {
         isEnabled = option.FactoryToggleValue;
         // One option id is read from a fixed settings file rather than from its actions. That file
@@ -41,16 +41,13 @@ public static partial class ModOptionsLoader
                     return false;
                 }
                 loadedFileCount=loadedFileCount+1;
-                JsonObject firstLookup=document;
                 // Up to three keys are tried in order, and the first present key wins. A key
                 // holding JSON null reads as missing, so the next key is tried.
-                JsonNode? found=firstLookup[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.mdd2b0f8c833c1c87c33d(1645544512,144309742,2088633402,2189050076)))];
+                JsonNode? found=document[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.mdd2b0f8c833c1c87c33d(1645544512,144309742,2088633402,2189050076)))];
                 if(found==null){
-                    JsonObject secondLookup=document;
-                    found=secondLookup[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.mf58933d7a348d0dd59a7(361926258,454186699,375876615,2001214258)))];
+                    found=document[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.mf58933d7a348d0dd59a7(361926258,454186699,375876615,2001214258)))];
                     if(found==null){
-                        JsonObject thirdLookup=document;
-                        found=thirdLookup[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(1285164134,150955478,1802138257,364683595)))];
+                        found=document[string.Intern(t8d4df290ad95be0d7afc.m23a219d003e36fe51c3f(tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(1285164134,150955478,1802138257,364683595)))];
                     }
                 }
                 valueNode=found;
@@ -76,7 +73,7 @@ public static partial class ModOptionsLoader
         }
         if(actions.Count==1){
             ModOptionActionItem action=actions[0];
-            JsonObject? target=LoadTargetDocument(rootPath,action.Target,scope,documentCache,ref loadedFileCount);
+            JsonObject? target=LoadTargetDocument(rootPath,action.Target,gameVersion,documentCache,ref loadedFileCount);
             if(target==null){
                 return false;
             }
@@ -107,7 +104,7 @@ public static partial class ModOptionsLoader
         bool allTrue=true;
         bool allFalse=true;
         foreach(ModOptionActionItem action in actions){
-            JsonObject?target=LoadTargetDocument(rootPath,action.Target,scope,documentCache,ref loadedFileCount);
+            JsonObject?target=LoadTargetDocument(rootPath,action.Target,gameVersion,documentCache,ref loadedFileCount);
             JsonNode?node=target!=null?GetNodeAtPath(target,action.Path):null;
             if(node==null){
                 return false;
@@ -146,7 +143,7 @@ public static partial class ModOptionsLoader
     /// match wins. Choices with no readable actions are skipped, so they are never reported as
     /// selected.
     /// </summary>
-    static bool TryReadSelectedChoice(ModOptionItem option, string rootPath, string scope, IDictionary<string, JsonObject> documentCache, ref int loadedFileCount, out string selectedChoiceId)
+    static bool TryReadSelectedChoice(ModOptionItem option, string rootPath, string gameVersion, IDictionary<string, JsonObject> documentCache, ref int loadedFileCount, out string selectedChoiceId)
     {
         selectedChoiceId = option.FactorySelectedChoiceId;
         foreach(ModOptionChoiceItem choice in option.Choices){
@@ -156,7 +153,7 @@ public static partial class ModOptionsLoader
             }
             bool allMatch=true;
             foreach(ModOptionActionItem action in actions){
-                JsonObject?target=LoadTargetDocument(rootPath,action.Target,scope,documentCache,ref loadedFileCount);
+                JsonObject?target=LoadTargetDocument(rootPath,action.Target,gameVersion,documentCache,ref loadedFileCount);
                 if(target==null){
                     allMatch=false;
                     break;

@@ -10,12 +10,12 @@ namespace ModPackInstaller.Services
     public static partial class ModOptionsLoader
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static JsonObject LoadModPackDefaults(string gamePath, string relModJson, string detectedVersion, IDictionary<string, JsonObject> modPackDefaults, ref int modDefaultsLoaded)
+        private static JsonObject LoadTargetDocument(string gamePath, string target, string detectedVersion, IDictionary<string, JsonObject> cache, ref int loaded)
         {
             // Normalizes to platform separators and drops a leading separator so Path.Combine does
             // not treat the path as rooted and discard gamePath.
-            string text = relModJson.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-            string fileName = Path.GetFileName(text);
+            string normalizedTarget = target.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            string fileName = Path.GetFileName(normalizedTarget);
             if (string.IsNullOrWhiteSpace(fileName))
             {
                 return null;
@@ -23,7 +23,7 @@ namespace ModPackInstaller.Services
 
             // The cache is keyed by the normalized relative path, so two targets that only share a
             // file name are read separately.
-            if (modPackDefaults.TryGetValue(text, out JsonObject cachedNode))
+            if (cache.TryGetValue(normalizedTarget, out JsonObject cachedNode))
             {
                 return cachedNode;
             }
@@ -48,7 +48,7 @@ namespace ModPackInstaller.Services
             char separator = Path.DirectorySeparatorChar;
             // The folder swap only matches a segment between two separators, so a leading or
             // trailing segment with that name is left unchanged.
-            string relativePath = text.Replace($"{separator}{SourceFolderName}{separator}", $"{separator}{TargetFolderName}{separator}", StringComparison.OrdinalIgnoreCase);
+            string relativePath = normalizedTarget.Replace($"{separator}{SourceFolderName}{separator}", $"{separator}{TargetFolderName}{separator}", StringComparison.OrdinalIgnoreCase);
 
             if (!string.IsNullOrWhiteSpace(detectedVersion))
             {
@@ -75,7 +75,7 @@ namespace ModPackInstaller.Services
             {
                 // Without a detected version, a path still holding the unresolved marker cannot
                 // name a real file, so it is not tried.
-                if (!relativePath.Contains(UnresolvedVersionMarker, StringComparison.OrdinalIgnoreCase))
+                if (!relativePath.Contains(VersionPlaceholder, StringComparison.OrdinalIgnoreCase))
                 {
                     candidates.Add(Path.Combine(gamePath, relativePath));
                 }
@@ -84,7 +84,7 @@ namespace ModPackInstaller.Services
             string versionsDirectory = Path.Combine(gamePath, VersionsFolderName);
             if (Directory.Exists(versionsDirectory))
             {
-                if (relativePath.Contains(VersionFolderMarker, StringComparison.OrdinalIgnoreCase))
+                if (relativePath.Contains(VersionPlaceholder, StringComparison.OrdinalIgnoreCase))
                 {
                     // Only folders whose names occur inside detectedVersion are kept, and they are
                     // tried newest first. A kept name that does not parse as a Version after '-'
@@ -94,9 +94,9 @@ namespace ModPackInstaller.Services
                         .Where(name => detectedVersion != null && detectedVersion.Contains(name))
                         .OrderByDescending(name => Version.TryParse(name.Replace("-", "."), out var version) ? version : null)
                         .ToList();
-                    foreach (string item in versionFolders)
+                    foreach (string versionFolder in versionFolders)
                     {
-                        string versionedPath = relativePath.Replace(VersionFolderPlaceholder, item, StringComparison.OrdinalIgnoreCase);
+                        string versionedPath = relativePath.Replace(VersionPlaceholder, versionFolder, StringComparison.OrdinalIgnoreCase);
                         candidates.Add(Path.Combine(gamePath, versionedPath));
                         if (alternateFileName != null)
                         {
@@ -157,8 +157,8 @@ namespace ModPackInstaller.Services
                             }
                         }
 
-                        modPackDefaults[text] = jsonObject;
-                        modDefaultsLoaded++;
+                        cache[normalizedTarget] = jsonObject;
+                        loaded++;
                         return jsonObject;
                     }
                 }
@@ -169,7 +169,7 @@ namespace ModPackInstaller.Services
 
             // Caching the miss means later calls for this path return null without searching the
             // disk again.
-            modPackDefaults[text] = null;
+            cache[normalizedTarget] = null;
             return null;
         }
     }

@@ -112,13 +112,13 @@ public static partial class ModOptionsLoader {
             opt.ToggleValue = kvp.Value.GetValue<bool> ();
             appliedOptions++;
           } catch {
-            if (bool.TryParse (GetNodeText (kvp.Value), out var bv)) {
+            if (bool.TryParse (AsString (kvp.Value, null), out var bv)) {
               opt.ToggleValue = bv;
               appliedOptions++;
             }
           }
         } else if (opt.Type == ModOptionType.Select) {
-          var choiceStr = GetNodeText (kvp.Value);
+          var choiceStr = AsString (kvp.Value, null);
           if (!string.IsNullOrWhiteSpace (choiceStr)) {
             // Choice ids match case-sensitively here, unlike option ids, so "High" does not select
             // a choice stored as "high".
@@ -160,7 +160,7 @@ public static partial class ModOptionsLoader {
       var lookup = BuildLookup (mod.Options);
       foreach (var opt in EnumerateVisibleOrDirty(mod.Options, lookup)) {
         if (!opt.IsDirty) continue;
-        ForwardSingleToggleDiff (opt, list);
+        AddOptionDiffEntries (opt, list);
       }
     }
     return list;

@@ -52,7 +52,7 @@ public static partial class ModOptionsLoader
 
         foreach (var definition in definitions)
         {
-            var type = Parse(definition.Type);
+            var type = ParseOptionType(definition.Type);
             var category = string.IsNullOrWhiteSpace(definition.Category) ? parent?.Category ?? "" : definition.Category;
             // A child never needs a lower schema version than its parent. Zero or negative values
             // count as 1, so a definition with 0 under a parent with 3 resolves to 3.
@@ -76,11 +76,11 @@ public static partial class ModOptionsLoader
             item.Actions = definition.Actions.Select(ParseAction).ToList();
             item.Choices = definition.Choices.Select(ToChoiceItem).ToList();
 
-            var visibleDefault = ResolveVisibleDefaultValue(definition, packageClient);
+            var defaultValue = ResolveDefaultValue(definition, packageClient);
             if (type == ModOptionType.Toggle)
-                item.InitializeToggle(AsBool(visibleDefault, true));
+                item.InitializeToggle(AsBool(defaultValue, true));
             else
-                item.InitializeChoice(AsString(visibleDefault, item.Choices.FirstOrDefault()?.Id) ?? "");
+                item.InitializeChoice(AsString(defaultValue, item.Choices.FirstOrDefault()?.Id) ?? "");
 
             // Children are built after the item is initialised, so they can inherit its category,
             // schema version and type.
@@ -91,7 +91,7 @@ public static partial class ModOptionsLoader
         return items;
     }
 
-    private static JsonNode? ResolveVisibleDefaultValue(ModOptionDefinition definition, string? packageClient)
+    private static JsonNode? ResolveDefaultValue(ModOptionDefinition definition, string? packageClient)
     {
         if (!string.IsNullOrWhiteSpace(packageClient))
         {
@@ -120,7 +120,7 @@ public static partial class ModOptionsLoader
     {
         return new ModOptionActionItem
         {
-            Type = ParseAction(definition.Type),
+            Type = ParseActionType(definition.Type),
             Target = definition.Target ?? "",
             Path = definition.Path ?? "",
             MatchLine = definition.MatchLine ?? "",
@@ -132,7 +132,7 @@ public static partial class ModOptionsLoader
         };
     }
 
-    private static ModOptionType Parse(string? value)
+    private static ModOptionType ParseOptionType(string? value)
     {
         // Any type other than "Toggle", including null or a misspelling, becomes a choice list.
         return string.Equals(value, "Toggle", StringComparison.OrdinalIgnoreCase)
@@ -140,7 +140,7 @@ public static partial class ModOptionsLoader
             : ModOptionType.Choice;
     }
 
-    private static ModOptionActionType ParseAction(string? value)
+    private static ModOptionActionType ParseActionType(string? value)
     {
         // Any action type other than "CreateFile" is treated as CommentLine.
         return string.Equals(value, "CreateFile", StringComparison.OrdinalIgnoreCase)

@@ -1,8 +1,8 @@
 namespace ModPackInstaller.Services;
 
 /// <summary>
-/// Names used by LoadModPackDefaults. Their values are unknown and left empty, so their candidate
-/// paths and swaps do nothing. The version placeholder is the one action
+/// Names used by LoadTargetDocument. These names are empty, so the candidate paths and swaps they
+/// build have no effect. The version placeholder is the one action
 /// targets use elsewhere (ModOptionSchemaValidator.ResolvePayloadJsonTarget).
 /// </summary>
 public static partial class ModOptionsLoader
@@ -23,12 +23,9 @@ public static partial class ModOptionsLoader
     private const string SourceFolderName = "";
     private const string TargetFolderName = "";
     private const string VersionPlaceholder = "{version}";
-    private const string UnresolvedVersionMarker = VersionPlaceholder;
     private const string LegacyFolderName = "";
     private const string CurrentFolderName = "";
     private const string VersionsFolderName = "";
-    private const string VersionFolderMarker = VersionPlaceholder;
-    private const string VersionFolderPlaceholder = VersionPlaceholder;
     private const string LegacyVersionFolderName = "";
     private const string CurrentVersionFolderName = "";
     private const string ManagedConfigFolderA = "";

@@ -6,13 +6,6 @@ namespace ModPackInstaller.Services;
 
 public static partial class ModOptionsLoader
 {
-    private static JsonObject? LoadTargetDocument(string gamePath, string target, string scope, IDictionary<string, JsonObject> cache, ref int loaded)
-        => LoadModPackDefaults(gamePath, target, scope, cache, ref loaded);
-
-    private static string? GetNodeText(JsonNode? node) => AsString(node, null);
-
-    private static string? DescribeDiffValue(JsonNode? node, string? fallback) => DescribeNode(node, fallback);
-
     /// <summary>A toggle can be read back from a JSON action that names a file and a path.</summary>
     private static bool IsReadableToggleAction(ModOptionActionItem action)
         => action.Type == ModOptionActionType.SetJson && !string.IsNullOrWhiteSpace(action.Target) && !string.IsNullOrWhiteSpace(action.Path);
@@ -22,7 +15,7 @@ public static partial class ModOptionsLoader
         => IsReadableToggleAction(action) && action.Value != null;
 
     /// <summary>The file name part of a target, shown as the short file in the diff list.</summary>
-    private static string ResolveFileFormat(string? file)
+    private static string GetShortFileName(string? file)
     {
         if (string.IsNullOrWhiteSpace(file))
             return "";

@@ -5,7 +5,7 @@ namespace ModPackInstaller.Services;
 /// <summary>
 /// EndpointUrl defaults to the fixed manifest address when the caller passes none.
 /// </summary>
-public sealed record UpdateCheckResult(UpdateCheckState State, string StatusText, string CurrentVersionLabel, string RemoteVersionLabel, UpdateManifest Manifest, string? ErrorDetail = null, string EndpointUrl = "https://updates.example/api/setup/manifest.json")
+public sealed record UpdateCheckResult(UpdateCheckState State, string StatusText, string CurrentVersionLabel, string RemoteVersionLabel, UpdateManifest Manifest, string? ErrorDetail = null, string EndpointUrl = UpdateCheckService.DefaultManifestUrl)
 {
     public string StatusBadgeText => StatusText;
     public string StatusDetailText

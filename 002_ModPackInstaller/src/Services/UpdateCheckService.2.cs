@@ -146,7 +146,7 @@ namespace ModPackInstaller.Services
                 var url = manifest.DownloadUrl.Trim();
                 // The URL passes if either check accepts it. The trimmed copy is what gets
                 // checked, but DownloadUrl itself keeps the untrimmed value.
-                if (!HttpsDownloadUrl(url)
+                if (!IsAllowedDownloadUrl(url)
                     && !(Uri.TryCreate(url, UriKind.Absolute, out var dl) && string.Equals(dl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)))
                 {
                     manifest = null;
@@ -160,7 +160,7 @@ namespace ModPackInstaller.Services
                 // Surrounding whitespace is removed before matching, so a padded hash is still
                 // accepted.
                 var hash = manifest.Sha256.Trim();
-                if (!TrustedSha256.IsMatch(hash))
+                if (!Sha256Regex.IsMatch(hash))
                 {
                     manifest = null;
                     error = "Update manifest has an invalid SHA-256";

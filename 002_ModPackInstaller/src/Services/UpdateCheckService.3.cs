@@ -83,30 +83,30 @@ public static partial class UpdateCheckService
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static Version NormalizeVersion(Version a)
+    private static Version NormalizeVersion(Version version)
     {
         // Build is -1 when absent; clamping to 0 keeps the three-part constructor from throwing.
-        return new Version(a.Major, a.Minor, Math.Max(a.Build, 0));
+        return new Version(version.Major, version.Minor, Math.Max(version.Build, 0));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static (Version? versionCode, int revisionCode) ParseBuildId(string? a)
+    private static (Version? versionCode, int revisionCode) ParseBuildId(string? buildId)
     {
-        if (string.IsNullOrWhiteSpace(a))
+        if (string.IsNullOrWhiteSpace(buildId))
         {
             return (null, 0);
         }
 
-        Match match = z94jn7iz6.Match(a);
+        Match match = BuildIdPattern.Match(buildId);
         if (!match.Success)
         {
             return (null, 0);
         }
 
-        Version? versionCode = Version.TryParse(match.Groups[("ver")].Value, out Version? versionCodeVal) ? versionCodeVal : null;
+        Version? versionCode = Version.TryParse(match.Groups["ver"].Value, out Version? versionCodeVal) ? versionCodeVal : null;
         int revisionCodeVal = 0;
 
-        if (match.Groups[("rev")].Success && int.TryParse(match.Groups[("rev")].Value, out int revVal))
+        if (match.Groups["rev"].Success && int.TryParse(match.Groups["rev"].Value, out int revVal))
         {
             revisionCodeVal = revVal;
         }
@@ -116,11 +116,8 @@ public static partial class UpdateCheckService
 
     static UpdateCheckService()
     {
-        UbS7tOHkVBu = w6f9RA();
-        // Anchored, so the whole identifier must match; the pattern below is unanchored and
-        // matches inside longer text.
-        z94jn7iz6 = new Regex(@"^(?:v|build-|dev-)?(?<ver>\d+(?:\.\d+)+)(?:(?:\+|-|_)?(?:rev-?|r)(?<rev>\d+))?$", RegexOptions.IgnoreCase);
-        hA_v2oguYl = new Regex(@"(?<ver>\d+(?:\.\d+)+)(?:(?:\+|-|_)?(?:rev-?|r)(?<rev>\d+))?", RegexOptions.IgnoreCase);
+        // Unlike the anchored BuildIdPattern, this pattern matches inside longer text.
+        UnanchoredBuildIdPattern = new Regex(@"(?<ver>\d+(?:\.\d+)+)(?:(?:\+|-|_)?(?:rev-?|r)(?<rev>\d+))?", RegexOptions.IgnoreCase);
     }
 
     public static async Task<UpdateCheckResult> CheckForUpdatesAsync(
@@ -132,7 +129,7 @@ public static partial class UpdateCheckService
         CancellationToken ct,
         string? clientFamily)
     {
-        UpdateCheckResult result = await CheckForUpdatesAsync(version, build, endpoint, new TimeSpan?(timeout), http, ct);
+        UpdateCheckResult result = await CheckForUpdatesAsync(version, build, endpoint, timeout, http, ct);
 
         if (result.Manifest != null)
         {
@@ -143,13 +140,12 @@ public static partial class UpdateCheckService
             {
                 // The record copy keeps the other fields of the result and clears the manifest so
                 // no mismatched release is offered.
-                UpdateCheckResult copy = result with
+                return result with
                 {
                     State = UpdateCheckState.Unknown,
                     Manifest = null,
-                    ErrorDetail = ("ClientInfoMismatch")
+                    ErrorDetail = "ClientInfoMismatch"
                 };
-                return copy;
             }
         }
 

@@ -74,7 +74,7 @@ public static partial class UpdateCheckService
         if (!temporaryPath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Update file path was outside the staging root.");
 
-        var maxBytes = manifest.SizeBytes > 0 ? Math.Min(manifest.SizeBytes, MaxPackageArchiveBytes) : (long)MaxPackageArchiveBytes;
+        var maxBytes = manifest.SizeBytes > 0 ? Math.Min(manifest.SizeBytes, MaxPackageArchiveBytes) : MaxPackageArchiveBytes;
         var client = httpClient ?? SharedHttpClient;
 
         try

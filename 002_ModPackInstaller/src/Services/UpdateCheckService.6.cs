@@ -14,15 +14,7 @@ public static partial class UpdateCheckService
 
     private static readonly Regex Sha256Regex = new(@"^[0-9a-fA-F]{64}$", RegexOptions.CultureInvariant);
 
-    private static Regex TrustedSha256 => Sha256Regex;
-
-    private static readonly Regex z94jn7iz6;
-
-    private static readonly Regex hA_v2oguYl;
-
-    private static HttpClient? UbS7tOHkVBu;
-
-    private static HttpClient w6f9RA() => SharedHttpClient;
+    private static readonly Regex UnanchoredBuildIdPattern;
 
     private static Regex CreateBuildIdPattern() =>
         new(@"^(?:v|build-|dev-)?(?<ver>\d+(?:\.\d+)+)(?:(?:\+|-|_)?(?:rev-?|r)(?<rev>\d+))?$", RegexOptions.IgnoreCase);
@@ -32,7 +24,7 @@ public static partial class UpdateCheckService
         new(@"(?<ver>\d+(?:\.\d+)+)(?:\+|-|_)?(?:rev-?|r)(?<rev>\d+)", RegexOptions.IgnoreCase);
 
     /// <summary>An https URL, or a local file the download copies.</summary>
-    private static bool HttpsDownloadUrl(string url) =>
+    private static bool IsAllowedDownloadUrl(string url) =>
         IsLocalDownloadPath(url)
         || (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps);
 
