@@ -61,14 +61,14 @@ public sealed class InstallerSelectionStore
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private static void ValidateSnapshot(InstallerSelectionSnapshot? s)
+    private static void ValidateSnapshot(InstallerSelectionSnapshot? snapshot)
     {
         // Each id list is capped at 4096 entries of up to 512 non-blank characters, and
         // ProfileJson must parse with a "mods" object, which Restore relies on when it casts
         // without checks.
-        if (s is null || s.KnownModuleIds is null || s.SelectedModuleIds is null || s.PendingOptionIds is null
-            || s.KnownModuleIds.Count > 4096 || s.SelectedModuleIds.Count > 4096 || s.PendingOptionIds.Count > 4096 || s.KnownModuleIds.Concat(s.SelectedModuleIds).Concat(s.PendingOptionIds).Any(id => string.IsNullOrWhiteSpace(id) || id.Length > 512)
-            || string.IsNullOrEmpty(s.ProfileJson) || JsonNode.Parse(s.ProfileJson)?["mods"] is not JsonObject)
+        if (snapshot is null || snapshot.KnownModuleIds is null || snapshot.SelectedModuleIds is null || snapshot.PendingOptionIds is null
+            || snapshot.KnownModuleIds.Count > 4096 || snapshot.SelectedModuleIds.Count > 4096 || snapshot.PendingOptionIds.Count > 4096 || snapshot.KnownModuleIds.Concat(snapshot.SelectedModuleIds).Concat(snapshot.PendingOptionIds).Any(id => string.IsNullOrWhiteSpace(id) || id.Length > 512)
+            || string.IsNullOrEmpty(snapshot.ProfileJson) || JsonNode.Parse(snapshot.ProfileJson)?["mods"] is not JsonObject)
             throw new InvalidDataException("Invalid profile snapshot.");
     }
 

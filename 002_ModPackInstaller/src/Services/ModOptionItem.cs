@@ -125,7 +125,7 @@ namespace ModPackInstaller.Services
                 // The suffix is added when any child outranks this option's own level, not the
                 // combined RiskLevel. Comparing against RiskLevel would never be true, because
                 // that value already includes the children.
-                var childDangerReason = Children.Any(c => (int)c.RiskLevel > (int)ModOptionsLoader.GetModuleRiskLevel(Id, PackageClient, ParentId))
+                var childDangerReason = Children.Any(c => c.RiskLevel > ModOptionsLoader.GetModuleRiskLevel(Id, PackageClient, ParentId))
                     ? " (children require higher permission)"
                     : "";
                 return reason + childDangerReason;
@@ -175,12 +175,12 @@ namespace ModPackInstaller.Services
             // For a Select option the actions come from the selected choice, then from the first
             // choice when nothing matches, then from the option's own Actions. A Select option
             // with no choices therefore still resolves to something.
-            var a = Type == ModOptionType.Select
+            var actions = Type == ModOptionType.Select
                 ? (SelectedChoice?.Actions ?? Choices.FirstOrDefault()?.Actions ?? Actions)
                 : Actions;
             // A target containing '☮' is preferred as the primary action. Without one, the first
             // action is used, and an empty list gives null.
-            return a.FirstOrDefault(a => a.Target.Contains('☮')) ?? a.FirstOrDefault();
+            return actions.FirstOrDefault(a => a.Target.Contains('☮')) ?? actions.FirstOrDefault();
         }
 
         public string FactoryValueDisplay => Type != ModOptionType.Toggle

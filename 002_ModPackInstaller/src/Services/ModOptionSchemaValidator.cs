@@ -62,7 +62,7 @@ public static class ModOptionSchemaValidator
                         payloadRoot,
                         version,
                         option.FactoryToggleValue ? factoryAction.ValueWhenTrue ?? factoryAction.Value : factoryAction.ValueWhenFalse ?? factoryAction.Value,
-                        disabledStateEnabled: true,
+                        isActiveState: true,
                         parsedSources,
                         issues);
                 }
@@ -82,7 +82,7 @@ public static class ModOptionSchemaValidator
             foreach (var baseAction in option.Actions)
             {
                 validatedCount++;
-                ValidateTarget(option, baseAction, payloadRoot, version, baseAction.Value, disabledStateEnabled: true, parsedSources, issues);
+                ValidateTarget(option, baseAction, payloadRoot, version, baseAction.Value, isActiveState: true, parsedSources, issues);
             }
 
             foreach (var choice in option.Choices)
@@ -227,7 +227,7 @@ public static class ModOptionSchemaValidator
         string payloadRoot,
         string version,
         JsonNode? expectedValue,
-        bool disabledStateEnabled,
+        bool isActiveState,
         IDictionary<string, JsonObject> parsedSources,
         ICollection<string> issues,
         string? choiceId = null)
@@ -320,7 +320,7 @@ public static class ModOptionSchemaValidator
 
         // Only the active state is compared by value. It must deep-equal what the payload holds
         // now, for example found 1 instead of enabled value 0.
-        if (disabledStateEnabled)
+        if (isActiveState)
         {
             if (expectedValue == null)
             {
