@@ -11,7 +11,3 @@ namespace ModPackInstaller
         void OnNext(MainWindow w);
     }
 }
-
-namespace ModPackInstaller.ViewModels
-{
-}

@@ -13,14 +13,14 @@ namespace ModPackInstaller
     public partial class MainWindow : Window
     {
         // ── Page singletons ──
-        public WelcomePage GetOrCreateWelcomePage() => eMpZ8YU87C ??= new WelcomePage(this);
+        public WelcomePage GetOrCreateWelcomePage() => welcomePage ??= new WelcomePage(this);
         /// <summary>
         /// Each page is built once and kept, so a page keeps its state when the user navigates back
         /// to it, and every page gets this window as its owner.
         /// </summary>
-        public EulaPage GetOrCreateEulaPage() => pzXPxtXhtD ??= new EulaPage(this);
-        public SelectPathPage GetOrCreateSelectPathPage() => tCRzK3ci9 ??= new SelectPathPage(this);
-        public ModSelectPage GetOrCreateModSelectPage() => kFgzM74T ??= new ModSelectPage(this);
+        public EulaPage GetOrCreateEulaPage() => eulaPage ??= new EulaPage(this);
+        public SelectPathPage GetOrCreateSelectPathPage() => selectPathPage ??= new SelectPathPage(this);
+        public ModSelectPage GetOrCreateModSelectPage() => modSelectPage ??= new ModSelectPage(this);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplyStatus(UpdateCheckResult result)
@@ -43,24 +43,24 @@ namespace ModPackInstaller
             switch (result.State)
             {
                 case UpdateCheckState.Checking:
-                    UpdateStatusDot.Background = bBV27ve7O8;
+                    UpdateStatusDot.Background = checkingStatusBrush;
                     TbUpdateStatusBadge.Foreground = new SolidColorBrush(Color.FromRgb(136, 136, 136));
                     BtnUpdateStatus.BorderBrush = new SolidColorBrush(Color.FromRgb(85, 85, 85));
                     break;
                 case UpdateCheckState.UpToDate:
-                    UpdateStatusDot.Background = BigGhJ;
-                    TbUpdateStatusBadge.Foreground = BigGhJ;
+                    UpdateStatusDot.Background = upToDateStatusBrush;
+                    TbUpdateStatusBadge.Foreground = upToDateStatusBrush;
                     BtnUpdateStatus.BorderBrush = new SolidColorBrush(Color.FromRgb(34, 197, 94));
                     break;
                 case UpdateCheckState.UpdateAvailable:
-                    UpdateStatusDot.Background = gp94O0Xw;
-                    TbUpdateStatusBadge.Foreground = gp94O0Xw;
-                    BtnUpdateStatus.BorderBrush = gp94O0Xw;
+                    UpdateStatusDot.Background = updateAvailableStatusBrush;
+                    TbUpdateStatusBadge.Foreground = updateAvailableStatusBrush;
+                    BtnUpdateStatus.BorderBrush = updateAvailableStatusBrush;
                     break;
                 // Failure reuses the up-to-date dot brush but keeps the grey text and border used
                 // while checking.
                 default:
-                    UpdateStatusDot.Background = BigGhJ;
+                    UpdateStatusDot.Background = upToDateStatusBrush;
                     TbUpdateStatusBadge.Foreground = new SolidColorBrush(Color.FromRgb(136, 136, 136));
                     BtnUpdateStatus.BorderBrush = new SolidColorBrush(Color.FromRgb(85, 85, 85));
                     break;
@@ -69,7 +69,7 @@ namespace ModPackInstaller
             // The bottom bar is updated before subscribers are notified. The null check means
             // nothing is raised when no handler is attached.
             UpdateBottomBarVisibility(result);
-            WFPGvELo?.Invoke(result);
+            updateStatusChanged?.Invoke(result);
         }
 
         private void UpdateBottomBarVisibility(UpdateCheckResult result)

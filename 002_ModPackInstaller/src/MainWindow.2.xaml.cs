@@ -19,37 +19,37 @@ namespace ModPackInstaller
     {
         public MainWindow()
         {
-            NALSm5 = new();
-            k7JFzv = new DispatcherTimer
+            availablePackages = new();
+            selectionPersistTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(UpdateStatusClearDelayMs)
+                Interval = TimeSpan.FromMilliseconds(SelectionSaveDelayMs)
             };
 
-            woERpiOzy = new List<ModItem>();
-            ebILytH = new List<ModItem>();
-            GwYQFd7WSZ = true;
-            rGAtLBU = "";
-            lhIx41xD6tg = "";
-            Yj3P85Ec = "";
-            rTs4qw1CHNJ = "";
-            PSHsNe_y = "";
-            GpWCgCy6 = "";
-            HJT0uJwZ = new PackageMetadata();
-            bSD2Sh = new SocialConfig();
+            availableMods = new List<ModItem>();
+            selectedMods = new List<ModItem>();
+            deployUninstaller = true;
+            payloadRoot = "";
+            assetsRoot = "";
+            toolsRoot = "";
+            modsIniPath = "";
+            modOptionsPath = "";
+            packageMetadataPath = "";
+            package = new PackageMetadata();
+            social = new SocialConfig();
 
             // Wizard Navigation Tracking
-            EO1djYrpM7f = new Stack<Page>();
-            Ayx8S5j = 1;
+            navigationStack = new Stack<Page>();
+            currentStep = 1;
 
             // Brushes for UI state
-            KfpY5dZIYK = new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
-            RlvHXw_4l0K = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
-            ixEr8vJd9 = new SolidColorBrush(Color.FromRgb(0x00, 0x66, 0xCC));
-            ZeK2iw = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
-            Vw31EiCHw = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x3F));
-            Nc8hMNU9ZZ = new SolidColorBrush(Color.FromRgb(0x00, 0x7A, 0xCC));
-            cwXfh5MLM = new SolidColorBrush(Color.FromRgb(0xFF, 0x53, 0x33));
-            zOSJXB = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88));
+            currentStepFillBrush = new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
+            currentStepBorderBrush = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
+            doneStepFillBrush = new SolidColorBrush(Color.FromRgb(0x00, 0x66, 0xCC));
+            doneStepBorderBrush = new SolidColorBrush(Color.FromRgb(0x00, 0x88, 0x80));
+            pendingStepFillBrush = new SolidColorBrush(Color.FromRgb(0x16, 0xA3, 0x3F));
+            pendingStepBorderBrush = new SolidColorBrush(Color.FromRgb(0x00, 0x7A, 0xCC));
+            reachedStepTextBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0x53, 0x33));
+            pendingStepTextBrush = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88));
 
             // Every field is assigned before InitializeComponent, so handlers raised while the
             // XAML loads never see them unassigned.
@@ -126,7 +126,7 @@ namespace ModPackInstaller
             {
                 // An empty navigation stack means there is no earlier page to return to, so
                 // Backspace does nothing.
-                if (EO1djYrpM7f.Count > 0 && BtnBack.IsEnabled && BtnBack.Visibility == Visibility.Visible)
+                if (navigationStack.Count > 0 && BtnBack.IsEnabled && BtnBack.Visibility == Visibility.Visible)
                 {
                     GoBack();
                     e.Handled = true;

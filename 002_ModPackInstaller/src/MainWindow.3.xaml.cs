@@ -207,7 +207,7 @@ public partial class MainWindow : Window
     private const string ModsIniFileName = "mods.ini";
     private const string InstallerSettingsFileName = "installer-settings.json";
     private const string IntegrityManifestFileName = "integrity.json";
-    private const string MpiUpdaterExePrefix = "ModPackInstallerUpdate";
+    private const string UpdateDownloadFolderName = "ModPackInstallerUpdate";
 
     private static List<string> NormalizeRoots(string[] roots) => roots
         .Where(root => !string.IsNullOrWhiteSpace(root))

@@ -31,9 +31,9 @@ public partial class MainWindow : Window
 
         TbModalChannelState.Foreground = result.State switch
         {
-            Services.UpdateCheckState.UpdateAvailable => gp94O0Xw,
-            Services.UpdateCheckState.UpToDate => BigGhJ,
-            Services.UpdateCheckState.Checking => bBV27ve7O8,
+            Services.UpdateCheckState.UpdateAvailable => updateAvailableStatusBrush,
+            Services.UpdateCheckState.UpToDate => upToDateStatusBrush,
+            Services.UpdateCheckState.Checking => checkingStatusBrush,
             _ => new SolidColorBrush(Color.FromRgb(255, 77, 77))
         };
 
@@ -72,9 +72,9 @@ public partial class MainWindow : Window
 
         TbModalEndpoint.Text = !string.IsNullOrWhiteSpace(result.EndpointUrl) ? result.EndpointUrl : string.Intern("api.updates-server.example");
 
-        // The button stays disabled while ITvsQ7PsB is set, and a manifest without both a download
+        // The button stays disabled while isUpdateDownloadInProgress is set, and a manifest without both a download
         // link and a checksum never enables it.
-        bool canUpgrade = !ITvsQ7PsB &&
+        bool canUpgrade = !isUpdateDownloadInProgress &&
                           manifest != null &&
                           !string.IsNullOrWhiteSpace(manifest.DownloadUrl) &&
                           !string.IsNullOrWhiteSpace(manifest.Sha256);
@@ -100,12 +100,12 @@ public partial class MainWindow : Window
 
     public void CloseUpdateInspectorModal()
     {
-        // Closing the dialog while ITvsQ7PsB is set cancels juT1Lte78v and clears the flag, so
+        // Closing the dialog while isUpdateDownloadInProgress is set cancels updateDownloadCancellation and clears the flag, so
         // reopening can enable the button again.
-        if (ITvsQ7PsB)
+        if (isUpdateDownloadInProgress)
         {
-            juT1Lte78v?.Cancel();
-            ITvsQ7PsB = false;
+            updateDownloadCancellation?.Cancel();
+            isUpdateDownloadInProgress = false;
         }
 
         UpdateModalOverlay.Visibility = Visibility.Hidden;

@@ -1,7 +1,6 @@
 using ModPackInstaller.Helpers;
 using ModPackInstaller.Models;
 using ModPackInstaller.Services;
-using ModPackInstaller.ViewModels;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -72,7 +71,7 @@ namespace ModPackInstaller
 
         public void SetStep(int step)
         {
-            Ayx8S5j = step;
+            currentStep = step;
             UpdateStepIndicator();
         }
 
@@ -88,35 +87,35 @@ namespace ModPackInstaller
 
             for (int i = 0; i < circles.Length; i++)
             {
-                if (i + 1 < Ayx8S5j)
+                if (i + 1 < currentStep)
                 {
-                    circles[i].Background     = ixEr8vJd9;
-                    circles[i].BorderBrush    = ZeK2iw;
+                    circles[i].Background     = doneStepFillBrush;
+                    circles[i].BorderBrush    = doneStepBorderBrush;
                     circles[i].BorderThickness = new Thickness(1);
                     circles[i].Effect         = null;
                     ((TextBlock)circles[i].Child).Text = (i + 1).ToString();
                     ((TextBlock)circles[i].Child).Foreground = Brushes.White;
-                    texts[i].Foreground = cwXfh5MLM;
+                    texts[i].Foreground = reachedStepTextBrush;
                 }
-                else if (i + 1 == Ayx8S5j)
+                else if (i + 1 == currentStep)
                 {
-                    circles[i].Background      = KfpY5dZIYK;
-                    circles[i].BorderBrush     = RlvHXw_4l0K;
+                    circles[i].Background      = currentStepFillBrush;
+                    circles[i].BorderBrush     = currentStepBorderBrush;
                     circles[i].BorderThickness = new Thickness(2);
                     circles[i].Effect         = null;
                     ((TextBlock)circles[i].Child).Text = (i + 1).ToString();
                     ((TextBlock)circles[i].Child).Foreground = Brushes.White;
-                    texts[i].Foreground = cwXfh5MLM;
+                    texts[i].Foreground = reachedStepTextBrush;
                 }
                 else
                 {
-                    circles[i].Background      = Vw31EiCHw;
-                    circles[i].BorderBrush     = Nc8hMNU9ZZ;
+                    circles[i].Background      = pendingStepFillBrush;
+                    circles[i].BorderBrush     = pendingStepBorderBrush;
                     circles[i].BorderThickness = new Thickness(1);
                     circles[i].Effect         = null;
                     ((TextBlock)circles[i].Child).Text = (i + 1).ToString();
-                    ((TextBlock)circles[i].Child).Foreground = zOSJXB;
-                    texts[i].Foreground = zOSJXB;
+                    ((TextBlock)circles[i].Child).Foreground = pendingStepTextBrush;
+                    texts[i].Foreground = pendingStepTextBrush;
                 }
             }
         }
@@ -129,7 +128,7 @@ namespace ModPackInstaller
         {
             if (addToHistory && Frame.Content is Page currentPage && currentPage != page)
             {
-                EO1djYrpM7f.Push(currentPage);
+                navigationStack.Push(currentPage);
             }
             Frame.Navigate(page);
         }
@@ -140,9 +139,9 @@ namespace ModPackInstaller
         /// </summary>
         public void GoBack()
         {
-            if (EO1djYrpM7f.Count > 0)
+            if (navigationStack.Count > 0)
             {
-                var previousPage = EO1djYrpM7f.Pop();
+                var previousPage = navigationStack.Pop();
                 Frame.Navigate(previousPage);
             }
         }

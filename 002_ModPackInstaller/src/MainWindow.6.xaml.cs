@@ -14,7 +14,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Shell  = System.Windows.Shell;
 using Wpf    = System.Windows.Media;
-using MsGame = Microsoft.Win32;
 
 namespace ModPackInstaller
 {

@@ -8,16 +8,16 @@ namespace ModPackInstaller
 {
     public partial class MainWindow : Window
     {
-        private bool IsSelected(ModItem m) => FgPkrWppa.Draft.SelectedModuleIds.Contains(m.Id, StringComparer.OrdinalIgnoreCase);
+        private bool IsInRememberedSelection(ModItem m) => selectionMemory.Draft.SelectedModuleIds.Contains(m.Id, StringComparer.OrdinalIgnoreCase);
 
         private void OnWindowClosed(object? sender, EventArgs e)
         {
             FlushSelectionMemory();
-            Eb1fVD1X = true;
-            z2H5spZC5eD?.Cancel();
-            z2H5spZC5eD?.Dispose();
-            juT1Lte78v?.Cancel();
-            juT1Lte78v?.Dispose();
+            isWindowClosing = true;
+            updateCheckCancellation?.Cancel();
+            updateCheckCancellation?.Dispose();
+            updateDownloadCancellation?.Cancel();
+            updateDownloadCancellation?.Dispose();
         }
 
         private void OnUpdateDownloadProgress((long BytesReceived, long? TotalBytes) report)
@@ -25,7 +25,7 @@ namespace ModPackInstaller
             // Once the window has closed, late progress reports are dropped, so nothing writes to
             // the progress bar or text after teardown. The flag is set before the tokens are
             // cancelled.
-            if (Eb1fVD1X)
+            if (isWindowClosing)
             {
                 return;
             }

@@ -14,15 +14,15 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Downloads the verified update into a temp folder, launches it and closes this window. Only
-    /// one install runs at a time, guarded by _isInstalling.
+    /// one install runs at a time, guarded by isUpdateDownloadInProgress.
     /// </summary>
     private async void BtnDownloadAndRunUpdate_Click(object sender, RoutedEventArgs e)
     {
         var manifest = LatestUpdateResult?.Manifest;
-        if (manifest is null || _isInstalling)
+        if (manifest is null || isUpdateDownloadInProgress)
             return;
 
-        _isInstalling = true;
+        isUpdateDownloadInProgress = true;
         BtnDownloadAndRunUpdate.IsEnabled = false;
         BtnRetryUpdateCheck.IsEnabled = false;
         UpdateDownloadPanel.Visibility = Visibility.Visible;
@@ -31,15 +31,15 @@ public partial class MainWindow : Window
         TbUpdateDownloadProgress.Text = Strings.StatusUpdateDownload;
 
         // Any earlier token is cancelled and replaced, so only this download observes the new one.
-        _cts?.Cancel();
-        _cts?.Dispose();
-        _cts = new CancellationTokenSource();
+        updateDownloadCancellation?.Cancel();
+        updateDownloadCancellation?.Dispose();
+        updateDownloadCancellation = new CancellationTokenSource();
 
         try
         {
-            var outputPath = Path.Combine(
+            var downloadDirectory = Path.Combine(
                 Path.GetTempPath(),
-                MpiUpdaterExePrefix,
+                UpdateDownloadFolderName,
                 UpdateCheckService.ExtractShortBuildToken(manifest.LatestBuildId));
 
             // Progress<T> captured on the UI thread already posts back to it. The
@@ -69,9 +69,9 @@ public partial class MainWindow : Window
 
             var resultPath = await UpdateCheckService.DownloadUpdatePackage(
                 manifest,
-                outputPath,
+                downloadDirectory,
                 progress,
-                _cts.Token);
+                updateDownloadCancellation.Token);
 
             // The verified package is a .zip: it is unpacked beside itself and the installer in it
             // is started.
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
                 ?? throw new FileNotFoundException("The update package holds no installer executable.", resultPath);
 
             // If the window started closing during the await, its controls are no longer updated.
-            if (_isClosing)
+            if (isWindowClosing)
                 return;
 
             PbUpdateDownload.IsIndeterminate = false;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             {
                 FileName = resultPath,
                 UseShellExecute = true,
-                WorkingDirectory = Path.GetDirectoryName(resultPath) ?? outputPath
+                WorkingDirectory = Path.GetDirectoryName(resultPath) ?? downloadDirectory
             };
 
             using var proc = Process.Start(launchInfo);
@@ -101,12 +101,12 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
-            if (!_isClosing)
+            if (!isWindowClosing)
                 TbUpdateDownloadProgress.Text = Strings.StatusUpdateCancelled;
         }
         catch (Exception ex)
         {
-            if (_isClosing)
+            if (isWindowClosing)
                 return;
             TbUpdateDownloadProgress.Text = Strings.StatusUpdateDownloadFailed + ex.Message;
             MessageBox.Show(
@@ -120,8 +120,8 @@ public partial class MainWindow : Window
         {
             // Runs on success, cancellation and failure alike, so a later click can start again.
             // The UI is only restored while the window stays open.
-            _isInstalling = false;
-            if (!_isClosing)
+            isUpdateDownloadInProgress = false;
+            if (!isWindowClosing)
             {
                 BtnRetryUpdateCheck.IsEnabled = true;
                 if (LatestUpdateResult is not null)
@@ -129,8 +129,6 @@ public partial class MainWindow : Window
             }
         }
     }
-
-    private void SetLatestUpdateResult(UpdateCheckResult result) => ApplyUpdateCheckResultUi(result);
 
     private void ApplyUpdateCheckResultUi(UpdateCheckResult result)
     {
@@ -141,7 +139,7 @@ public partial class MainWindow : Window
 
     private async void BtnRetryUpdateCheck_Click(object sender, RoutedEventArgs e)
     {
-        if (_isInstalling)
+        if (isUpdateDownloadInProgress)
             return;
 
         await RunUpdateCheckAsync();
@@ -149,21 +147,21 @@ public partial class MainWindow : Window
 
     private async Task RunUpdateCheckAsync()
     {
-        if (_isClosing)
+        if (isWindowClosing)
             return;
 
         // A newer check supersedes any running one. The cancelled check exits through the guarded
         // catch or the check below without publishing its result.
-        _updateCheckCts?.Cancel();
-        _updateCheckCts?.Dispose();
+        updateCheckCancellation?.Cancel();
+        updateCheckCancellation?.Dispose();
         var cts = new CancellationTokenSource();
-        _updateCheckCts = cts;
+        updateCheckCancellation = cts;
 
         var currentBuild = UpdateCheckService.FormatBuildLabel(Package.BuildId, Package.GameVersion);
         var endpoint = UpdateCheckService.ResolveManifestEndpoint(Package, ModsIniPath);
 
         // Shows a Checking state right away, with the current build as both current and latest.
-        SetLatestUpdateResult(new UpdateCheckResult(
+        ApplyUpdateCheckResultUi(new UpdateCheckResult(
             UpdateCheckState.Checking,
             Strings.StatusUpdateChecking,
             currentBuild,
@@ -183,9 +181,9 @@ public partial class MainWindow : Window
         }
 
         // A result is dropped if the window is closing or a newer check replaced this one.
-        if (_isClosing || cts.IsCancellationRequested)
+        if (isWindowClosing || cts.IsCancellationRequested)
             return;
 
-        SetLatestUpdateResult(result);
+        ApplyUpdateCheckResultUi(result);
     }
 }

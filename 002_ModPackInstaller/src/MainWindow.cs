@@ -12,7 +12,7 @@ using System.Windows.Markup;
 namespace ModPackInstaller {
   public partial class MainWindow : Window, IComponentConnector {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnModPropertyChanged(object sender, PropertyChangedEventArgs e) {
+    private void OnOptionPropertyChanged(object sender, PropertyChangedEventArgs e) {
       string propertyName = e.PropertyName;
       // Only these two property names count as a change to the selection; any other property
       // change on a mod leaves the remembered selection untouched.
@@ -26,7 +26,7 @@ namespace ModPackInstaller {
       // A cached result is reused only when a sync has already run for this exact game path,
       // compared without regard to case, so repeated calls for the same folder skip re-reading the
       // install.
-      if (this.cBsTLBd8 && string.Equals(this.P94i4PDTY, this.GamePath, StringComparison.OrdinalIgnoreCase)) {
+      if (this.rememberedSelectionPrepared && string.Equals(this.preparedGamePath, this.GamePath, StringComparison.OrdinalIgnoreCase)) {
         return ModOptionsLoader.LastSyncResult;
       }
       // Pending changes are written out before the install is read again, so that unsaved edits
@@ -34,49 +34,43 @@ namespace ModPackInstaller {
       this.FlushSelectionMemory();
       // This flag stays set while options are synced from the install, and the finally block
       // always clears it, even when the sync or the restore throws.
-      this.Fcn4qBWbO = true;
+      this.suppressSelectionPersistence = true;
       try {
-        HashSet<string> stringSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        InstalledSettingsSyncResult settingsSyncResult = ModOptionsLoader.SyncOptionsFromInstalledGame(this.Mods, this.GamePath, stringSet);
-        if (this.FgPkrWppa != null) {
+        HashSet<string> readFromGame = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        InstalledSettingsSyncResult settingsSyncResult = ModOptionsLoader.SyncOptionsFromInstalledGame(this.Mods, this.GamePath, readFromGame);
+        if (this.selectionMemory != null) {
           if (!string.IsNullOrWhiteSpace(this.GamePath)) {
-            string[] path = new string[5];
-            path[0] = this.GamePath;
-            path[1] = "UNREADABLE_PATH_SEGMENT_1";
-            path[2] = "UNREADABLE_PATH_SEGMENT_2";
-            path[3] = "UNREADABLE_PATH_SEGMENT_3";
-            path[4] = "UNREADABLE_PATH_SEGMENT_4";
             // When this file is missing from the game folder, pending options tied to it are
             // dropped and the option ID is added to the same set that is passed to the restore
             // step.
-            if (!File.Exists(Path.Combine(path))) {
-              this.FgPkrWppa.Draft.PendingOptionIds.RemoveAll(IsOptionTiedToMissingFile);
-              stringSet.Add("UNREADABLE_OPTION_ID");
+            if (!File.Exists(Path.Combine(this.GamePath, "UNREADABLE_PATH_SEGMENT_1", "UNREADABLE_PATH_SEGMENT_2", "UNREADABLE_PATH_SEGMENT_3", "UNREADABLE_PATH_SEGMENT_4"))) {
+              this.selectionMemory.Draft.PendingOptionIds.RemoveAll(IsOptionTiedToMissingFile);
+              readFromGame.Add("UNREADABLE_OPTION_ID");
             }
           }
-          this.SelectedMods = InstallerSelectionStore.Restore(this.Mods, this.FgPkrWppa.Draft, stringSet);
+          this.SelectedMods = InstallerSelectionStore.Restore(this.Mods, this.selectionMemory.Draft, readFromGame);
         }
         else {
           // With no stored memory, every available mod starts out selected.
-          this.SelectedMods = this.Mods.ToList<ModItem>();
+          this.SelectedMods = this.Mods.ToList();
         }
         // The path is cached only after a successful restore; an exception leaves the cache
         // invalid, so the next call tries again.
-        this.P94i4PDTY = this.GamePath;
-        this.cBsTLBd8 = true;
+        this.preparedGamePath = this.GamePath;
+        this.rememberedSelectionPrepared = true;
         return settingsSyncResult;
       }
       finally {
-        this.Fcn4qBWbO = false;
+        this.suppressSelectionPersistence = false;
       }
     }
 
     private void MarkSelectionDirty() {
-      if (this.Fcn4qBWbO)
+      if (this.suppressSelectionPersistence)
         return;
-      this.FKhZDYPK = true;
-      this.k7JFzv.Stop();
-      this.k7JFzv.Start();
+      this.selectionMemoryNeedsSave = true;
+      this.selectionPersistTimer.Stop();
+      this.selectionPersistTimer.Start();
     }
 
     private static bool IsOptionTiedToMissingFile(string optionId) {
@@ -85,20 +79,20 @@ namespace ModPackInstaller {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsRememberedModuleSelected(string id) {
-      if (this.cBsTLBd8) {
-        return this.SelectedMods.Any<ModItem>(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
+      if (this.rememberedSelectionPrepared) {
+        return this.SelectedMods.Any(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
       }
       // Until a remembered selection has been prepared, every module is treated as selected.
       return true;
     }
 
     public void RememberPackageSelection(IEnumerable<ModItem> selected) {
-      List<ModItem> list = selected.ToList<ModItem>();
+      List<ModItem> list = selected.ToList();
       // The comparison is by set of IDs, ignoring case and order, so reordering the same mods or
       // changing only the case of their IDs does not mark the selection dirty.
-      bool flag = !new HashSet<string>(this.SelectedMods.Select<ModItem, string>(m => m.Id), StringComparer.OrdinalIgnoreCase).SetEquals(list.Select<ModItem, string>(m => m.Id));
+      bool selectionChanged = !new HashSet<string>(this.SelectedMods.Select(m => m.Id), StringComparer.OrdinalIgnoreCase).SetEquals(list.Select(m => m.Id));
       this.SelectedMods = list;
-      if (!flag)
+      if (!selectionChanged)
         return;
       this.MarkSelectionDirty();
     }
@@ -106,39 +100,39 @@ namespace ModPackInstaller {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveSelectionBeforeInstall() {
       // Setting both flags makes the flush below pass its guard, as long as a store is present.
-      this.cBsTLBd8 = true;
-      this.FKhZDYPK = true;
+      this.rememberedSelectionPrepared = true;
+      this.selectionMemoryNeedsSave = true;
       this.FlushSelectionMemory();
     }
 
     public void FlushSelectionMemory() {
       // The pending save timer is stopped first, so a flush that ends early does not leave a
       // delayed save queued.
-      this.k7JFzv.Stop();
-      if (!this.FKhZDYPK || !this.cBsTLBd8 || this.fkEm7x == null)
+      this.selectionPersistTimer.Stop();
+      if (!this.selectionMemoryNeedsSave || !this.rememberedSelectionPrepared || this.selectionMemoryStore == null)
         return;
       InstallerSelectionSnapshot selectionSnapshot = InstallerSelectionStore.Capture(this.Mods, this.SelectedMods, this.Package.GameVersion);
-      if (this.FgPkrWppa == null) {
-        this.FgPkrWppa = new InstallerSelectionMemory();
-        this.FgPkrWppa.Client = this.fkEm7x.Client;
+      if (this.selectionMemory == null) {
+        this.selectionMemory = new InstallerSelectionMemory();
+        this.selectionMemory.Client = this.selectionMemoryStore.Client;
       }
-      this.FgPkrWppa.GamePath = this.GamePath ?? "";
-      this.FgPkrWppa.Draft = selectionSnapshot;
-      this.FgPkrWppa.UpdatedAtUtc = DateTime.UtcNow;
+      this.selectionMemory.GamePath = this.GamePath ?? "";
+      this.selectionMemory.Draft = selectionSnapshot;
+      this.selectionMemory.UpdatedAtUtc = DateTime.UtcNow;
       string message;
       // The dirty flag is cleared only on a successful save, so a failed save is tried again on
       // the next flush. The message from the store is shown whether or not the save worked.
-      if (this.fkEm7x.TrySave(this.FgPkrWppa, out message))
-        this.FKhZDYPK = false;
+      if (this.selectionMemoryStore.TrySave(this.selectionMemory, out message))
+        this.selectionMemoryNeedsSave = false;
       this.SelectionMemoryMessage = message;
     }
 
     public void RememberSuccessfulInstall() {
-      if (this.fkEm7x == null)
+      if (this.selectionMemoryStore == null)
         return;
       // Marking each option as installed raises property changes; this flag is held for the whole
       // loop, and the finally block clears it even if one of the updates throws.
-      this.Fcn4qBWbO = true;
+      this.suppressSelectionPersistence = true;
       try {
         foreach (ModItem selectedMod in this.SelectedMods) {
           foreach (ModOptionItem modOptionItem in ModOptionsLoader.BuildLookup(selectedMod.Options).Values) {
@@ -150,16 +144,16 @@ namespace ModPackInstaller {
         }
       }
       finally {
-        this.Fcn4qBWbO = false;
+        this.suppressSelectionPersistence = false;
       }
       // The memory object is created lazily here, the same way as in the flush method, so a first
       // install with no earlier draft still gets recorded.
-      if (this.FgPkrWppa == null) {
-        this.FgPkrWppa = new InstallerSelectionMemory();
-        this.FgPkrWppa.Client = this.fkEm7x.Client;
+      if (this.selectionMemory == null) {
+        this.selectionMemory = new InstallerSelectionMemory();
+        this.selectionMemory.Client = this.selectionMemoryStore.Client;
       }
-      this.FgPkrWppa.LastInstalled = InstallerSelectionStore.Capture(this.Mods, this.SelectedMods, this.Package.GameVersion);
-      this.FgPkrWppa.LastInstalledGamePath = this.GamePath ?? "";
+      this.selectionMemory.LastInstalled = InstallerSelectionStore.Capture(this.Mods, this.SelectedMods, this.Package.GameVersion);
+      this.selectionMemory.LastInstalledGamePath = this.GamePath ?? "";
       // This reuses the pre-install save path to persist the last-installed snapshot together with
       // the current draft.
       this.SaveSelectionBeforeInstall();
@@ -167,181 +161,181 @@ namespace ModPackInstaller {
 
     public string GamePath {
       get {
-        return this.UyzMES;
+        return this.gamePath;
       }
       set {
-        this.UyzMES = value;
+        this.gamePath = value;
       }
     }
 
     public List<ModItem> Mods {
       get {
-        return this.woERpiOzy;
+        return this.availableMods;
       }
       set {
-        this.woERpiOzy = value;
+        this.availableMods = value;
       }
     }
 
     public List<ModItem> SelectedMods {
       get {
-        return this.ebILytH;
+        return this.selectedMods;
       }
       set {
-        this.ebILytH = value;
+        this.selectedMods = value;
       }
     }
 
     public bool QuickInstallRecommended {
       get {
-        return this.pKsdCy2;
+        return this.quickInstallRecommended;
       }
       set {
-        this.pKsdCy2 = value;
+        this.quickInstallRecommended = value;
       }
     }
 
     public bool DeployUninstaller {
       get {
-        return this.GwYQFd7WSZ;
+        return this.deployUninstaller;
       }
       set {
-        this.GwYQFd7WSZ = value;
+        this.deployUninstaller = value;
       }
     }
 
     public bool SaveLogsToGameFolder {
       get {
-        return this.ZrBOJIi;
+        return this.saveLogsToGameFolder;
       }
       set {
-        this.ZrBOJIi = value;
+        this.saveLogsToGameFolder = value;
       }
     }
 
     public bool BackupConfigs {
       get {
-        return this.NO1FUtxoqv;
+        return this.backupConfigs;
       }
       set {
-        this.NO1FUtxoqv = value;
+        this.backupConfigs = value;
       }
     }
 
     public bool ClearGameCache {
       get {
-        return this.ceX3b9bjl;
+        return this.clearGameCache;
       }
       set {
-        this.ceX3b9bjl = value;
+        this.clearGameCache = value;
       }
     }
 
     public bool ClearXvmCache {
       get {
-        return this.EYmnKUZ1;
+        return this.clearXvmCache;
       }
       set {
-        this.EYmnKUZ1 = value;
+        this.clearXvmCache = value;
       }
     }
 
     public bool ClearDownloads {
       get {
-        return this.AcR4G2a1;
+        return this.clearDownloads;
       }
       set {
-        this.AcR4G2a1 = value;
+        this.clearDownloads = value;
       }
     }
 
     public string PayloadRoot {
       get {
-        return this.rGAtLBU;
+        return this.payloadRoot;
       }
       set {
-        this.rGAtLBU = value;
+        this.payloadRoot = value;
       }
     }
 
     public string AssetsRoot {
       get {
-        return this.lhIx41xD6tg;
+        return this.assetsRoot;
       }
       set {
-        this.lhIx41xD6tg = value;
+        this.assetsRoot = value;
       }
     }
 
     public string ToolsRoot {
       get {
-        return this.Yj3P85Ec;
+        return this.toolsRoot;
       }
       set {
-        this.Yj3P85Ec = value;
+        this.toolsRoot = value;
       }
     }
 
     public string ModsIniPath {
       get {
-        return this.rTs4qw1CHNJ;
+        return this.modsIniPath;
       }
       set {
-        this.rTs4qw1CHNJ = value;
+        this.modsIniPath = value;
       }
     }
 
     public string ModOptionsPath {
       get {
-        return this.PSHsNe_y;
+        return this.modOptionsPath;
       }
       set {
-        this.PSHsNe_y = value;
+        this.modOptionsPath = value;
       }
     }
 
     public string PackageMetadataPath {
       get {
-        return this.GpWCgCy6;
+        return this.packageMetadataPath;
       }
       set {
-        this.GpWCgCy6 = value;
+        this.packageMetadataPath = value;
       }
     }
 
     public PackageMetadata Package {
       get {
-        return this.HJT0uJwZ;
+        return this.package;
       }
       private set {
-        this.HJT0uJwZ = value;
+        this.package = value;
       }
     }
 
     public InstallFlowState InstallationState {
       get {
-        return this.LUAeRU1mD;
+        return this.installationState;
       }
       set {
-        this.LUAeRU1mD = value;
+        this.installationState = value;
       }
     }
 
     public SocialConfig Social {
       get {
-        return this.bSD2Sh;
+        return this.social;
       }
       set {
-        this.bSD2Sh = value;
+        this.social = value;
       }
     }
 
     public UpdateCheckResult LatestUpdateResult {
       get {
-        return this.mJoxJOjF;
+        return this.latestUpdateResult;
       }
       private set {
-        this.mJoxJOjF = value;
+        this.latestUpdateResult = value;
       }
     }
 
@@ -351,22 +345,22 @@ namespace ModPackInstaller {
     /// </summary>
     public event Action<UpdateCheckResult> UpdateStatusChanged {
       add {
-        Action<UpdateCheckResult> action1 = this.WFPGvELo;
+        Action<UpdateCheckResult> action1 = this.updateStatusChanged;
         Action<UpdateCheckResult> action2;
         do {
           action2 = action1;
           Action<UpdateCheckResult> a = (Action<UpdateCheckResult>) Delegate.Combine(action2, value);
-          action1 = Interlocked.CompareExchange<Action<UpdateCheckResult>>(ref this.WFPGvELo, a, action2);
+          action1 = Interlocked.CompareExchange<Action<UpdateCheckResult>>(ref this.updateStatusChanged, a, action2);
         }
         while (action1 != action2);
       }
       remove {
-        Action<UpdateCheckResult> action1 = this.WFPGvELo;
+        Action<UpdateCheckResult> action1 = this.updateStatusChanged;
         Action<UpdateCheckResult> action2;
         do {
           action2 = action1;
           Action<UpdateCheckResult> a = (Action<UpdateCheckResult>) Delegate.Remove(action2, value);
-          action1 = Interlocked.CompareExchange<Action<UpdateCheckResult>>(ref this.WFPGvELo, a, action2);
+          action1 = Interlocked.CompareExchange<Action<UpdateCheckResult>>(ref this.updateStatusChanged, a, action2);
         }
         while (action1 != action2);
       }

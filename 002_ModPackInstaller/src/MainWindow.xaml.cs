@@ -27,8 +27,8 @@ namespace ModPackInstaller
         private DispatcherTimer selectionPersistTimer;
         private bool suppressSelectionPersistence;
         private bool selectionMemoryNeedsSave;
-        private bool selectionMemoryNoticeShown;
-        private string? lastRestoredSignature;
+        private bool rememberedSelectionPrepared;
+        private string? preparedGamePath;
         private string? selectionMemoryDirectory;
         private bool selectionTimerRegistered;
         private string? selectionMemoryMessage;
@@ -54,20 +54,20 @@ namespace ModPackInstaller
         private UpdateCheckResult? latestUpdateResult;
         private Action<UpdateCheckResult>? pendingFinishStepHandler;
         private Stack<Page> navigationStack = new();
-        private int currentStepIndex;
+        private int currentStep;
         private CancellationTokenSource? pageTransitionCancellation;
         private CancellationTokenSource? updateCheckCancellation;
         private bool isNavigatingFrame;
         private bool isWindowClosing;
 
-        private SolidColorBrush accentBrush;
-        private SolidColorBrush accentDarkBrush;
-        private SolidColorBrush accentLightBrush;
-        private SolidColorBrush accentGlowBrush;
-        private SolidColorBrush accentPanelBrush;
-        private SolidColorBrush textSecondaryBrush;
-        private SolidColorBrush textMutedBrush;
-        private SolidColorBrush successBrush;
+        private SolidColorBrush currentStepFillBrush;
+        private SolidColorBrush currentStepBorderBrush;
+        private SolidColorBrush doneStepFillBrush;
+        private SolidColorBrush doneStepBorderBrush;
+        private SolidColorBrush pendingStepFillBrush;
+        private SolidColorBrush pendingStepBorderBrush;
+        private SolidColorBrush reachedStepTextBrush;
+        private SolidColorBrush pendingStepTextBrush;
         private static readonly SolidColorBrush DangerBrush = CreateBrush(0xFF, 0x52, 0x52);
         private static readonly SolidColorBrush WarningBrush = CreateBrush(0xF0, 0xA8, 0x55);
         private static readonly SolidColorBrush TextPrimaryBrush = CreateBrush(0xE6, 0xE6, 0xE6);
@@ -78,61 +78,27 @@ namespace ModPackInstaller
         private Pages.SelectPathPage selectPathPage = null!;
         private Pages.ModSelectPage modSelectPage = null!;
 
-        private const int UpdateStatusClearDelayMs = 1500;
-        private string? UyzMES;
-        private List<ModItem> woERpiOzy;
-        private List<ModItem> ebILytH;
-        private bool pKsdCy2;
-        private bool GwYQFd7WSZ;
-        private bool ZrBOJIi;
-        private bool NO1FUtxoqv;
-        private bool ceX3b9bjl;
-        private bool EYmnKUZ1;
-        private bool AcR4G2a1;
-        private string rGAtLBU;
-        private string lhIx41xD6tg;
-        private string Yj3P85Ec;
-        private string rTs4qw1CHNJ;
-        private string PSHsNe_y;
-        private string GpWCgCy6;
-        private Action<UpdateCheckResult>? WFPGvELo;
-        private CancellationTokenSource? _cts;
-        private PackageMetadata HJT0uJwZ { get => package!; set => package = value; }
-        private InstallFlowState LUAeRU1mD { get => installationState; set => installationState = value; }
-        private SocialConfig bSD2Sh { get => social; set => social = value; }
-        private UpdateCheckResult? mJoxJOjF { get => latestUpdateResult; set => latestUpdateResult = value; }
-        private InstallerSelectionStore? fkEm7x => selectionMemoryStore;
-        private InstallerSelectionMemory? FgPkrWppa { get => selectionMemory; set => selectionMemory = value; }
-        private DispatcherTimer k7JFzv { get => selectionPersistTimer; set => selectionPersistTimer = value; }
-        private bool Fcn4qBWbO { get => suppressSelectionPersistence; set => suppressSelectionPersistence = value; }
-        private bool FKhZDYPK { get => selectionMemoryNeedsSave; set => selectionMemoryNeedsSave = value; }
-        private bool cBsTLBd8 { get => selectionMemoryNoticeShown; set => selectionMemoryNoticeShown = value; }
-        private string? P94i4PDTY { get => lastRestoredSignature; set => lastRestoredSignature = value; }
-        private Dictionary<GameDetectionService.GameVendor, ClientPackageState> NALSm5 { get => availablePackages; set => availablePackages = value; }
-        private Stack<Page> EO1djYrpM7f { get => navigationStack; set => navigationStack = value; }
-        private int Ayx8S5j { get => currentStepIndex; set => currentStepIndex = value; }
-        private SolidColorBrush KfpY5dZIYK { get => accentBrush; set => accentBrush = value; }
-        private SolidColorBrush RlvHXw_4l0K { get => accentDarkBrush; set => accentDarkBrush = value; }
-        private SolidColorBrush ixEr8vJd9 { get => accentLightBrush; set => accentLightBrush = value; }
-        private SolidColorBrush ZeK2iw { get => accentGlowBrush; set => accentGlowBrush = value; }
-        private SolidColorBrush Vw31EiCHw { get => accentPanelBrush; set => accentPanelBrush = value; }
-        private SolidColorBrush Nc8hMNU9ZZ { get => textSecondaryBrush; set => textSecondaryBrush = value; }
-        private SolidColorBrush cwXfh5MLM { get => textMutedBrush; set => textMutedBrush = value; }
-        private SolidColorBrush zOSJXB { get => successBrush; set => successBrush = value; }
-        private readonly Brush bBV27ve7O8 = CreateBrush(0x88, 0x88, 0x88);
-        private readonly Brush BigGhJ = CreateBrush(0x22, 0xC5, 0x5E);
-        private readonly Brush gp94O0Xw = CreateBrush(0xF5, 0x9E, 0x0B);
-        private bool ITvsQ7PsB { get => isUpdateDownloadInProgress; set => isUpdateDownloadInProgress = value; }
-        private bool _isInstalling { get => isUpdateDownloadInProgress; set => isUpdateDownloadInProgress = value; }
-        private CancellationTokenSource? juT1Lte78v => _cts;
-        private CancellationTokenSource? z2H5spZC5eD => updateCheckCancellation;
-        private CancellationTokenSource? _updateCheckCts { get => updateCheckCancellation; set => updateCheckCancellation = value; }
-        private bool Eb1fVD1X { get => isWindowClosing; set => isWindowClosing = value; }
-        private bool _isClosing => isWindowClosing;
-        private Pages.WelcomePage? eMpZ8YU87C { get => welcomePage; set => welcomePage = value!; }
-        private EulaPage? pzXPxtXhtD { get => eulaPage; set => eulaPage = value!; }
-        private Pages.SelectPathPage? tCRzK3ci9 { get => selectPathPage; set => selectPathPage = value!; }
-        private Pages.ModSelectPage? kFgzM74T { get => modSelectPage; set => modSelectPage = value!; }
+        private const int SelectionSaveDelayMs = 1500;
+        private string? gamePath;
+        private List<ModItem> selectedMods;
+        private bool quickInstallRecommended;
+        private bool deployUninstaller;
+        private bool saveLogsToGameFolder;
+        private bool backupConfigs;
+        private bool clearGameCache;
+        private bool clearXvmCache;
+        private bool clearDownloads;
+        private string payloadRoot;
+        private string assetsRoot;
+        private string toolsRoot;
+        private string modsIniPath;
+        private string modOptionsPath;
+        private string packageMetadataPath;
+        private Action<UpdateCheckResult>? updateStatusChanged;
+        private CancellationTokenSource? updateDownloadCancellation;
+        private readonly Brush checkingStatusBrush = CreateBrush(0x88, 0x88, 0x88);
+        private readonly Brush upToDateStatusBrush = CreateBrush(0x22, 0xC5, 0x5E);
+        private readonly Brush updateAvailableStatusBrush = CreateBrush(0xF5, 0x9E, 0x0B);
 
         private static SolidColorBrush CreateBrush(byte r, byte g, byte b)
         {
@@ -140,10 +106,6 @@ namespace ModPackInstaller
             brush.Freeze();
             return brush;
         }
-
-        private void ApplyBrand() => UpdateSocialButtonsVisibility();
-
-        private void OnOptionPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => OnModPropertyChanged(sender!, e);
 
         private void SelectionPersistTimerOnTick(object? sender, EventArgs e) => FlushSelectionMemory();
 
@@ -310,7 +272,7 @@ namespace ModPackInstaller
             // showing the old package's items.
             modSelectPage = null!;
             Social = SocialConfigLoader.LoadFromIni(selectedModsIni);
-            ApplyBrand();
+            UpdateSocialButtonsVisibility();
 
             // Detaching set the store to null, so this call really reloads memory for the new
             // package. It reuses the directory from the last load.
@@ -354,8 +316,8 @@ namespace ModPackInstaller
             selectionMemory = null;
             suppressSelectionPersistence = false;
             selectionMemoryNeedsSave = false;
-            selectionMemoryNoticeShown = false;
-            lastRestoredSignature = null;
+            rememberedSelectionPrepared = false;
+            preparedGamePath = null;
             SelectionMemoryMessage = null;
         }
 
@@ -399,10 +361,10 @@ namespace ModPackInstaller
             {
                 GamePath = selectionMemory.GamePath;
                 QuickInstallRecommended = true;
-                // Mod ids match case-insensitively (IsSelected). A remembered id with no mod in the current
+                // Mod ids match case-insensitively (IsInRememberedSelection). A remembered id with no mod in the current
                 // list is dropped silently, and a mod not remembered starts unselected.
                 SelectedMods = Mods!
-                    .Where(IsSelected)
+                    .Where(IsInRememberedSelection)
                     .ToList();
             }
 
