@@ -16,7 +16,7 @@ public partial class ModSelectPage : Page, IWizardPage
     private void ImportOptions_Click(object sender, RoutedEventArgs e)
     {
         // With no mods loaded, there is nothing to import into, so the dialog is never shown.
-        if (tc7cdXDIge == null || tc7cdXDIge.Mods.Count == 0) return;
+        if (_mainWindow == null || _mainWindow.Mods.Count == 0) return;
         var dlg = new OpenFileDialog
         {
             Title = "Import mod options (profile JSON)",
@@ -26,11 +26,11 @@ public partial class ModSelectPage : Page, IWizardPage
         if (dlg.ShowDialog() != true) return;
         // The flag is raised before the file is read, and the finally block always lowers it
         // again, even on an exception or an early return.
-        CxdBGqe2u = true;
+        _isProgrammaticOptionChange = true;
         try
         {
             var json = System.IO.File.ReadAllText(dlg.FileName);
-            if (!ModOptionsLoader.TryImportProfileJson(tc7cdXDIge.Mods, json, out int updated, out string? error))
+            if (!ModOptionsLoader.TryImportProfileJson(_mainWindow.Mods, json, out int updated, out string? error))
             {
                 MessageBox.Show(error ?? "Import failed.", "Import failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -43,11 +43,11 @@ public partial class ModSelectPage : Page, IWizardPage
         }
         finally
         {
-            CxdBGqe2u = false;
+            _isProgrammaticOptionChange = false;
         }
         // This refresh runs after a successful import and after a caught exception, but not after
         // the early return when the import reports failure.
-        ShowOptionsForMod(BbNbbj, true);
+        ShowOptionsForMod(_configuredMod, true);
         RefreshModListHighlights();
     }
 

@@ -186,7 +186,7 @@ public partial class ModSelectPage : Page, IWizardPage
 	{
 		// Selecting or clearing applies to every item, including ones hidden by the current
 		// filter; filters are reapplied afterwards so the visible list matches.
-		foreach (ModListItemViewModel item in _modItems)
+		foreach (ModListItemViewModel item in _allMods)
 		{
 			item.IsSelected = true;
 		}
@@ -197,7 +197,7 @@ public partial class ModSelectPage : Page, IWizardPage
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void DeselectAllMods_Click(object sender, RoutedEventArgs e)
 	{
-		foreach (ModListItemViewModel item in _modItems)
+		foreach (ModListItemViewModel item in _allMods)
 		{
 			item.IsSelected = false;
 		}

@@ -18,40 +18,40 @@ namespace ModPackInstaller.Pages
         {
             // Runs before the page's fields are set (e.g. when a control event fires during load),
             // so it bails out instead of dereferencing null.
-            if (tc7cdXDIge == null || PMS2Ps0w4 == null) return;
+            if (_mainWindow == null || _installService == null) return;
 
-            var selectedMods = tb_Qs7Ljj7h.Where(m => m.IsSelected).Select(m => m.Mod).ToList();
-            tc7cdXDIge.RememberPackageSelection(selectedMods);
+            var selectedMods = _allMods.Where(m => m.IsSelected).Select(m => m.Mod).ToList();
+            _mainWindow.RememberPackageSelection(selectedMods);
             int count = selectedMods.Count;
-            TbSelectedCount.Text = $"{count} / {tb_Qs7Ljj7h.Count}";
+            TbSelectedCount.Text = $"{count} / {_allMods.Count}";
 
             // With nothing selected or no game path the size is shown as "-" and the cached size
             // is left as it is.
-            if (count > 0 && !string.IsNullOrEmpty(tc7cdXDIge.GamePath))
+            if (count > 0 && !string.IsNullOrEmpty(_mainWindow.GamePath))
             {
                 // The cache key joins the game path with the ordered item IDs, so a different
                 // path, selection or order forces a fresh validation. An empty path never reaches
                 // here.
-                string sizeKey = tc7cdXDIge.GamePath + "|" + string.Join(";", selectedMods.Select(m => m.Id));
+                string sizeKey = _mainWindow.GamePath + "|" + string.Join(";", selectedMods.Select(m => m.Id));
                 // ValidateInstallPlan is only called when the key changes; otherwise the cached
-                // ZVDqnjQqTt7 is shown again, so repeated refreshes stay cheap.
-                if (!string.Equals(zFsxOV4Pqg, sizeKey, StringComparison.Ordinal))
+                // _cachedTotalBytes is shown again, so repeated refreshes stay cheap.
+                if (!string.Equals(_sizeCacheKey, sizeKey, StringComparison.Ordinal))
                 {
-                    var precheck = PMS2Ps0w4.ValidateInstallPlan(
-                        tc7cdXDIge.GamePath, selectedMods);
-                    ZVDqnjQqTt7 = precheck.TotalBytes;
+                    var precheck = _installService.ValidateInstallPlan(
+                        _mainWindow.GamePath, selectedMods);
+                    _cachedTotalBytes = precheck.TotalBytes;
                     // The key is stored after the size so both always describe the same selection.
-                    zFsxOV4Pqg = sizeKey;
+                    _sizeCacheKey = sizeKey;
                 }
 
-                string sizeText = FormatBytes(ZVDqnjQqTt7);
+                string sizeText = FormatBytes(_cachedTotalBytes);
                 TbSelectedSize.Text = $"~{sizeText}";
-                tc7cdXDIge.SetFooterText($"{count}/{tb_Qs7Ljj7h.Count} выбрано ({sizeText})");
+                _mainWindow.SetFooterText($"{count}/{_allMods.Count} выбрано ({sizeText})");
             }
             else
             {
                 TbSelectedSize.Text = "-";
-                tc7cdXDIge.SetFooterText($"{count}/{tb_Qs7Ljj7h.Count} выбрано");
+                _mainWindow.SetFooterText($"{count}/{_allMods.Count} выбрано");
             }
 
             RefreshCategoryCounts();
@@ -59,30 +59,30 @@ namespace ModPackInstaller.Pages
 
         private void RefreshCategoryCounts()
         {
-            if (bCk75yoNyE.Count == 0)
+            if (_categories.Count == 0)
                 return;
 
             ModPackInstaller.Services.ModItem? pkg = GetCurrentPackage();
 
             // Slot 0 is the "all" entry. When the current package has options and slot 0 is an
             // option category, the counts are per option; otherwise they are per mod in
-            // tb_Qs7Ljj7h.
-            if (pkg != null && pkg.Options.Count > 0 && bCk75yoNyE[0].IsOptionCategory)
+            // _allMods.
+            if (pkg != null && pkg.Options.Count > 0 && _categories[0].IsOptionCategory)
             {
-                bCk75yoNyE[0].Count = pkg.Options.Count;
-                for (int i = 1; i < bCk75yoNyE.Count; i++)
+                _categories[0].Count = pkg.Options.Count;
+                for (int i = 1; i < _categories.Count; i++)
                 {
-                    var cat = bCk75yoNyE[i];
+                    var cat = _categories[i];
                     cat.Count = pkg.Options.Count(o => o.Category == cat.Title);
                 }
             }
             else
             {
-                bCk75yoNyE[0].Count = tb_Qs7Ljj7h.Count;
-                for (int i = 1; i < bCk75yoNyE.Count; i++)
+                _categories[0].Count = _allMods.Count;
+                for (int i = 1; i < _categories.Count; i++)
                 {
-                    var cat = bCk75yoNyE[i];
-                    cat.Count = tb_Qs7Ljj7h.Count(m => m.CategoryTitle == cat.Title);
+                    var cat = _categories[i];
+                    cat.Count = _allMods.Count(m => m.CategoryTitle == cat.Title);
                 }
             }
 
@@ -110,42 +110,42 @@ namespace ModPackInstaller.Pages
 
         private void OnDeployUninstallerChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.DeployUninstaller = CbDeployUninstaller.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.DeployUninstaller = CbDeployUninstaller.IsChecked == true;
         }
 
         private void OnSaveLogsChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.SaveLogsToGameFolder = CbSaveLogsToGame.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.SaveLogsToGameFolder = CbSaveLogsToGame.IsChecked == true;
         }
 
         private void OnBackupChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.BackupConfigs = CbBackupConfigs.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.BackupConfigs = CbBackupConfigs.IsChecked == true;
         }
 
         private void OnClearGameCacheChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.ClearGameCache = CbClearGameCache.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.ClearGameCache = CbClearGameCache.IsChecked == true;
         }
 
         private void OnClearXvmCacheChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.ClearXvmCache = CbClearXvmCache.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.ClearXvmCache = CbClearXvmCache.IsChecked == true;
         }
 
         private void OnClearDownloadsChanged(object sender, RoutedEventArgs e)
         {
-            if (tc7cdXDIge == null) return;
-            tc7cdXDIge.ClearDownloads = CbClearDownloads.IsChecked == true;
+            if (_mainWindow == null) return;
+            _mainWindow.ClearDownloads = CbClearDownloads.IsChecked == true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void LoadMainWindowState(object sender, RoutedEventArgs e)
+        private void BtnOptionsAll_Click(object sender, RoutedEventArgs e)
         {
             // The All button: switches on every install setting, then pushes them to the main window.
             CbDeployUninstaller.IsChecked = true;

@@ -14,15 +14,15 @@ namespace ModPackInstaller.Pages
         // Pushes the install settings to the main window, if there is one
         private void SyncSettingsToMain()
         {
-            if (tc7cdXDIge != null)
+            if (_mainWindow != null)
             {
                 // An unchecked or indeterminate box is sent as false.
-                tc7cdXDIge.DeployUninstaller = CbDeployUninstaller.IsChecked ?? false;
-                tc7cdXDIge.SaveLogsToGameFolder = CbSaveLogsToGame.IsChecked ?? false;
-                tc7cdXDIge.BackupConfigs = CbBackupConfigs.IsChecked ?? false;
-                tc7cdXDIge.ClearGameCache = CbClearGameCache.IsChecked ?? false;
-                tc7cdXDIge.ClearXvmCache = CbClearXvmCache.IsChecked ?? false;
-                tc7cdXDIge.ClearDownloads = CbClearDownloads.IsChecked ?? false;
+                _mainWindow.DeployUninstaller = CbDeployUninstaller.IsChecked ?? false;
+                _mainWindow.SaveLogsToGameFolder = CbSaveLogsToGame.IsChecked ?? false;
+                _mainWindow.BackupConfigs = CbBackupConfigs.IsChecked ?? false;
+                _mainWindow.ClearGameCache = CbClearGameCache.IsChecked ?? false;
+                _mainWindow.ClearXvmCache = CbClearXvmCache.IsChecked ?? false;
+                _mainWindow.ClearDownloads = CbClearDownloads.IsChecked ?? false;
             }
         }
 
@@ -34,22 +34,22 @@ namespace ModPackInstaller.Pages
 
         private void PerformNormalizedSearch()
         {
-            // There is nothing to filter until zjeHdPmk exists.
-            if (zjeHdPmk == null) return;
+            // There is nothing to filter until _collectionView exists.
+            if (_collectionView == null) return;
 
             // A null box reads as empty. A query of only spaces counts as no search.
             var query = (TbSearch.Text ?? "").Trim();
             bool hasSearch = !string.IsNullOrEmpty(query);
-            // The category filter applies only while B4mZeJF9u is false and KG8UkRkXO is set.
-            bool hasModCategory = !B4mZeJF9u && KG8UkRkXO != null;
+            // The category filter applies only while _isOptionCategoryFilter is false and _categoryFilter is set.
+            bool hasModCategory = !_isOptionCategoryFilter && _categoryFilter != null;
 
             // AUTO-SELECT FIRST MATCH
             if (hasSearch)
             {
-                // Picks the first item in tb_Qs7Ljj7h's order that matches. Spaces are removed
+                // Picks the first item in _allMods's order that matches. Spaces are removed
                 // from both sides first, so "x vm" still finds "XVM". Subcategory is only compared
                 // with spaces kept.
-                var firstMatch = tb_Qs7Ljj7h.FirstOrDefault(i => 
+                var firstMatch = _allMods.FirstOrDefault(i => 
                     (i.Mod.Name != null && i.Mod.Name.ToLower().Replace(" ", "").Contains(query.ToLower().Replace(" ", ""))) || 
                     (i.Mod.DisplayName != null && i.Mod.DisplayName.ToLower().Replace(" ", "").Contains(query.ToLower().Replace(" ", ""))) || 
                     (i.Mod.Description != null && i.Mod.Description.ToLower().Replace(" ", "").Contains(query.ToLower().Replace(" ", ""))) || 
@@ -63,10 +63,10 @@ namespace ModPackInstaller.Pages
                     (i.Mod.Subcategory != null && i.Mod.Subcategory.ToLower().Contains(query.ToLower())));
 
                 // Reassigning only on a change keeps each keystroke from reselecting the same mod.
-                if (firstMatch != null && BbNbbj != firstMatch.Mod)
+                if (firstMatch != null && _configuredMod != firstMatch.Mod)
                 {
                     ListMods.SelectedItem = firstMatch;
-                    BbNbbj = firstMatch.Mod;
+                    _configuredMod = firstMatch.Mod;
                 }
             }
 
@@ -74,14 +74,14 @@ namespace ModPackInstaller.Pages
             // view after the change.
             if (!hasSearch && !hasModCategory)
             {
-                zjeHdPmk.Filter = null;
-                zjeHdPmk.Refresh();
+                _collectionView.Filter = null;
+                _collectionView.Refresh();
             }
             else
             {
                 // The lambda captures query, hasSearch and hasModCategory from this call. It keeps
                 // filtering with them until the next text change.
-                zjeHdPmk.Filter = (item) =>
+                _collectionView.Filter = (item) =>
                 {
                     var mvm = (ModListItemViewModel)item;
                     // A search takes precedence: while text is entered, the category selection is
@@ -107,20 +107,20 @@ namespace ModPackInstaller.Pages
                     if (hasModCategory)
                     {
                         bool match = 
-                            (mvm.Mod.Category != null && mvm.Mod.Category.Equals(KG8UkRkXO, StringComparison.OrdinalIgnoreCase)) || 
-                            (mvm.Mod.ComponentCategory != null && mvm.Mod.ComponentCategory.Equals(KG8UkRkXO, StringComparison.OrdinalIgnoreCase)) || 
-                            (mvm.Mod.Unlockable == true && KG8UkRkXO.Equals("Unlockables", StringComparison.OrdinalIgnoreCase));
+                            (mvm.Mod.Category != null && mvm.Mod.Category.Equals(_categoryFilter, StringComparison.OrdinalIgnoreCase)) || 
+                            (mvm.Mod.ComponentCategory != null && mvm.Mod.ComponentCategory.Equals(_categoryFilter, StringComparison.OrdinalIgnoreCase)) || 
+                            (mvm.Mod.Unlockable == true && _categoryFilter.Equals("Unlockables", StringComparison.OrdinalIgnoreCase));
                         
                         return match;
                     }
 
                     return true; 
                 };
-                zjeHdPmk.Refresh();
+                _collectionView.Refresh();
             }
 
-            // This runs even when nothing matched, so the panel keeps showing the previous BbNbbj.
-            UpdateRightPanel(BbNbbj, true);
+            // This runs even when nothing matched, so the panel keeps showing the previous _configuredMod.
+            UpdateRightPanel(_configuredMod, true);
         }
 
         // Switches off all install settings and pushes them to the main window

@@ -89,7 +89,7 @@ namespace ModPackInstaller.Pages
             int num40 = 1602889848;
             tee2a89301df33b8ec44a.f92a5792182c2fecd0081 = num40 ^ tee2a89301df33b8ec44a.f72bd9d1a23db24c1fe6d;
             // This brush is also fully opaque, built from r2, g3 and the last call's byte.
-            tZGtMkXcgQW = new SolidColorBrush(Color.FromRgb(r2, g3, (byte)tee2a89301df33b8ec44a.mdd2b0f8c833c1c87c33d(num37, num38, num39, num40)));
+            SafeRiskBrush = new SolidColorBrush(Color.FromRgb(r2, g3, (byte)tee2a89301df33b8ec44a.mdd2b0f8c833c1c87c33d(num37, num38, num39, num40)));
             int num41 = 2082635412;
             int num42 = -1816351853;
             int num43 = -1622573376;
@@ -156,7 +156,7 @@ namespace ModPackInstaller.Pages
             int num81 = -233156828;
             tee2a89301df33b8ec44a.f92a5792182c2fecd0081 = num81 ^ tee2a89301df33b8ec44a.f72bd9d1a23db24c1fe6d;
             // Opaque brush built from r3, g5 and the final helper result.
-            wTZ_q4WW = new SolidColorBrush(Color.FromRgb(r3, g5, (byte)tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(num78, num79, num80, num81)));
+            CautionRiskBrush = new SolidColorBrush(Color.FromRgb(r3, g5, (byte)tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(num78, num79, num80, num81)));
             int num82 = -680064906;
             int num83 = 735790530;
             int num84 = -1133989243;
@@ -247,7 +247,7 @@ namespace ModPackInstaller.Pages
             int num137 = -1044848071;
             tee2a89301df33b8ec44a.f92a5792182c2fecd0081 = num137 ^ tee2a89301df33b8ec44a.f72bd9d1a23db24c1fe6d;
             // Opaque brush made from r7, b7 and the last helper result.
-            J05Ic3I4 = new SolidColorBrush(Color.FromRgb(r7, b7, (byte)tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(num134, num135, num136, num137)));
+            DangerRiskBrush = new SolidColorBrush(Color.FromRgb(r7, b7, (byte)tee2a89301df33b8ec44a.m2830631a6a16ed1e1729(num134, num135, num136, num137)));
             int num138 = 978459951;
             int num139 = 1692293336;
             int num140 = 1568846961;

@@ -11,7 +11,7 @@ namespace ModPackInstaller.Pages {
         public void OnNext(MainWindow w) {
             // Only ticked items are passed on, in list order; the page stays put when nothing is
             // ticked.
-            var selected = tb_Qs7Ljj7h.Where(i => i.IsSelected).Select(i => i.Mod).ToList();
+            var selected = _allMods.Where(i => i.IsSelected).Select(i => i.Mod).ToList();
             if (selected.Count == 0) {
                 MessageBox.Show("Не выбрано ни одного мода или опции.", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -27,23 +27,23 @@ namespace ModPackInstaller.Pages {
             var currentPackage = GetCurrentPackage();
             // Мод-пак → категории опций; обычный пак → категории модов.
             bool optionMode = currentPackage != null && currentPackage.Options.Count > 0;
-            bCk75yoNyE = new List<CategoryViewModel>();
+            _categories = new List<CategoryViewModel>();
             if (optionMode) {
                 // The "all" entry has a null filter value, which matches every item; it must stay
                 // first because index 0 is selected below.
-                bCk75yoNyE.Add(new CategoryViewModel { Name = "Все", Count = currentPackage.Options.Count, FilterValue = null, IsOptionCategory = true });
+                _categories.Add(new CategoryViewModel { Name = "Все", Count = currentPackage.Options.Count, FilterValue = null, IsOptionCategory = true });
                 // Option categories follow the "all" entry in the order they first appear, unsorted.
                 foreach (var g in currentPackage.Options.GroupBy(o => o.Category).ToList())
-                    bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = string.IsNullOrWhiteSpace(g.Key) ? "未分类" : g.Key, IsOptionCategory = true });
+                    _categories.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = string.IsNullOrWhiteSpace(g.Key) ? "未分类" : g.Key, IsOptionCategory = true });
             } else {
                 // Mod categories are sorted by name; the "all" count covers every list item,
                 // ticked or not.
-                var groups = tb_Qs7Ljj7h.GroupBy(m => m.Mod.Category).OrderBy(g => g.Key).ToList();
-                bCk75yoNyE.Add(new CategoryViewModel { Name = "Все", Count = tb_Qs7Ljj7h.Count, FilterValue = null, IsOptionCategory = false });
+                var groups = _allMods.GroupBy(m => m.Mod.Category).OrderBy(g => g.Key).ToList();
+                _categories.Add(new CategoryViewModel { Name = "Все", Count = _allMods.Count, FilterValue = null, IsOptionCategory = false });
                 foreach (var g in groups)
-                    bCk75yoNyE.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = g.Key, IsOptionCategory = false });
+                    _categories.Add(new CategoryViewModel { Name = g.Key, Count = g.Count(), FilterValue = g.Key, IsOptionCategory = false });
             }
-            ListCategories.ItemsSource = bCk75yoNyE;
+            ListCategories.ItemsSource = _categories;
             // Setting the index raises the selection handler, so filtering runs straight after the
             // list is rebuilt.
             ListCategories.SelectedIndex = 0;
@@ -52,11 +52,11 @@ namespace ModPackInstaller.Pages {
         private void ListCategories_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             var selected = ListCategories.SelectedItem as CategoryViewModel;
             if (selected == null) return;
-            KG8UkRkXO = selected.FilterValue;
-            B4mZeJF9u = selected.IsOptionCategory;
+            _categoryFilter = selected.FilterValue;
+            _isOptionCategoryFilter = selected.IsOptionCategory;
             // Options are shown only for a mod that has them, so a fitting mod must be in the
             // preview before filtering.
-            if (B4mZeJF9u)
+            if (_isOptionCategoryFilter)
                 SelectDefaultMod();
             FilterMods();
         }
@@ -65,8 +65,8 @@ namespace ModPackInstaller.Pages {
             // Leaves the preview alone when the shown mod already has options, so switching to an
             // option category keeps the user's current mod instead of jumping to the first one
             // with options.
-            if (BbNbbj != null && BbNbbj.Options.Count > 0) return;
-            var first = tb_Qs7Ljj7h.FirstOrDefault(i => i.Mod.Options.Count > 0);
+            if (_configuredMod != null && _configuredMod.Options.Count > 0) return;
+            var first = _allMods.FirstOrDefault(i => i.Mod.Options.Count > 0);
             if (first != null) {
                 ListMods.SelectedItem = first;
                 ShowModPreview(first);
@@ -99,9 +99,9 @@ namespace ModPackInstaller.Pages {
                 ShowModHudStatNodes(null, addStatsTopDecoration: true);
                 return;
             }
-            if (BbNbbj != item.Mod) wT7NYG_DTe = null;
-            BbNbbj = item.Mod;
-            q3cRx9IZK = item;
+            if (_configuredMod != item.Mod) _selectedOption = null;
+            _configuredMod = item.Mod;
+            _selectedMod = item;
             TbModTitle.Text = item.Mod.Title;
             TbModCategory.Text = string.IsNullOrWhiteSpace(item.Mod.Category) ? "" : item.Mod.Category;
             TbDescription.Text = item.Mod.Description ?? "";
@@ -112,7 +112,7 @@ namespace ModPackInstaller.Pages {
                 HudPreviewPanel.Visibility = Visibility.Visible;
             }
             else {
-                var previewPath = PMS2Ps0w4?.GetPreviewFullPath(item.Mod.ImagePath) ?? "";
+                var previewPath = _installService?.GetPreviewFullPath(item.Mod.ImagePath) ?? "";
                 var bmp = !string.IsNullOrEmpty(previewPath) ? ImageHelper.TryLoad(previewPath) : null;
                 ImgPreview.Source = bmp;
                 ImgPreview.Visibility = bmp != null ? Visibility.Visible : Visibility.Collapsed;

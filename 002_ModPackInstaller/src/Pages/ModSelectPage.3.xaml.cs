@@ -33,10 +33,10 @@ namespace ModPackInstaller.Pages
                 {
                     if (item.Content is ModListItemViewModel vmOnClick)
                     {
-                        if (vmOnClick != q3cRx9IZK)
+                        if (vmOnClick != _selectedMod)
                         {
-                            q3cRx9IZK = vmOnClick;
-                            YRjm0uR(vmOnClick);
+                            _selectedMod = vmOnClick;
+                            ShowModPreview(vmOnClick);
                         }
                         return; // Found the item, stop searching.
                     }
@@ -69,12 +69,12 @@ namespace ModPackInstaller.Pages
 
             foreach (var option in mod.Options)
             {
-                if (B4mZeJF9u && !IsConditionAvailable(option, KG8UkRkXO)) continue;
+                if (_isOptionCategoryFilter && !IsConditionAvailable(option, _categoryFilter)) continue;
                 if (string.IsNullOrEmpty(q) || OptionOrDescendantMatches(option, q))
                 {
                     if (ModOptionsLoader.IsVisible(option, lookup))
                     {
-                        bool isExpanded = !string.IsNullOrEmpty(q) || !kYniGKlVf.Contains(option.Id);
+                        bool isExpanded = !string.IsNullOrEmpty(q) || !_collapsedGroupIds.Contains(option.Id);
                         rows.Add((option, 0, isExpanded));
                         if (isExpanded)
                         {
@@ -95,7 +95,7 @@ namespace ModPackInstaller.Pages
                 if (!ModOptionsLoader.IsVisible(child, lookup)) continue;
                 if (string.IsNullOrEmpty(q) || ancestorMatched || OptionOrDescendantMatches(child, q))
                 {
-                    bool isExpanded = !string.IsNullOrEmpty(q) || !kYniGKlVf.Contains(child.Id);
+                    bool isExpanded = !string.IsNullOrEmpty(q) || !_collapsedGroupIds.Contains(child.Id);
                     rows.Add((child, depth, isExpanded));
                     if (isExpanded && (child.Children?.Count ?? 0) > 0)
                     {
@@ -108,31 +108,31 @@ namespace ModPackInstaller.Pages
 
         private void LoadModOptions(ModItem? mod, bool preserveScrollPosition = true)
         {
-            BbNbbj = mod;
+            _configuredMod = mod;
             bool hasOptions = mod?.Options.Count > 0;
             ToggleModOptions.Visibility = Visibility.Collapsed;
             NoModOptionsCard.Visibility = hasOptions ? Visibility.Collapsed : Visibility.Visible;
 
             if (!hasOptions || mod == null)
             {
-                jetxOS.Clear();
-                PTyP7ivbclQ();
-                zeMPpkPDD();
-                nxjT8ukq();
+                _modOptionRows.Clear();
+                UpdateActiveModulesSummary();
+                UpdateInspectorPanel();
+                UpdateTabHeaders();
                 return;
             }
 
-            if (wT7NYG_DTe == null && mod.Options.Count > 0)
-                wT7NYG_DTe = mod.Options[0];
+            if (_selectedOption == null && mod.Options.Count > 0)
+                _selectedOption = mod.Options[0];
 
             var rows = GetFilteredRows(mod);
 
-            if (preserveScrollPosition && jetxOS.Count == rows.Count && rows.Count > 0)
+            if (preserveScrollPosition && _modOptionRows.Count == rows.Count && rows.Count > 0)
             {
                 bool rowsAreIdentical = true;
                 for (int i = 0; i < rows.Count; i++)
                 {
-                    var current = jetxOS[i];
+                    var current = _modOptionRows[i];
                     var target = rows[i];
                     if (current.Option != target.Option ||
                         current.Depth != target.Depth ||
@@ -145,33 +145,33 @@ namespace ModPackInstaller.Pages
 
                 if (rowsAreIdentical)
                 {
-                    foreach (var row in jetxOS)
+                    foreach (var row in _modOptionRows)
                     {
-                        row.IsInspected = (wT7NYG_DTe == row.Option);
+                        row.IsInspected = (_selectedOption == row.Option);
                         row.NotifyStateChanged();
                     }
 
                     NoModOptionsCard.Visibility = Visibility.Collapsed;
-                    PTyP7ivbclQ();
-                    zeMPpkPDD();
-                    nxjT8ukq();
+                    UpdateActiveModulesSummary();
+                    UpdateInspectorPanel();
+                    UpdateTabHeaders();
                     return;
                 }
             }
 
-            jetxOS.Clear();
+            _modOptionRows.Clear();
             foreach (var row in rows)
             {
-                bool isInspected = (wT7NYG_DTe == row.Option);
-                jetxOS.Add(new ModOptionRowViewModel(row.Option, row.Depth, row.IsGroupExpanded, isInspected));
+                bool isInspected = (_selectedOption == row.Option);
+                _modOptionRows.Add(new ModOptionRowViewModel(row.Option, row.Depth, row.IsGroupExpanded, isInspected));
             }
-            if (wT7NYG_DTe == null && jetxOS.Count > 0)
-                wT7NYG_DTe = jetxOS[0].Option;
+            if (_selectedOption == null && _modOptionRows.Count > 0)
+                _selectedOption = _modOptionRows[0].Option;
 
-            NoModOptionsCard.Visibility = jetxOS.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            PTyP7ivbclQ();
-            zeMPpkPDD();
-            nxjT8ukq();
+            NoModOptionsCard.Visibility = _modOptionRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            UpdateActiveModulesSummary();
+            UpdateInspectorPanel();
+            UpdateTabHeaders();
         }
 
         private static bool OptionMatches(ModOptionItem o, string q)
@@ -192,22 +192,22 @@ namespace ModPackInstaller.Pages
 			return OptionMatches(option, query) || option.Children.Any((ModOptionItem c) => OptionOrDescendantMatches(c, query));
 		}
 
-        private void ModOption_Explain_Checked(object sender, RoutedEventArgs e)
+        private void ToggleGroupExpansion_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is FrameworkElement fe) || !(fe.DataContext is ModOptionRowViewModel row)) return;
-            if (kYniGKlVf.Contains(row.Option.Id))
-                kYniGKlVf.Remove(row.Option.Id);
+            if (_collapsedGroupIds.Contains(row.Option.Id))
+                _collapsedGroupIds.Remove(row.Option.Id);
             else
-                kYniGKlVf.Add(row.Option.Id);
-            wT7NYG_DTe = row.Option;
-            LoadModOptions(BbNbbj, false);
+                _collapsedGroupIds.Add(row.Option.Id);
+            _selectedOption = row.Option;
+            LoadModOptions(_configuredMod, false);
             e.Handled = true;
         }
 
         private void ResetGroupExpansion_Click(object sender, RoutedEventArgs e)
         {
-            kYniGKlVf.Clear();
-            LoadModOptions(BbNbbj, true);
+            _collapsedGroupIds.Clear();
+            LoadModOptions(_configuredMod, true);
         }
     }
 }

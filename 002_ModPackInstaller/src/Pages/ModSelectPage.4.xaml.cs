@@ -11,11 +11,11 @@ public partial class ModSelectPage : Page, IWizardPage
 {
     private void OnCollapseAllClick(object sender, RoutedEventArgs e)
     {
-        var mod = RKGV1a3HMT();
+        var mod = GetConfigurableMod();
         if (mod == null) return;
 
         CollapseOptionsWithChildren(mod.Options);
-        EtRUKnZ9(BbNbbj, false);
+        LoadModOptions(_configuredMod, false);
     }
 
     private void CollapseOptionsWithChildren(IEnumerable<ModOptionItem> options)
@@ -26,7 +26,7 @@ public partial class ModSelectPage : Page, IWizardPage
             // empty lists add nothing.
             if (option.Children.Count > 0)
             {
-                kYniGKlVf.Add(option.Id);
+                _collapsedGroupIds.Add(option.Id);
                 CollapseOptionsWithChildren(option.Children);
             }
         }
@@ -37,24 +37,24 @@ public partial class ModSelectPage : Page, IWizardPage
         if (sender is not FrameworkElement element || element.DataContext is not ModOptionRowViewModel row) return;
         // The IsInspected flags are rewritten only when the inspected option changes, but the call
         // below runs on every click.
-        if (wT7NYG_DTe != row.Option)
+        if (_selectedOption != row.Option)
         {
-            wT7NYG_DTe = row.Option;
-            foreach (var item in jetxOS)
-                item.IsInspected = item.Option == wT7NYG_DTe;
+            _selectedOption = row.Option;
+            foreach (var item in _modOptionRows)
+                item.IsInspected = item.Option == _selectedOption;
         }
-        zeMPpkPDD();
+        UpdateInspectorPanel();
     }
 
-    private void OnListItemClick(object sender, RoutedEventArgs e)
+    private void InspectOption_Click(object sender, RoutedEventArgs e)
     {
         if (GetRowModel(sender) is { } row)
         {
-            wT7NYG_DTe = row.Option;
+            _selectedOption = row.Option;
             ShowInspectorTab(false);
-            foreach (var item in jetxOS)
-                item.IsInspected = item.Option == wT7NYG_DTe;
-            zeMPpkPDD();
+            foreach (var item in _modOptionRows)
+                item.IsInspected = item.Option == _selectedOption;
+            UpdateInspectorPanel();
         }
     }
 
@@ -64,9 +64,9 @@ public partial class ModSelectPage : Page, IWizardPage
         {
             // The binding has already written the new value; the rows, summary, tabs and HUD
             // preview are refreshed to show it.
-            wT7NYG_DTe = row.Option;
-            EtRUKnZ9(BbNbbj, true);
-            pTt0gw();
+            _selectedOption = row.Option;
+            LoadModOptions(_configuredMod, true);
+            UpdateHudPreview();
             // Marking the click handled stops it bubbling further up to ancestor handlers.
             e.Handled = true;
         }
@@ -82,26 +82,26 @@ public partial class ModSelectPage : Page, IWizardPage
     {
         if (GetRowModel(sender) is { } row)
         {
-            CxdBGqe2u = true;
+            _isProgrammaticOptionChange = true;
             try
             {
                 row.Option.ResetToDefault();
             }
             finally
             {
-                CxdBGqe2u = false;
+                _isProgrammaticOptionChange = false;
             }
-            wT7NYG_DTe = row.Option;
-            EtRUKnZ9(BbNbbj, true);
-            pTt0gw();
+            _selectedOption = row.Option;
+            LoadModOptions(_configuredMod, true);
+            UpdateHudPreview();
         }
     }
 
     private void OnResetSelectedOption(object sender, RoutedEventArgs e)
     {
-        if (wT7NYG_DTe != null)
+        if (_selectedOption != null)
         {
-            ResetOption(wT7NYG_DTe);
+            ResetOption(_selectedOption);
         }
     }
 
@@ -109,18 +109,18 @@ public partial class ModSelectPage : Page, IWizardPage
     {
         // The flag stays raised only while the reset runs and is cleared by the finally even if
         // the reset throws.
-        CxdBGqe2u = true;
+        _isProgrammaticOptionChange = true;
         try
         {
             option.ResetSingleOption();
         }
         finally
         {
-            CxdBGqe2u = false;
+            _isProgrammaticOptionChange = false;
         }
-        wT7NYG_DTe = option;
-        EtRUKnZ9(BbNbbj, true);
-        pTt0gw();
+        _selectedOption = option;
+        LoadModOptions(_configuredMod, true);
+        UpdateHudPreview();
     }
 
     private void OnToggleInspector(object sender, RoutedEventArgs e)

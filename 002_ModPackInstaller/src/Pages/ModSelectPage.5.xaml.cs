@@ -13,7 +13,7 @@ public partial class ModSelectPage : Page, IWizardPage
     {
         // With nothing picked, this falls back to the selected mod's first option; it stays null
         // when no mod is selected or the mod has no options.
-        var option = wT7NYG_DTe ?? GetSelectedMod()?.Options.FirstOrDefault();
+        var option = _selectedOption ?? GetSelectedMod()?.Options.FirstOrDefault();
         // Every field gets a placeholder here, so nothing from the previous option stays on
         // screen.
         if (option is null)
@@ -50,15 +50,15 @@ public partial class ModSelectPage : Page, IWizardPage
         // new brush is made on every call.
         TbInspValueCompare.Foreground = (!option.IsDirty && !option.IsFactoryModified)
             ? new SolidColorBrush(Color.FromRgb(0xFF, 0x3D, 0x42))
-            : wTZ_q4WW;
+            : CautionRiskBrush;
 
         TbInspRiskReason.Text       = option.RiskReason;
         // Every risk level other than Safe and Caution falls to the default brush.
         TbInspRiskReason.Foreground = option.RiskLevel switch
         {
-            ModRiskLevel.Safe    => tZGtMkXcgQW,
-            ModRiskLevel.Caution => wTZ_q4WW,
-            _                    => J05Ic3I4,
+            ModRiskLevel.Safe    => SafeRiskBrush,
+            ModRiskLevel.Caution => CautionRiskBrush,
+            _                    => DangerRiskBrush,
         };
         BtnInspResetOption.IsEnabled = option.IsFactoryModified;
     }

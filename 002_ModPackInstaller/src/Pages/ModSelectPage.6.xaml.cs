@@ -15,7 +15,7 @@ namespace ModPackInstaller.Pages
             // Both lists are cleared first so that, with no window or no mods, the tab shows zero
             // rows instead of stale ones.
             _jsonDiffEntries.Clear();
-            _activeModulesPlainVm.Clear();
+            _deployPackages.Clear();
 
             if (_mainWindow != null && _allMods.Count > 0)
             {
@@ -28,7 +28,7 @@ namespace ModPackInstaller.Pages
                     _jsonDiffEntries.Add(entry);
 
                 foreach (var mod in activeMods)
-                    _activeModulesPlainVm.Add($"{mod.Title} — {mod.Category}");
+                    _deployPackages.Add($"{mod.Title} — {mod.Category}");
             }
 
             var diffN = _jsonDiffEntries.Count;
@@ -59,7 +59,7 @@ namespace ModPackInstaller.Pages
             // top-level options only, so the two can differ.
             var dirtyTotal = CountAllDirty(selectedMod.Options);
 
-            var syncBit = _syncUiSnapshot.FoundInstalledConfigs
+            var syncBit = _syncResult.FoundInstalledConfigs
                 ? "configs: ✓ synced"
                 : "no configs folder (add .json or choose game under \\Pandora\\)";
 
@@ -71,7 +71,7 @@ namespace ModPackInstaller.Pages
                 TbDirtyBadge.Text =
                     $"● Differences (this module): {dirtyTotal}";
             }
-            else if (_syncUiSnapshot.FoundInstalledConfigs)
+            else if (_syncResult.FoundInstalledConfigs)
             {
                 TbDirtyBadge.Text = "✓ Matches the installed pack json for this game";
             }

@@ -63,7 +63,7 @@ namespace ModPackInstaller.Pages
 
             // The tree and summary are refreshed only after the flag is cleared, once the whole
             // preset is in place, so they show its final state.
-            RefreshModTree(_modItems, true);
+            RefreshModTree(_allMods, true);
             UpdateSelectionSummary();
             TbPresetDescription.Text = "Ugh, the MH:W modding community uses so many extra files. It's a massive pain and doesn't scale well at all.";
         }

@@ -18,14 +18,14 @@ public partial class ModSelectPage : Page, IWizardPage
 {
     private static readonly SolidColorBrush Fp1Dbp_X;
     private static readonly SolidColorBrush GP4WFyIN;
-    private static readonly SolidColorBrush tZGtMkXcgQW;
+    private static readonly SolidColorBrush SafeRiskBrush;
     private static readonly SolidColorBrush xzFKyvJcjQ4;
     private static readonly SolidColorBrush Ao8xtnQ7Za;
-    private static readonly SolidColorBrush wTZ_q4WW;
+    private static readonly SolidColorBrush CautionRiskBrush;
     private static readonly SolidColorBrush hJi83K;
     private static readonly SolidColorBrush wXmgw0Z;
     private static readonly SolidColorBrush OYDJXKD;
-    private static readonly SolidColorBrush J05Ic3I4;
+    private static readonly SolidColorBrush DangerRiskBrush;
     private static readonly SolidColorBrush cEcvjRZ;
     private static readonly SolidColorBrush Yvpkcl;
     private static readonly SolidColorBrush Kj46Cj;
@@ -47,22 +47,22 @@ public partial class ModSelectPage : Page, IWizardPage
     private long _suppressTooltipsUntil;
 
     private readonly ObservableCollection<ModOptionRowViewModel> _modOptionRows = [];
-    private readonly ObservableCollection<ModOptionDiffEntry> _diffEntriesSession = [];
+    private readonly ObservableCollection<ModOptionDiffEntry> _jsonDiffEntries = [];
     private readonly ObservableCollection<string> _deployPackages = [];
     /// <summary>
     /// Group keys match case-insensitively, so keys differing only in case count as one group.
     /// </summary>
-    private readonly HashSet<string> _expandedGroups = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _collapsedGroupIds = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Neutral result used until the first attach fills it in.
     /// </summary>
-    private InstalledSettingsSyncResult _remembered = new(false, 0, 0);
+    private InstalledSettingsSyncResult _syncResult = new(false, 0, 0);
 
-    private string? KG8UkRkXO;
-    private bool B4mZeJF9u;
-    private string? zFsxOV4Pqg;
-    private long ZVDqnjQqTt7;
-    private bool CxdBGqe2u;
+    private string? _categoryFilter;
+    private bool _isOptionCategoryFilter;
+    private string? _sizeCacheKey;
+    private long _cachedTotalBytes;
+    private bool _isProgrammaticOptionChange;
     private bool _isRefreshing;
     private bool _isApplyingPreset;
     private bool _suppressModOptionsEvents;
@@ -72,20 +72,6 @@ public partial class ModSelectPage : Page, IWizardPage
     private bool _loading;
     private Button? _presetFolderButton;
 
-    private List<ModListItemViewModel> tb_Qs7Ljj7h => _allMods;
-    private List<CategoryViewModel> bCk75yoNyE { get => _categories; set => _categories = value; }
-    private ModItem? BbNbbj { get => _configuredMod; set => _configuredMod = value; }
-    private InstallService? PMS2Ps0w4 => _installService;
-    private MainWindow? tc7cdXDIge => _mainWindow;
-    private ObservableCollection<ModOptionRowViewModel> jetxOS => _modOptionRows;
-    private ModOptionItem? wT7NYG_DTe { get => _selectedOption; set => _selectedOption = value; }
-    private ICollectionView zjeHdPmk => _collectionView;
-    private ModListItemViewModel? q3cRx9IZK { get => _selectedMod; set => _selectedMod = value; }
-    private HashSet<string> kYniGKlVf => _expandedGroups;
-    private ObservableCollection<ModOptionDiffEntry> _jsonDiffEntries => _diffEntriesSession;
-    private ObservableCollection<string> _activeModulesPlainVm => _deployPackages;
-    private InstalledSettingsSyncResult _syncUiSnapshot => _remembered;
-    private List<ModListItemViewModel> _modItems => _allMods;
 
     public ModSelectPage(MainWindow? w = null)
     {
@@ -93,7 +79,7 @@ public partial class ModSelectPage : Page, IWizardPage
         _mainWindow = w;
         // Bound once here; the collections are readonly and only their contents change, so the
         // bindings stay valid for the page's lifetime.
-        JsonDiffList.ItemsSource = _diffEntriesSession;
+        JsonDiffList.ItemsSource = _jsonDiffEntries;
         DeployPackagesList.ItemsSource = _deployPackages;
     }
 
@@ -126,10 +112,10 @@ public partial class ModSelectPage : Page, IWizardPage
         var pathChanged = !string.Equals(ModOptionsLoader.LastSyncedGamePath, w.GamePath, StringComparison.OrdinalIgnoreCase);
 
         // Refresh when revisiting wizard from a different game folder.
-        _remembered = w.PrepareRememberedSelection();
+        _syncResult = w.PrepareRememberedSelection();
         if (pathChanged)
         {
-            _remembered = w.PrepareRememberedSelection();
+            _syncResult = w.PrepareRememberedSelection();
             // Cleared so the remembered install path is worked out again for the new folder rather
             // than carried over.
             _rememberedModTreeInstallPath = null;
@@ -138,7 +124,7 @@ public partial class ModSelectPage : Page, IWizardPage
         {
             // Same folder as the last sync, so the cached result is reused instead of syncing
             // again.
-            _remembered = ModOptionsLoader.LastSyncResult;
+            _syncResult = ModOptionsLoader.LastSyncResult;
         }
 
         // The list, collection view and install service are built only once, on the first attach
@@ -180,7 +166,7 @@ public partial class ModSelectPage : Page, IWizardPage
     /// Returns the configured mod when it has options, otherwise the first mod in list order that
     /// has any.
     /// </summary>
-    private ModItem? GetFeaturedModeModItem()
+    private ModItem? GetConfigurableMod()
     {
         // With no configured mod the comparison is against null and is false, so the search falls
         // through to the list.
@@ -217,24 +203,17 @@ public partial class ModSelectPage : Page, IWizardPage
     }
 
     private void BtnSwitchToConfigurableMod_Click(object sender, RoutedEventArgs e) => SelectDefaultMod();
-    private ModItem? GetSelectedMod() => BbNbbj ?? (ListMods.SelectedItem as ModListItemViewModel)?.Mod;
-    private ModItem? GetCurrentPackage() => GetFeaturedModeModItem();
-    private ModItem? RKGV1a3HMT() => GetFeaturedModeModItem();
+    private ModItem? GetSelectedMod() => _configuredMod ?? (ListMods.SelectedItem as ModListItemViewModel)?.Mod;
+    private ModItem? GetCurrentPackage() => GetConfigurableMod();
     private void UpdateModConfiguratorPanelState() => BuildCategories();
     private void ResetConfiguratorView() => ShowInspectorTab(false);
     private void FilterMods() => PerformNormalizedSearch();
     private void ShowModHudStatNodes(ModItem? mod, bool addStatsTopDecoration) => UpdateHudPreview();
-    private void LoadSkillList() => LoadModOptions(BbNbbj, true);
-    private void YRjm0uR(ModListItemViewModel vm) => ShowModPreview(vm);
+    private void LoadSkillList() => LoadModOptions(_configuredMod, true);
     private void RefreshSelectedMod(ModListItemViewModel vm) => ShowModPreview(vm);
-    private void EtRUKnZ9(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
     private void ShowOptionsForMod(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
     private void UpdateRightPanel(ModItem? mod, bool preserveScrollPosition) => LoadModOptions(mod, preserveScrollPosition);
     private void ShowModOptions(ModListItemViewModel? item, bool preserveScrollPosition) => LoadModOptions(item?.Mod, preserveScrollPosition);
-    private void PTyP7ivbclQ() => UpdateActiveModulesSummary();
-    private void nxjT8ukq() => UpdateTabHeaders();
-    private void pTt0gw() => UpdateHudPreview();
-    private void zeMPpkPDD() => UpdateInspectorPanel();
     private void UpdateOptionDetails() => UpdateInspectorPanel();
     private void UpdateSummary() => UpdateMainWindowState();
     private void RefreshModListHighlights() => UpdateMainWindowState();
@@ -248,12 +227,12 @@ public partial class ModSelectPage : Page, IWizardPage
     private void ApplyModListFilters() => PerformNormalizedSearch();
     private void UpdateModSelection(ModListItemViewModel? item, bool preserveScrollPosition) => LoadModOptions(item?.Mod, preserveScrollPosition);
     private void RefreshDetailPanel(ModListItemViewModel? item, bool ensureOptionsLookup) => LoadModOptions(item?.Mod, ensureOptionsLookup);
-    private void RefreshModTree(List<ModListItemViewModel> items, bool preserveScrollPosition) => LoadModOptions(BbNbbj, preserveScrollPosition);
-    private void RefreshModOptionVisuals() => LoadModOptions(BbNbbj, true);
-    private void LoadModOptionsPanel(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
-    private void PopulateOptionComboBoxesFromPreset(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
-    private void BuildDynamicOptions(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
-    private void PopulateOptions(List<ModOptionItem> options) => LoadModOptions(BbNbbj, true);
+    private void RefreshModTree(List<ModListItemViewModel> items, bool preserveScrollPosition) => LoadModOptions(_configuredMod, preserveScrollPosition);
+    private void RefreshModOptionVisuals() => LoadModOptions(_configuredMod, true);
+    private void LoadModOptionsPanel(List<ModOptionItem> options) => LoadModOptions(_configuredMod, true);
+    private void PopulateOptionComboBoxesFromPreset(List<ModOptionItem> options) => LoadModOptions(_configuredMod, true);
+    private void BuildDynamicOptions(List<ModOptionItem> options) => LoadModOptions(_configuredMod, true);
+    private void PopulateOptions(List<ModOptionItem> options) => LoadModOptions(_configuredMod, true);
     private void RefreshOptionHintAfterSelection() => UpdateInspectorPanel();
     private void UpdateOptionsHint() => UpdateInspectorPanel();
     private ModItem? GetSelectedPreset() => GetSelectedMod();
