@@ -58,11 +58,11 @@ namespace ModPackInstaller.Pages {
             if (sender is not Button b || b.Tag is not string tag) return;
             _filter = tag;
             // Sync the visible highlight states on the three toggle buttons.
-            if (TryFindResource("MBtn") is Style armStyle &&
-                TryFindResource("MBtnArmed") is Style activeStyle) {
-                BtnFilterAll.Style     = tag == "all"      ? armStyle : activeStyle;
-                BtnFilterOffer.Style   = tag == "offer"    ? armStyle : activeStyle;
-                BtnFilterFairPlay.Style = tag == "fairplay" ? armStyle : activeStyle;
+            if (TryFindResource("MBtn") is Style selectedStyle &&
+                TryFindResource("MBtnArmed") is Style unselectedStyle) {
+                BtnFilterAll.Style     = tag == "all"      ? selectedStyle : unselectedStyle;
+                BtnFilterOffer.Style   = tag == "offer"    ? selectedStyle : unselectedStyle;
+                BtnFilterFairPlay.Style = tag == "fairplay" ? selectedStyle : unselectedStyle;
             }
             RerenderDoc();
         }

@@ -147,7 +147,7 @@ public class ModOptionRowViewModel : INotifyPropertyChanged
     /// Each level of depth indents by 20 units, with 4 more on the right. For example, depth 2
     /// gives a left margin of 40.
     /// </summary>
-    public Thickness TreeIndentMargin => new((double)Depth * 20, 0, 4, 0);
+    public Thickness TreeIndentMargin => new(Depth * 20, 0, 4, 0);
     public bool ShowResetButton => Option.IsFactoryModified;
 
     /// <summary>

@@ -26,7 +26,6 @@ namespace ModPackInstaller.Pages
             }
         }
 
-        // Note: Correctly scoped normalized search pipeline
         private void TbSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             PerformNormalizedSearch();

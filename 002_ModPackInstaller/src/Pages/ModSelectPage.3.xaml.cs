@@ -188,8 +188,7 @@ namespace ModPackInstaller.Pages
 
         private static bool OptionOrDescendantMatches(ModOptionItem option, string q)
 		{
-			string query = q;
-			return OptionMatches(option, query) || option.Children.Any((ModOptionItem c) => OptionOrDescendantMatches(c, query));
+			return OptionMatches(option, q) || option.Children.Any((ModOptionItem c) => OptionOrDescendantMatches(c, q));
 		}
 
         private void ToggleGroupExpansion_Click(object sender, RoutedEventArgs e)

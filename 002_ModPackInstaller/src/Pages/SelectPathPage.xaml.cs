@@ -166,7 +166,7 @@ public partial class SelectPathPage : Page, IWizardPage
         // Next stays disabled until this check confirms a valid install with an allowed vendor.
         if (w is not null) w.BtnNext.IsEnabled = false;
         TbStatus.Text = path.Length == 0 ? "Укажите папку с установленной игрой" : "⏳ Проверяю установку игры...";
-        TbStatus.Foreground = (Brush)AmbientBrush;
+        TbStatus.Foreground = AmbientBrush;
         StatusBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(205, 214, 224));
         StatusIndicatorBar.Background = AmbientBrush;
         if (path.Length == 0)
