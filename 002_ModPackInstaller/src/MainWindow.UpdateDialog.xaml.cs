@@ -23,10 +23,10 @@ public partial class MainWindow : Window
         // Расшифровка статуса
         TbModalChannelState.Text = result.State switch
         {
-            Services.UpdateCheckState.UpdateAvailable => string.Intern("Доступно масштабное обновление"),
-            Services.UpdateCheckState.UpToDate => string.Intern("Установлена последняя версия"),
-            Services.UpdateCheckState.Checking => string.Intern("Синхронизация с серверами"),
-            _ => string.Intern("Соединение разорвано")
+            Services.UpdateCheckState.UpdateAvailable => "Доступно масштабное обновление",
+            Services.UpdateCheckState.UpToDate => "Установлена последняя версия",
+            Services.UpdateCheckState.Checking => "Синхронизация с серверами",
+            _ => "Соединение разорвано"
         };
 
         TbModalChannelState.Foreground = result.State switch
@@ -38,18 +38,18 @@ public partial class MainWindow : Window
         };
 
         // Версии и сборки
-        TbModalLocalVersion.Text = string.Intern("GTA V Enhanced 1.0.3788.22 b") + Package.GameVersion + string.Intern("b") + Services.UpdateCheckService.ExtractShortBuildToken(Package.BuildId);
+        TbModalLocalVersion.Text = "GTA V Enhanced 1.0.3788.22 b" + Package.GameVersion + "b" + Services.UpdateCheckService.ExtractShortBuildToken(Package.BuildId);
 
         if (manifest != null)
         {
-            TbModalRemoteVersion.Text = string.Intern("Сборка GTA V Enhanced 1.0.3788.22 b~a~") + manifest.LatestGameVersion + string.Intern("b") + Services.UpdateCheckService.ExtractShortBuildToken(manifest.LatestBuildId);
+            TbModalRemoteVersion.Text = "Сборка GTA V Enhanced 1.0.3788.22 b~a~" + manifest.LatestGameVersion + "b" + Services.UpdateCheckService.ExtractShortBuildToken(manifest.LatestBuildId);
             
             TbModalSha256.Text = string.IsNullOrWhiteSpace(manifest.Sha256) ? "-" : manifest.Sha256;
             // Size is shown in mebibytes with one decimal, e.g. 5242880 bytes gives "5.0 МБ"; zero
             // or negative shows a placeholder.
-            string size = manifest.SizeBytes > 0 ? $"{manifest.SizeBytes / (1024.0 * 1024.0):F1} МБ" : string.Intern("(не указан)");
+            string size = manifest.SizeBytes > 0 ? $"{manifest.SizeBytes / (1024.0 * 1024.0):F1} МБ" : "(не указан)";
             string date = string.IsNullOrWhiteSpace(manifest.PublishedAtUtc) ? "-" : manifest.PublishedAtUtc;
-            TbModalSizeAndDate.Text = size + string.Intern(" • Выпуск: ") + date;
+            TbModalSizeAndDate.Text = size + " • Выпуск: " + date;
 
             if (manifest.Changelog.Count > 0)
             {
@@ -64,13 +64,13 @@ public partial class MainWindow : Window
         }
         else
         {
-            TbModalRemoteVersion.Text = string.Intern("Неизвестно");
+            TbModalRemoteVersion.Text = "Неизвестно";
             TbModalSha256.Text = "-";
-            TbModalSizeAndDate.Text = string.Intern("Недоступно");
-            TbModalChangelog.Text = string.Intern("История изменений отсутствует");
+            TbModalSizeAndDate.Text = "Недоступно";
+            TbModalChangelog.Text = "История изменений отсутствует";
         }
 
-        TbModalEndpoint.Text = !string.IsNullOrWhiteSpace(result.EndpointUrl) ? result.EndpointUrl : string.Intern("api.updates-server.example");
+        TbModalEndpoint.Text = !string.IsNullOrWhiteSpace(result.EndpointUrl) ? result.EndpointUrl : "api.updates-server.example";
 
         // The button stays disabled while isUpdateDownloadInProgress is set, and a manifest without both a download
         // link and a checksum never enables it.
@@ -82,8 +82,8 @@ public partial class MainWindow : Window
 
         BtnDownloadAndRunUpdate.Content = result.State switch
         {
-            Services.UpdateCheckState.UpdateAvailable => string.Intern("СКАЧАТЬ И ЗАПУСТИТЬ ОБНОВЛЕНИЕ"),
-            _ => string.Intern("НАЧАТЬ ОБНОВЛЕНИЕ")
+            Services.UpdateCheckState.UpdateAvailable => "СКАЧАТЬ И ЗАПУСТИТЬ ОБНОВЛЕНИЕ",
+            _ => "НАЧАТЬ ОБНОВЛЕНИЕ"
         };
     }
 

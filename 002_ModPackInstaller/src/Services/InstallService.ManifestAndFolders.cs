@@ -36,12 +36,12 @@ public partial class InstallService
             }
 
             // The two protected folders directly under the root are kept even when empty.
-            if (string.Equals(parent, Path.Combine(root, string.Intern("PLACEHOLDER_PROTECTED_FOLDER_1")), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(parent, Path.Combine(root, "PLACEHOLDER_PROTECTED_FOLDER_1"), StringComparison.OrdinalIgnoreCase))
             {
                 break;
             }
 
-            if (string.Equals(parent, Path.Combine(root, string.Intern("PLACEHOLDER_PROTECTED_FOLDER_2")), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(parent, Path.Combine(root, "PLACEHOLDER_PROTECTED_FOLDER_2"), StringComparison.OrdinalIgnoreCase))
             {
                 break;
             }
@@ -84,7 +84,7 @@ public partial class InstallService
     /// <param name="transaction">Transaction used to track changes for rollback.</param>
     private void WriteInstalledManifest(string gameRoot, IDictionary<string, HashSet<string>> modFiles, IDictionary<string, string> modNames, InstallTransaction transaction)
     {
-        string metadataDir = CombineUnderRoot(gameRoot, InstallerPaths.MetadataFolderName, string.Intern("PLACEHOLDER_BACKUP_FOLDER"));
+        string metadataDir = CombineUnderRoot(gameRoot, InstallerPaths.MetadataFolderName, "PLACEHOLDER_BACKUP_FOLDER");
         transaction.EnsureDirectory(metadataDir);
 
         string metaPath = Path.Combine(metadataDir, InstallerPaths.InstalledModsManifestFileName);
@@ -116,13 +116,13 @@ public partial class InstallService
     /// <exception cref="DirectoryNotFoundException">Thrown when the source folder is missing.</exception>
     private void InstallPackFolder(string gameRoot, InstallTransaction transaction)
     {
-        string sourcePath = CombineUnderRoot(_payloadRoot, string.Intern("PLACEHOLDER_PACK_FOLDER"), string.Intern("PLACEHOLDER_PACK_DATA_FOLDER"));
+        string sourcePath = CombineUnderRoot(_payloadRoot, "PLACEHOLDER_PACK_FOLDER", "PLACEHOLDER_PACK_DATA_FOLDER");
         if (!Directory.Exists(sourcePath))
         {
-            throw new DirectoryNotFoundException(string.Intern("Pack data folder missing: ") + sourcePath);
+            throw new DirectoryNotFoundException("Pack data folder missing: " + sourcePath);
         }
 
-        string destDir = CombineUnderRoot(gameRoot, Path.Combine(string.Intern("Survival"), string.Intern("PLACEHOLDER_GAME_SUBFOLDER")), string.Intern("PLACEHOLDER_GAME_DATA_FOLDER"));
+        string destDir = CombineUnderRoot(gameRoot, Path.Combine("Survival", "PLACEHOLDER_GAME_SUBFOLDER"), "PLACEHOLDER_GAME_DATA_FOLDER");
         // The destination is captured before it is deleted so a rollback can bring back the old
         // data folder.
         transaction.CaptureDirectory(destDir);
@@ -180,11 +180,11 @@ public partial class InstallService
         try
         {
             Directory.Delete(path, recursive: true);
-            AppendLogLine(logPath, string.Intern("  Removed created folder: ") + displayPath);
+            AppendLogLine(logPath, "  Removed created folder: " + displayPath);
         }
         catch (Exception ex)
         {
-            AppendLogLine(logPath, string.Intern("  Failed to clean created folder: ") + displayPath + string.Intern(" - ") + ex.Message);
+            AppendLogLine(logPath, "  Failed to clean created folder: " + displayPath + " - " + ex.Message);
         }
     }
 }

@@ -17,18 +17,18 @@ namespace ModPackInstaller.Services
             // a leading "mods/"; matching ignores case.
             var hasMenuData = list.Any(static entry => {
                 var path = entry.RelativePath;
-                return path.StartsWith(string.Intern("mods/fancymenu_liquid_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("mods/fancymenu_liquid_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("mods/fancymenu_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("mods/fancymenu_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("fancymenu_liquid_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("fancymenu_liquid_data"), StringComparison.OrdinalIgnoreCase) || path.StartsWith(string.Intern("fancymenu_data/"), StringComparison.OrdinalIgnoreCase) || path.Equals(string.Intern("fancymenu_data"), StringComparison.OrdinalIgnoreCase);
+                return path.StartsWith("mods/fancymenu_liquid_data/", StringComparison.OrdinalIgnoreCase) || path.Equals("mods/fancymenu_liquid_data", StringComparison.OrdinalIgnoreCase) || path.StartsWith("mods/fancymenu_data/", StringComparison.OrdinalIgnoreCase) || path.Equals("mods/fancymenu_data", StringComparison.OrdinalIgnoreCase) || path.StartsWith("fancymenu_liquid_data/", StringComparison.OrdinalIgnoreCase) || path.Equals("fancymenu_liquid_data", StringComparison.OrdinalIgnoreCase) || path.StartsWith("fancymenu_data/", StringComparison.OrdinalIgnoreCase) || path.Equals("fancymenu_data", StringComparison.OrdinalIgnoreCase);
             });
 
             var root = gameDirectory;
-            var dataDirectory = CombineUnderRoot(root, Path.Combine(string.Intern("mods"), string.Intern("config"), string.Intern("logs")), string.Intern("config"));
-            var logsMarker = Path.Combine(dataDirectory, string.Intern("logs"));
-            var modsMarker = Path.Combine(dataDirectory, string.Intern("mods"));
-            var configMarker = Path.Combine(dataDirectory, string.Intern("config"));
+            var dataDirectory = CombineUnderRoot(root, Path.Combine("mods", "config", "logs"), "config");
+            var logsMarker = Path.Combine(dataDirectory, "logs");
+            var modsMarker = Path.Combine(dataDirectory, "mods");
+            var configMarker = Path.Combine(dataDirectory, "config");
             // Sampled before the marker loop below creates the file, so it reflects the directory
             // as it was before this install ran; reading it later would always see the marker.
             var modsMarkerWasMissing = !File.Exists(modsMarker);
-            var protectedPrefix = Path.GetFullPath(Path.Combine(dataDirectory, string.Intern("fancymenu_liquid_data"))) + Path.DirectorySeparatorChar;
+            var protectedPrefix = Path.GetFullPath(Path.Combine(dataDirectory, "fancymenu_liquid_data")) + Path.DirectorySeparatorChar;
 
             if (hasMenuData)
             {
@@ -59,11 +59,11 @@ namespace ModPackInstaller.Services
                         // with the remaining entries.
                         try
                         {
-                            var parts = new[] { string.Intern("mods"), string.Intern("fancymenu_liquid_data"), string.Intern("config"), string.Intern("default"), zoneName };
+                            var parts = new[] { "mods", "fancymenu_liquid_data", "config", "default", zoneName };
                             var relativePath = Path.Combine(parts);
                             // Keeps the destination under the game directory even though zoneName
                             // comes from the pack.
-                            var destination = CombineUnderRoot(gameDirectory, relativePath, string.Intern("mods"));
+                            var destination = CombineUnderRoot(gameDirectory, relativePath, "mods");
                             var destinationDirectory = Path.GetDirectoryName(destination);
                             if (!string.IsNullOrWhiteSpace(destinationDirectory))
                             {
@@ -75,7 +75,7 @@ namespace ModPackInstaller.Services
                             transaction.CaptureFile(destination);
 
                             bool replaceContent;
-                            if (string.Equals(zoneName, string.Intern("config"), StringComparison.Ordinal))
+                            if (string.Equals(zoneName, "config", StringComparison.Ordinal))
                             {
                                 if (!modsMarkerWasMissing)
                                 {
@@ -99,20 +99,20 @@ namespace ModPackInstaller.Services
 
                             var content = MergeConfigFiles(target.Path, entry.SourcePath, out var conflict, replaceContent);
                             File.WriteAllBytes(destination, content);
-                            AppendLogLine(logPath, string.Intern("fancymenu_liquid_data-patch-") + relativePath + string.Intern(": ") + target.Description);
+                            AppendLogLine(logPath, "fancymenu_liquid_data-patch-" + relativePath + ": " + target.Description);
 
                             if (conflict)
                             {
-                                var warning = string.Intern("fancymenu_liquid_data-") + zoneName + string.Intern(": default");
+                                var warning = "fancymenu_liquid_data-" + zoneName + ": default";
                                 warnings.Add(warning);
-                                AppendLogLine(logPath, string.Intern("mods/fancymenu_liquid_data/") + warning);
+                                AppendLogLine(logPath, "mods/fancymenu_liquid_data/" + warning);
                             }
                         }
                         catch (Exception ex)
                         {
-                            var error = string.Intern("mods/fancymenu_liquid_data/") + zoneName + ": " + ex.Message;
+                            var error = "mods/fancymenu_liquid_data/" + zoneName + ": " + ex.Message;
                             warnings.Add(error);
-                            AppendLogLine(logPath, string.Intern("fancymenu_liquid_data/") + error);
+                            AppendLogLine(logPath, "fancymenu_liquid_data/" + error);
                         }
                     }
                 }

@@ -13,7 +13,7 @@ public static class ModOptionSchemaValidator
 
         if (string.IsNullOrWhiteSpace(payloadRoot) || !Directory.Exists(payloadRoot))
         {
-            issues.Add(string.Intern("Payload root not found."));
+            issues.Add("Payload root not found.");
             return new ModOptionSchemaValidationResult(0, issues);
         }
 
@@ -28,7 +28,7 @@ public static class ModOptionSchemaValidator
         var version = ModConfigLoader.DetectGameVersion(payloadRoot);
         if (string.IsNullOrWhiteSpace(version))
         {
-            issues.Add(string.Intern("Payload game version could not be detected."));
+            issues.Add("Payload game version could not be detected.");
             return new ModOptionSchemaValidationResult(0, issues);
         }
 
@@ -115,8 +115,8 @@ public static class ModOptionSchemaValidator
 
         string[] configDirs =
         {
-            string.Intern("data"),
-            string.Intern("config"),
+            "data",
+            "config",
         };
 
         foreach (var configDir in configDirs)
@@ -125,13 +125,13 @@ public static class ModOptionSchemaValidator
                 payloadRoot,
                 configDir,
                 detectedVersion,
-                string.Intern("enhanced"),
-                string.Intern("config"),
+                "enhanced",
+                "config",
                 "gui",
-                string.Intern("part6"),
-                string.Intern("part7"),
-                string.Intern("part8"));
-            if (Directory.Exists(versionDir) && Directory.EnumerateFiles(versionDir, string.Intern("*.json")).Any())
+                "part6",
+                "part7",
+                "part8");
+            if (Directory.Exists(versionDir) && Directory.EnumerateFiles(versionDir, "*.json").Any())
             {
                 return 2;
             }
@@ -149,7 +149,7 @@ public static class ModOptionSchemaValidator
     public static string ResolvePayloadJsonTarget(string payloadRoot, string version, string rawTarget)
     {
         var target = rawTarget
-            .Replace(string.Intern("{version}"), version, StringComparison.OrdinalIgnoreCase)
+            .Replace("{version}", version, StringComparison.OrdinalIgnoreCase)
             .Replace('/', Path.DirectorySeparatorChar);
         var candidate = ResolveUnderRoot(payloadRoot, target);
         if (File.Exists(candidate))
@@ -158,8 +158,8 @@ public static class ModOptionSchemaValidator
         }
 
         var additionalTargets = new List<string>();
-        var directoryPrefix = Path.DirectorySeparatorChar + string.Intern("data") + Path.DirectorySeparatorChar + string.Intern("config") + Path.DirectorySeparatorChar;
-        var directoryPath = Path.DirectorySeparatorChar + string.Intern("data") + Path.DirectorySeparatorChar + string.Intern("gui") + Path.DirectorySeparatorChar;
+        var directoryPrefix = Path.DirectorySeparatorChar + "data" + Path.DirectorySeparatorChar + "config" + Path.DirectorySeparatorChar;
+        var directoryPath = Path.DirectorySeparatorChar + "data" + Path.DirectorySeparatorChar + "gui" + Path.DirectorySeparatorChar;
         if (target.Contains(directoryPrefix, StringComparison.OrdinalIgnoreCase))
         {
             additionalTargets.Add(target.Replace(directoryPrefix, directoryPath, StringComparison.OrdinalIgnoreCase));
@@ -175,13 +175,13 @@ public static class ModOptionSchemaValidator
         {
             var fileName = Path.GetFileName(aliasCandidate);
             var directory = Path.GetDirectoryName(aliasCandidate) ?? string.Empty;
-            if (string.Equals(fileName, string.Intern("game-settings.json"), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(fileName, "game-settings.json", StringComparison.OrdinalIgnoreCase))
             {
-                additionalTargets.Add(Path.Combine(directory, string.Intern("gui-settings.json")));
+                additionalTargets.Add(Path.Combine(directory, "gui-settings.json"));
             }
-            else if (string.Equals(fileName, string.Intern("gui-settings.json"), StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(fileName, "gui-settings.json", StringComparison.OrdinalIgnoreCase))
             {
-                additionalTargets.Add(Path.Combine(directory, string.Intern("game-settings.json")));
+                additionalTargets.Add(Path.Combine(directory, "game-settings.json"));
             }
         }
 
@@ -285,7 +285,7 @@ public static class ModOptionSchemaValidator
                     CommentHandling = JsonCommentHandling.Skip,
                     AllowTrailingCommas = true,
                 }) as JsonObject
-                    ?? throw new InvalidDataException(string.Intern("Payload JSON root is not an object."));
+                    ?? throw new InvalidDataException("Payload JSON root is not an object.");
                 parsedSources[targetPath] = root;
             }
         }
@@ -403,7 +403,7 @@ public static class ModOptionSchemaValidator
     {
         if (node == null)
         {
-            return string.Intern("null");
+            return "null";
         }
 
         var kind = node.GetValueKind();
@@ -411,7 +411,7 @@ public static class ModOptionSchemaValidator
         // as a kind mismatch.
         if (IsBooleanKind(kind))
         {
-            return string.Intern("Boolean");
+            return "Boolean";
         }
 
         return kind.ToString();
@@ -419,7 +419,7 @@ public static class ModOptionSchemaValidator
 
     private static string DescribeValue(JsonNode? node)
     {
-        return node?.ToJsonString(new JsonSerializerOptions { WriteIndented = false }) ?? string.Intern("null");
+        return node?.ToJsonString(new JsonSerializerOptions { WriteIndented = false }) ?? "null";
     }
 
     /// <summary>
@@ -431,7 +431,7 @@ public static class ModOptionSchemaValidator
     {
         if (Path.IsPathRooted(target))
         {
-            throw new InvalidDataException(string.Intern("Absolute payload target path is not allowed."));
+            throw new InvalidDataException("Absolute payload target path is not allowed.");
         }
 
         // Trailing separators are trimmed so that adding exactly one separator in the prefix check
@@ -440,7 +440,7 @@ public static class ModOptionSchemaValidator
         var fullTarget = Path.GetFullPath(Path.Combine(fullRoot, target));
         if (!fullTarget.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidDataException(string.Intern("Payload target path escapes the payload root."));
+            throw new InvalidDataException("Payload target path escapes the payload root.");
         }
 
         return fullTarget;
