@@ -36,7 +36,7 @@ public abstract class UninstallerGameFolder : IDisposable
             .EnumerateArray().Select(m => m.GetProperty("Id").GetString()!).ToArray();
 }
 
-// U1: the uninstaller's service as the window uses it: a new service, LoadInstalledMods, then
+// The uninstaller's service as the window uses it: a new service, LoadInstalledMods, then
 // Uninstall of the chosen mods.
 public sealed class UninstallerTests : UninstallerGameFolder
 {
@@ -171,7 +171,7 @@ public sealed class UninstallerTests : UninstallerGameFolder
 [CollectionDefinition("UninstallerCli", DisableParallelization = true)]
 public sealed class UninstallerCliCollection;
 
-// U2: the command line through Program's argument handling (TryRunCliMode, which Main runs
+// The command line through Program's argument handling (TryRunCliMode, which Main runs
 // first; Main itself names the WPF App, which cannot load here) with the uninstaller laid out at
 // <game>/ModUninstaller/Uninstaller/. The CLI reads AppContext.BaseDirectory, which the runtime
 // takes from the APP_CONTEXT_BASE_DIRECTORY value; the test points that value at the folder.
