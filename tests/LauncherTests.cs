@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ModPack.Tests;
 
-// L1: package.zip beside the launcher is unpacked into app/ by Program.MaterializeWithSelfHeal,
+// package.zip beside the launcher is unpacked into app/ by Program.MaterializeWithSelfHeal,
 // the step Program.Main runs before it starts app/ModPackInstaller.exe.
 public sealed class LauncherTests : IDisposable
 {
