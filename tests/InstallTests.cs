@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ModPack.Tests;
 
-// I6: the Installing page's calls: new InstallService(PayloadRoot, AssetsRoot, ToolsRoot, null),
+// The Installing page's calls: new InstallService(PayloadRoot, AssetsRoot, ToolsRoot, null),
 // ValidateInstallPlan, then CopySelectedModsAsync; mods come from mods.ini through ModConfigLoader.
 public sealed class InstallTests : IDisposable
 {
@@ -247,7 +247,7 @@ public sealed class InstallTests : IDisposable
         Assert.Equal("A", Assert.Single(listed).Id);
     }
 
-    // I1: metadata.json names a three-part game version; the payload's version folders have four.
+    // metadata.json names a three-part game version; the payload's version folders have four.
     [Theory]
     [InlineData("1.2.3", "WG", 0)]
     [InlineData("1.2.4", "WG", 1)]
@@ -264,7 +264,7 @@ public sealed class InstallTests : IDisposable
         Assert.Equal(errors, meta.ValidatePayload(Payload).Count);
     }
 
-    // I1: every file under the package is declared with its size and SHA-256, the manifest aside.
+    // Every file under the package is declared with its size and SHA-256, the manifest aside.
     [Theory]
     [InlineData("ok", 0)]
     [InlineData("changed", 1)]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ModPack.Tests;
 
-/// <summary>Update check and download (I8).</summary>
+/// <summary>Update check and download.</summary>
 public sealed class UpdateTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mpi-update-").FullName;
