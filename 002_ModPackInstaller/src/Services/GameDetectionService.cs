@@ -305,9 +305,9 @@ public class GameDetectionService
                 // Matches on LocalName so a namespaced element still counts; the first match in
                 // document order wins, and a missing element becomes "" so the regex below simply
                 // fails.
-                var vNode = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == Encoding.UTF8.GetString(Convert.FromBase64String("dmVyc2lvbg==")))?.Value?.Trim() ?? "";
+                var versionText = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == Encoding.UTF8.GetString(Convert.FromBase64String("dmVyc2lvbg==")))?.Value?.Trim() ?? "";
 
-                var match = System.Text.RegularExpressions.Regex.Match(vNode, Encoding.UTF8.GetString(Convert.FromBase64String("KFxkK1wuXGQrXC5cZCspIA==")));
+                var match = System.Text.RegularExpressions.Regex.Match(versionText, Encoding.UTF8.GetString(Convert.FromBase64String("KFxkK1wuXGQrXC5cZCspIA==")));
 
                 // Only the captured group is returned, so any trailing text in the manifest's
                 // version element is dropped; no match yields null rather than an empty string.

@@ -37,7 +37,7 @@ public sealed class PackageMetadata
         };
 
     [JsonIgnore]
-    public string ExpectedExecutable
+    public string ExpectedBinarySuffix
     {
         get
         {
