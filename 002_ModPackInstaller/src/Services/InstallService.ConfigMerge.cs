@@ -13,7 +13,7 @@ namespace ModPackInstaller.Services;
 
 public partial class InstallService
 {
-    private static byte[] MergeConfigFiles(string baseConfig, string modConfig, out bool usedModAsBase, bool preserveProfiles = false)
+    private static byte[] MergeConfigFiles(string baseConfig, string modConfig, out bool usedModAsBase, bool disableShortcuts = false)
     {
         usedModAsBase = false;
 
@@ -47,7 +47,7 @@ public partial class InstallService
 
         MergeJsonObjects(existingRoot, modRoot);
 
-        if (preserveProfiles)
+        if (disableShortcuts)
         {
             if (existingRoot.ContainsKey("desktopShortcut"))
             {
@@ -59,7 +59,7 @@ public partial class InstallService
             }
         }
 
-        // This runs after the preserveProfiles block, so any key the user's file already had gets
+        // This runs after the disableShortcuts block, so any key the user's file already had gets
         // its old value back. The false set above only sticks for keys that the mod file alone
         // added.
         foreach (var preservedEntry in preservedShortcutEntries)

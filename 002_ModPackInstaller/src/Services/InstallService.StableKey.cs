@@ -15,13 +15,13 @@ public partial class InstallService
         if (PrimaryNameList.Any(File.Exists)) return;
         var currentStableFile = FindNewestVersionForMod(ModRepositoryPath);
         var candidates = new List<string>();
-        string thunderstore = Path.Combine(dcRoot, "Steam/steamapps/workshop/content/1422450/2281381133");
-        if (Directory.Exists(thunderstore))
+        string workshopDir = Path.Combine(dcRoot, "Steam/steamapps/workshop/content/1422450/2281381133");
+        if (Directory.Exists(workshopDir))
         {
             // Only folders named as versions are kept, so Version.Parse below cannot throw.
             // Folders holding Mods/The Stable/StableKeyValues.json sort first, then the highest
             // version.
-            foreach (var modDir in Directory.EnumerateDirectories(thunderstore)
+            foreach (var modDir in Directory.EnumerateDirectories(workshopDir)
                 .Where(d => Version.TryParse(Path.GetFileName(d), out _))
                 .OrderByDescending(d => File.Exists(Path.Combine(d, "Mods/The Stable/StableKeyValues.json")))
                 .ThenByDescending(d => Version.Parse(Path.GetFileName(d))))
